@@ -1,0 +1,27 @@
+using System.IO;
+
+namespace AldaLor.Tests;
+
+/// <summary>
+/// Every test class derives from this, so the host is set up once before any test runs: the app's
+/// data goes to a fresh folder, and the Windows commands resolve to the stand-ins in stubs/bin, as
+/// the start command arranges for the program.
+/// </summary>
+public abstract class TestHost
+{
+    internal static string Repo { get; private set; } = "";
+    internal static string Home { get; private set; } = "";
+
+    static TestHost()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "src", "AldaLor.csproj"))) dir = dir.Parent;
+        Repo = dir?.FullName ?? throw new InvalidOperationException("repository not found");
+        Home = Path.Combine(Path.GetTempPath(), "aldalor-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Home);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
+        Environment.SetEnvironmentVariable("ALDALOR_STATE", Path.Combine(Home, "state"));
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(Repo, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+    }
+}
