@@ -17,11 +17,15 @@ public sealed partial class Server : IDisposable
     {
         BaseUrl = $"http://127.0.0.1:{port}/";
         _listener.Prefixes.Add(BaseUrl);
-        AddRoutes();
+        AddStatusRoutes();
+        AddLicenseRoutes();
+        AddSpeedRoutes();
     }
 
-    /// <summary>Each partial file adds its own routes here.</summary>
-    partial void AddRoutes();
+    // Each partial file beside this one adds its own routes to _routes.
+    partial void AddStatusRoutes();
+    partial void AddLicenseRoutes();
+    partial void AddSpeedRoutes();
 
     public void Start()
     {
