@@ -42,3 +42,16 @@ public class CoreTests : TestHost
         Assert.Contains("[ERROR] core test failure: System.InvalidOperationException: boom", log);
     }
 }
+
+public class NativeTests : TestHost
+{
+    [Fact]
+    public void MemoryStatusComesThroughTheStandInLibrary()
+    {
+        var status = Native.GetMemoryStatus();
+        Assert.NotNull(status);
+        var memTotal = File.ReadLines("/proc/meminfo").First(l => l.StartsWith("MemTotal:"));
+        Assert.Equal(ulong.Parse(memTotal.Split(' ').Last(s => s.Length > 0 && char.IsDigit(s[0]))) * 1024, status.Value.TotalPhys);
+        Assert.InRange(status.Value.MemoryLoad, 1u, 100u);
+    }
+}
