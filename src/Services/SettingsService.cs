@@ -22,10 +22,14 @@ internal static class SettingsService
 
     internal static AppSettings Current { get; private set; } = new();
 
+    /// <summary>True when Load found no settings file: the app runs here for the first time.</summary>
+    internal static bool FreshInstall { get; private set; }
+
     internal static void Load()
     {
         lock (Gate)
         {
+            FreshInstall = !File.Exists(AppPaths.SettingsFile);
             try
             {
                 Current = File.Exists(AppPaths.SettingsFile)
