@@ -29,7 +29,8 @@ internal static class RegistryHelper
         {
             var (hive, sub) = Split(path);
             using var key = hive.CreateSubKey(sub, true);
-            key.SetValue(name, value, kind);
+            if (kind == RegistryValueKind.Unknown) key.SetValue(name, value);
+            else key.SetValue(name, value, kind);
             return true;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or SecurityException or ArgumentException)

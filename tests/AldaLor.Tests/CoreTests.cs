@@ -2,6 +2,7 @@ using System.IO;
 using AldaLor.Core;
 using AldaLor.Models;
 using AldaLor.Services;
+using Microsoft.Win32;
 
 namespace AldaLor.Tests;
 
@@ -53,5 +54,69 @@ public class NativeTests : TestHost
         var memTotal = File.ReadLines("/proc/meminfo").First(l => l.StartsWith("MemTotal:"));
         Assert.Equal(ulong.Parse(memTotal.Split(' ').Last(s => s.Length > 0 && char.IsDigit(s[0]))) * 1024, status.Value.TotalPhys);
         Assert.InRange(status.Value.MemoryLoad, 1u, 100u);
+    }
+}
+
+public class CommandTests : TestHost
+{
+    [Fact]
+    public void RunReadsTheOutputAndExitCodeOfAStandInCommand()
+    {
+        var (code, output) = CommandRunner.Run("sc.exe", "query \"NoSuchService\"");
+        Assert.NotEqual(0, code);
+        Assert.Contains("FAILED 1060", output);
+
+        Assert.Equal((-1, ""), CommandRunner.Run("no-such-command.exe", ""));
+    }
+
+    [Fact]
+    public void ServiceHelperStopsDisablesAndReadsTheStartValue()
+    {
+        ServiceHelper.Stop("Spooler");
+        ServiceHelper.SetStartupType("Spooler", ServiceStartupType.Disabled);
+        ServiceHelper.Start("Spooler"); // refused while disabled
+        Assert.False(ServiceHelper.IsRunning("Spooler"));
+        Assert.Equal(4, ServiceHelper.GetStartValue("Spooler"));
+
+        ServiceHelper.SetStartupType("Spooler", ServiceStartupType.Automatic);
+        ServiceHelper.Start("Spooler");
+        Assert.True(ServiceHelper.IsRunning("Spooler"));
+        Assert.Equal(2, ServiceHelper.GetStartValue("Spooler"));
+        Assert.Null(ServiceHelper.GetStartValue("NoSuchService"));
+    }
+}
+
+public class RegistryTests : TestHost
+{
+    private static readonly string Key = @"HKEY_CURRENT_USER\Software\AldaLorTests\" + Guid.NewGuid().ToString("N");
+
+    [Fact]
+    public void RegistryOpsApplyAndRevert()
+    {
+        var ops = new[] { new RegistryOp(Key, "Delay", "0", "400"), new RegistryOp(Key, "Throttle", -1, 10), new RegistryOp(Key, "Policy", 0) };
+        foreach (var op in ops) Assert.True(RegistryHelper.SetValue(op.Path, op.Name, op.OnValue!, op.Kind));
+        Assert.All(ops, op => Assert.True(RegistryHelper.ValueEquals(RegistryHelper.GetValue(op.Path, op.Name), op.OnValue)));
+        Assert.Equal(-1, RegistryHelper.GetValue(Key, "Throttle"));
+        Assert.Equal("0", RegistryHelper.GetValue(Key, "Delay"));
+
+        foreach (var op in ops)
+        {
+            if (op.OffValue is null) RegistryHelper.DeleteValue(op.Path, op.Name);
+            else RegistryHelper.SetValue(op.Path, op.Name, op.OffValue, op.Kind);
+        }
+        Assert.Equal("400", RegistryHelper.GetValue(Key, "Delay"));
+        Assert.Equal(10, RegistryHelper.GetValue(Key, "Throttle"));
+        Assert.Null(RegistryHelper.GetValue(Key, "Policy"));
+        Assert.False(RegistryHelper.ValueEquals(null, 0));
+    }
+
+    [Fact]
+    public void SubKeysAreCreatedAndDeletedAsATree()
+    {
+        Assert.True(RegistryHelper.SetValue(Key + @"\Tree\InprocServer32", string.Empty, string.Empty));
+        Assert.True(RegistryHelper.SubKeyExists(Key + @"\Tree\InprocServer32"));
+        RegistryHelper.DeleteSubKeyTree(Key + @"\Tree");
+        Assert.False(RegistryHelper.SubKeyExists(Key + @"\Tree"));
+        Assert.Null(RegistryHelper.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\AldaLorTests\Missing", "x"));
     }
 }
