@@ -14,7 +14,6 @@ static class Program
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
 
         AppPaths.EnsureCreated();
         UpdateService.CleanUp();

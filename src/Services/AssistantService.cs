@@ -67,10 +67,10 @@ internal static class AssistantService
 
     /// <summary>
     /// Quiet while at least one conversation is open, or until the grace deadline passes.
-    /// Environment.TickCount64 is used because it counts milliseconds since boot and does not jump
+    /// Environment.TickCount is used because it counts milliseconds since boot and does not jump
     /// when the wall clock is changed.
     /// </summary>
-    private static bool Conversing => Volatile.Read(ref _conversing) > 0 || Environment.TickCount64 < Volatile.Read(ref _conversingUntil);
+    private static bool Conversing => Volatile.Read(ref _conversing) > 0 || Environment.TickCount < Volatile.Read(ref _conversingUntil);
 
     /// <summary>
     /// Every BeginConversation must be matched by one EndConversation, or the counter never returns
@@ -85,7 +85,7 @@ internal static class AssistantService
         // The deadline is written before the counter drops. Doing it the other way round would
         // leave a gap where the count is zero but no deadline is set yet, and a waiting reaction
         // could slip in. For example, ending at tick 100000 keeps her quiet until tick 102500.
-        Volatile.Write(ref _conversingUntil, Environment.TickCount64 + 2500);
+        Volatile.Write(ref _conversingUntil, Environment.TickCount + 2500);
         Interlocked.Decrement(ref _conversing);
     }
 
@@ -206,9 +206,9 @@ internal static class AssistantService
                     $"A memória tá em {mem.MemoryLoad}% agora. Fechar o que não usa ajuda nos jogos."),
                 AssistantMood.Alert), true));
 
-        // TickCount64 is milliseconds since boot, so this is the uptime. Five days is 432,000,000
+        // The Stopwatch counts from boot, so this is the uptime. Five days is 432,000,000
         // ms.
-        var up = TimeSpan.FromMilliseconds(Environment.TickCount64);
+        var up = TimeSpan.FromSeconds(System.Diagnostics.Stopwatch.GetTimestamp() / (double)System.Diagnostics.Stopwatch.Frequency);
         if (up.TotalDays >= 5)
             tips.Add(("uptime", new AssistantLine(new($"This PC has been on for {up.Days} days without a restart. A restart clears a lot of it.",
                     $"O PC tá ligado há {up.Days} dias sem reiniciar. Reiniciar limpa bastante coisa.")), false));

@@ -332,9 +332,9 @@ internal static class HealthCheckService
 
     private static void AddUptimeCheck(List<HealthCheck> checks)
     {
-        // TickCount64 counts milliseconds since boot, so this is uptime. Time spent asleep or
+        // The Stopwatch counts from boot, so this is uptime. Time spent asleep or
         // hibernated may or may not be counted depending on the platform's tick source.
-        var uptime = TimeSpan.FromMilliseconds(Environment.TickCount64);
+        var uptime = TimeSpan.FromSeconds(Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency);
         var days = (int)uptime.TotalDays;
         // Fourteen or more whole days without a restart is only ever a Warning; uptime never
         // becomes a Problem.

@@ -366,7 +366,7 @@ internal static class HomeAdvisor
         if (heaviest.Length > 0)
             heaviest = char.ToUpperInvariant(heaviest[0]) + heaviest[1..];
         return new LoadReading(percent, heaviest, heaviestBytes, free, total,
-            (int)TimeSpan.FromMilliseconds(Environment.TickCount64).TotalDays);
+            (int)TimeSpan.FromSeconds(Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency).TotalDays);
     }
 
     /// <summary>Where Windows lives, for the disk line.</summary>

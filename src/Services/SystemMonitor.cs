@@ -30,9 +30,9 @@ internal sealed class SystemMonitor : IDisposable
         // reported.
         _baseMhz = mhz is int i ? i : 0;
 
-        if (PdhOpenQuery(null, nint.Zero, out _query) != 0)
+        if (PdhOpenQuery(null, IntPtr.Zero, out _query) != 0)
         {
-            _query = nint.Zero;
+            _query = IntPtr.Zero;
             Logger.Warn("SystemMonitor: PdhOpenQuery failed");
             return;
         }
@@ -51,7 +51,7 @@ internal sealed class SystemMonitor : IDisposable
         PdhCollectQueryData(_query);
     }
 
-    internal bool HasGpu => _gpuEngines != nint.Zero;
+    internal bool HasGpu => _gpuEngines != IntPtr.Zero;
 
     /// <summary>Dedicated (video) memory of the real adapter — the same pool
     /// "Dedicated Usage" counts against, largest reported that isn't a software one.</summary>
@@ -99,7 +99,7 @@ internal sealed class SystemMonitor : IDisposable
 
             // If collection fails, every counter-based field stays null and cores stays empty, but
             // memory is still reported.
-            if (_query != nint.Zero && PdhCollectQueryData(_query) == 0)
+            if (_query != IntPtr.Zero && PdhCollectQueryData(_query) == 0)
             {
                 cpu = Read(_cpuTotal);
                 if (Read(_cpuPerformance, noCap: true) is { } perf && _baseMhz > 0)
@@ -141,7 +141,7 @@ internal sealed class SystemMonitor : IDisposable
     /// busiest engine is reported.</summary>
     private double? GpuUsage()
     {
-        if (_gpuEngines == nint.Zero)
+        if (_gpuEngines == IntPtr.Zero)
         {
             return null;
         }
@@ -175,7 +175,7 @@ internal sealed class SystemMonitor : IDisposable
 
     private ulong? VramUsage()
     {
-        if (_gpuMemory == nint.Zero)
+        if (_gpuMemory == IntPtr.Zero)
         {
             return null;
         }
@@ -195,16 +195,16 @@ internal sealed class SystemMonitor : IDisposable
 
     private nint Add(string path)
     {
-        if (_query == nint.Zero)
+        if (_query == IntPtr.Zero)
         {
-            return nint.Zero;
+            return IntPtr.Zero;
         }
 
-        var status = PdhAddEnglishCounter(_query, path, nint.Zero, out var counter);
+        var status = PdhAddEnglishCounter(_query, path, IntPtr.Zero, out var counter);
         if (status != 0)
         {
             Logger.Warn($"SystemMonitor: counter unavailable {path} (0x{status:X8})");
-            return nint.Zero;
+            return IntPtr.Zero;
         }
 
         return counter;
@@ -217,7 +217,7 @@ internal sealed class SystemMonitor : IDisposable
 
     private static double? Read(nint counter, bool noCap = false)
     {
-        if (counter == nint.Zero)
+        if (counter == IntPtr.Zero)
         {
             return null;
         }
@@ -230,7 +230,7 @@ internal sealed class SystemMonitor : IDisposable
     private static List<(string Name, double Value)> ReadArray(nint counter, bool large = false)
     {
         List<(string Name, double Value)> result = [];
-        if (counter == nint.Zero)
+        if (counter == IntPtr.Zero)
         {
             return result;
         }
@@ -238,7 +238,7 @@ internal sealed class SystemMonitor : IDisposable
         // Array reads are never capped at 100, so callers clamp them themselves.
         var format = large ? FormatLarge : FormatDouble | FormatNoCap100;
         uint size = 0;
-        var status = PdhGetFormattedCounterArray(counter, format, ref size, out var count, nint.Zero);
+        var status = PdhGetFormattedCounterArray(counter, format, ref size, out var count, IntPtr.Zero);
         // The first call, with no buffer, only asks for the required size, so anything other than
         // MoreData means there is nothing to read.
         if (status != MoreData || size == 0)
@@ -286,12 +286,12 @@ internal sealed class SystemMonitor : IDisposable
         // collected.
         lock (_gate)
         {
-            if (_query != nint.Zero)
+            if (_query != IntPtr.Zero)
             {
                 PdhCloseQuery(_query);
             }
 
-            _query = nint.Zero;
+            _query = IntPtr.Zero;
         }
     }
 

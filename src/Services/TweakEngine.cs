@@ -54,7 +54,7 @@ internal static class TweakEngine
     internal static bool? GetStateAtStartup(TweakDefinition tweak)
     {
         var read = _firstRead;
-        return read is not null && read.IsCompletedSuccessfully && read.Result.TryGetValue(tweak.Id, out var state)
+        return read is not null && read.Status == TaskStatus.RanToCompletion && read.Result.TryGetValue(tweak.Id, out var state)
             ? state
             : GetState(tweak);
     }

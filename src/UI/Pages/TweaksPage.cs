@@ -601,7 +601,7 @@ internal sealed class TweaksPage : PageBase
         // A click outside closes the balloon before the help button's own click arrives. Without
         // this 400 ms guard, clicking the same row's help button to close the balloon would close
         // it and then reopen it at once.
-        if (_closedFor == row && Environment.TickCount64 - _closedAt < 400)
+        if (_closedFor == row && Environment.TickCount - _closedAt < 400)
             return;
 
         // A question in progress is never replaced by a detail balloon.
@@ -735,7 +735,7 @@ internal sealed class TweaksPage : PageBase
         // Which row was closed and when are recorded, so the click that caused the close can't
         // reopen the same balloon through ToggleDetail.
         _closedFor = _popup.Subject as TweakRow;
-        _closedAt  = Environment.TickCount64;
+        _closedAt  = Environment.TickCount;
         _popup.Close();
     }
 
