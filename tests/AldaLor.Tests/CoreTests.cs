@@ -120,3 +120,16 @@ public class RegistryTests : TestHost
         Assert.Null(RegistryHelper.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\AldaLorTests\Missing", "x"));
     }
 }
+
+public class DpapiTests : TestHost
+{
+    [Fact]
+    public void SealedBytesOpenOnlyWithTheSameEntropy()
+    {
+        var data = System.Text.Encoding.UTF8.GetBytes("remembered unlock");
+        var sealedBytes = Dpapi.Protect(data, new byte[16]);
+        Assert.NotEqual(data, sealedBytes);
+        Assert.Equal(data, Dpapi.Unprotect(sealedBytes, new byte[16]));
+        Assert.ThrowsAny<System.Security.Cryptography.CryptographicException>(() => Dpapi.Unprotect(sealedBytes, new byte[] { 1 }));
+    }
+}
