@@ -119,8 +119,8 @@ internal static class EventHats
 
         // Rounding each pixel by itself leaves gaps along the slanted edges, so every corner is shared with its neighbours.
         RectangleF Square(int row, int column) => RectangleF.FromLTRB(
-            MathF.Round(bounds.X + column * cell), MathF.Round(bounds.Y + row * cell),
-            MathF.Round(bounds.X + (column + 1) * cell), MathF.Round(bounds.Y + (row + 1) * cell));
+            (float)Math.Round(bounds.X + column * cell), (float)Math.Round(bounds.Y + row * cell),
+            (float)Math.Round(bounds.X + (column + 1) * cell), (float)Math.Round(bounds.Y + (row + 1) * cell));
 
         if (cell <= 0) return;
         var mode = g.SmoothingMode; var offset = g.PixelOffsetMode;

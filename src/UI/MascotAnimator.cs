@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
 using AldaLor.Services;
+using Timer = System.Windows.Forms.Timer;
 
 namespace AldaLor.UI;
 

@@ -84,7 +84,7 @@ internal static class MascotArt
             // the red-eye blink.
             Bitmap closed = Spot is null
                 ? MakeBlink(Original, IsEye)
-                : CloseEyes(Original, IsEye, Spot.Lid);
+                : CloseEyes(Original, IsEye, Spot.Unlit);
 
             // the blink frame gets the same tint as the body
             if (Tint is { } tint)
@@ -770,7 +770,7 @@ internal static class MascotArt
             foreach (Color colour in spot.Colours)
             {
                 if (Math.Abs(colour.R - r) + Math.Abs(colour.G - g) + Math.Abs(colour.B - b) <=
-                    spot.Tolerance)
+                    spot.PaletteMix)
                 {
                     return true;
                 }

@@ -53,7 +53,7 @@ internal sealed class ActivityBar : Control
             {
                 _drawnValue = from + (_value - from) * p;
                 Invalidate();
-            }, Easing.OutCubic, ctrl: this);
+            }, Easing.OutCubic, owner: this);
         }
     }
 
@@ -79,7 +79,7 @@ internal sealed class ActivityBar : Control
         {
             _shown = from + (target - from) * p;
             Invalidate();
-        }, Easing.OutCubic, done, ctrl: this);
+        }, Easing.OutCubic, done, owner: this);
     }
 
     protected override void OnPaint(PaintEventArgs e)

@@ -104,7 +104,7 @@ internal class CardPanel : Panel
         {
             // The rows live in a flow panel that relays out around each move, so
             // they only carry the accent flash as the 'content landed' cue.
-            Animator.Delay( (this, "reveal-flash"), delayMs, () => Flash( Theme.Accent ), context: this );
+            Animator.Delay( (this, "reveal-flash"), delayMs, () => Flash( Theme.Accent ), owner: this );
             return;
         }
         // An earlier reveal that is still running left the card offset, so its saved home margin
@@ -123,9 +123,9 @@ internal class CardPanel : Panel
             // behind.
             Margin = home;
             this._revealHome = null;
-        }, delayMs, context: this );
+        }, delayMs, owner: this );
         // The accent flash runs on a separate clock.
-        Animator.Delay( (this, "reveal-flash"), delayMs, () => Flash( Theme.Accent ), context: this );
+        Animator.Delay( (this, "reveal-flash"), delayMs, () => Flash( Theme.Accent ), owner: this );
     }
 
     /// <summary>Shifts the card down by <paramref name="offset"/> pixels from its

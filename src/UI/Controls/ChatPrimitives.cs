@@ -186,6 +186,11 @@ internal static class ChatStyle
     internal const TextFormatFlags Centered = TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter |
         TextFormatFlags.HorizontalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix;
 
+    /// <summary>The names the painted cards use for the same flags.</summary>
+    internal const TextFormatFlags LeftEnd = OneLine;
+    internal const TextFormatFlags Center = Centered;
+    internal const TextFormatFlags TopLeft = Wrapped;
+
     /// <summary>The laid-out width of a label.</summary>
     internal static int WidthOf(string text, Font font) =>
         text.Length == 0 ? 0 : TextRenderer.MeasureText(text, font, Size.Empty, Measuring).Width;

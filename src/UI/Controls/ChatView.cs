@@ -197,7 +197,7 @@ internal sealed class ChatView : Control, IAmbientCanvas
         {
             this._appear = p;
             Invalidate();
-        }, Easing.OutCubic, () => this._appearFrom = int.MaxValue, context: this );
+        }, Easing.OutCubic, () => this._appearFrom = int.MaxValue, owner: this );
     }
 
     /// Runs the shared clock exactly while something is actually moving.

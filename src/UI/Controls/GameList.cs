@@ -1,6 +1,5 @@
 using System.Drawing.Drawing2D;
 using AldaLor.Services;
-using AldaLor.Update;
 
 namespace AldaLor.UI.Controls;
 
@@ -206,9 +205,9 @@ internal sealed class GameList : PaintedCard, IAmbientCanvas
             // Name and status stop 14 px before the button, but never get narrower than 60 px.
             int textW = Math.Max((r.ButtonBox.IsEmpty ? Width - Pad : r.ButtonBox.Left - 14) - textLeft, 60);
             TextRenderer.DrawText(g, r.Name, ChatStyle.BodyStrong,
-                new(textLeft, top + 8, textW, 20), Theme.Text, ChatStyle.LeftEnd);
+                new Rectangle(textLeft, top + 8, textW, 20), Theme.Text, ChatStyle.LeftEnd);
             TextRenderer.DrawText(g, r.Status, ChatStyle.Small,
-                new(textLeft, top + 29, textW, 18), ChatStyle.Soft, ChatStyle.LeftEnd);
+                new Rectangle(textLeft, top + 29, textW, 18), ChatStyle.Soft, ChatStyle.LeftEnd);
             if (r.Button is { } b2) PaintButton(g, b2, r.ButtonBox, dy);
         }
         if (_note.Length > 0)

@@ -234,11 +234,11 @@ internal sealed class HomeSidePanel : Control, IAmbientCanvas
 
         int x = knob.Right + 16, width = _scoreCard.Right - pad - x, top = _scoreCard.Y + (_scoreCard.Height - 66) / 2;
         TextRenderer.DrawText(g, new Text("PC score", "Nota do PC").Value, ChatStyle.Small,
-            new(x, top, width, 18), ChatStyle.Soft, ChatStyle.LeftEnd);
+            new Rectangle(x, top, width, 18), ChatStyle.Soft, ChatStyle.LeftEnd);
         // The verdict is the card's large line; an empty word leaves the slot blank.
-        TextRenderer.DrawText(g, _word, ChatStyle.Verdict, new(x, top + 19, width, 28),
+        TextRenderer.DrawText(g, _word, ChatStyle.Verdict, new Rectangle(x, top + 19, width, 28),
             Theme.Text, ChatStyle.LeftEnd);
-        TextRenderer.DrawText(g, _line, ChatStyle.Small, new(x, top + 48, width, 18),
+        TextRenderer.DrawText(g, _line, ChatStyle.Small, new Rectangle(x, top + 48, width, 18),
             ChatStyle.Soft, ChatStyle.LeftEnd);
     }
 
@@ -248,7 +248,7 @@ internal sealed class HomeSidePanel : Control, IAmbientCanvas
         int pad = _compact ? 14 : 16, gap = _compact ? 9 : 14;
         var inner = new Rectangle(_liveCard.X + 16, _liveCard.Y + pad, _liveCard.Width - 32, 0);
         TextRenderer.DrawText(g, new Text("Right now on this PC", "Agora no PC").Value, ChatStyle.TextStrong,
-            new(inner.X, inner.Y, inner.Width, 20), Theme.Text, ChatStyle.LeftEnd);
+            new Rectangle(inner.X, inner.Y, inner.Width, 20), Theme.Text, ChatStyle.LeftEnd);
         int y = inner.Y + 20 + gap;
         foreach (var m in _meters)
         {
@@ -281,8 +281,8 @@ internal sealed class HomeSidePanel : Control, IAmbientCanvas
         var inner = new Rectangle(_gameCard.X + 16, _gameCard.Y + (_gameCard.Height - 40) / 2,
             sw.X - (12 + _gameCard.X + 16), 40);
         TextRenderer.DrawText(g, new Text("Game Mode", "Modo Jogo").Value, ChatStyle.TextStrong,
-            new(inner.X, inner.Y, inner.Width, 20), Theme.Text, ChatStyle.LeftEnd);
-        TextRenderer.DrawText(g, _gameLine, ChatStyle.Small, new(inner.X, inner.Y + 22, inner.Width, 18),
+            new Rectangle(inner.X, inner.Y, inner.Width, 20), Theme.Text, ChatStyle.LeftEnd);
+        TextRenderer.DrawText(g, _gameLine, ChatStyle.Small, new Rectangle(inner.X, inner.Y + 22, inner.Width, 18),
             ChatStyle.Soft, ChatStyle.LeftEnd);
 
         double k = _knob.Value;

@@ -150,7 +150,7 @@ internal sealed class OptionTiles : PaintedCard, IAmbientCanvas
             // line.
             if (worst <= width && worst < bestWorst) { best = space; bestWorst = worst; }
         }
-        return best >= 0 ? string.Concat(sentence.AsSpan(0, best), "\n", sentence.AsSpan(best + 1)) : sentence;
+        return best >= 0 ? sentence[..best] + "\n" + sentence[(best + 1)..] : sentence;
     }
 
     protected override int Arrange(int width)

@@ -68,8 +68,8 @@ internal sealed class TransitionOverlay : Control
                 overlay._progress = p;
                 overlay.Invalidate();
             },
-            easing: Easing.OutCubic,
-            onEnd: () =>
+            ease: Easing.OutCubic,
+            done: () =>
             {
                 // Removal and disposal happen together; disposing the overlay also disposes the
                 // snapshot it owns.

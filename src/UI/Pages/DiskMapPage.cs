@@ -252,7 +252,7 @@ internal sealed class DiskMapPage : PageBase
             isFiles: true);
         _rows.Add(filesRow);
         cards.Add(filesRow.Card);
-        _list.AddCascade(cards, delayMilliseconds: 25);
+        _list.AddCascade(cards, perRowMs: 25);
         // Every bar starts its activity at once so each row shows motion until its own result
         // arrives.
         foreach (var row in _rows) row.Bar.Start();
@@ -327,7 +327,7 @@ internal sealed class DiskMapPage : PageBase
             _rows.Add(row);
             cards.Add(row.Card);
         }
-        if (animate) _list.AddCascade(cards, delayMilliseconds: 35);
+        if (animate) _list.AddCascade(cards, perRowMs: 35);
         else
         {
             foreach (var card in cards) _list.Controls.Add(card);

@@ -166,7 +166,7 @@ internal sealed class DriversPage : PageBase
             foreach (var update in result.Updates)
             {
                 // Every found update starts selected.
-                var row = new SwitchRow(update.Title, BuildSubtitle(update), isOn: true)
+                var row = new SwitchRow(update.Title, BuildSubtitle(update), initialState: true)
                 {
                     Item = update,
                 };
@@ -178,7 +178,7 @@ internal sealed class DriversPage : PageBase
             // them when the user switches back.
             if (_mode == Mode.Drivers)
             {
-                _list.AddCascade([.. _driverRows.Cast<Control>()], effectMs: 55);
+                _list.AddCascade([.. _driverRows.Cast<Control>()], perRowMs: 55);
             }
 
             if (_driverRows.Count == 0)
@@ -279,7 +279,7 @@ internal sealed class DriversPage : PageBase
     private void RenderRuntimes()
     {
         _list.Controls.Clear();
-        _list.AddCascade([.. RuntimeCatalog.All.Select(runtime => (Control)CreateRuntimeCard(runtime))], effectMs: 40);
+        _list.AddCascade([.. RuntimeCatalog.All.Select(runtime => (Control)CreateRuntimeCard(runtime))], perRowMs: 40);
     }
 
     private CardPanel CreateRuntimeCard(AppEntry runtime)

@@ -112,7 +112,7 @@ internal sealed class StartupPage : PageBase
                 var row = new SwitchRow(
                     title: entry.DisplayName,
                     description: DescriptionOf(entry),
-                    on: entry.Enabled,
+                    initialState: entry.Enabled,
                     badge: entry.BetterKept ? L("Better kept on", "Melhor deixar ligado") : null)
                 {
                     Staged = false,

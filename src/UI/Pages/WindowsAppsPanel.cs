@@ -117,7 +117,7 @@ internal sealed class WindowsAppsPanel : UserControl
                 var row = new SwitchRow(
                     app.DisplayName,
                     about,
-                    state: false,
+                    initialState: false,
                     badge: app.Caution is null ? null : L("Think twice", "Pense antes"))
                 {
                     Item = app,        // the toast that fires on a change names it
