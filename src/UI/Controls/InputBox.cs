@@ -20,7 +20,6 @@ internal sealed class InputBox : Control
                  | ControlStyles.AllPaintingInWmPaint | ControlStyles.ResizeRedraw, true);
         _glyph = glyph;
         _fill = onCard ? Theme.Background : Theme.Surface;
-        Height = 38;
         Cursor = Cursors.IBeam;
 
         Field = new TextBox
@@ -49,6 +48,7 @@ internal sealed class InputBox : Control
         Controls.Add(_hint);
         Controls.Add(Field);
         _hint.BringToFront();
+        Height = 38;
     }
 
     /// <summary>The text box itself, for the caller's events and settings.</summary>

@@ -56,9 +56,9 @@ internal sealed class RecipeCard : CardPanel
 
     private void Place() => _apply.Location = new Point(Width - Pad - _apply.Width, 16);
 
-    protected override void OnResize(EventArgs e)
+    protected override void OnLayout(LayoutEventArgs levent)
     {
-        base.OnResize(e);
+        base.OnLayout(levent);
         Place();
     }
 

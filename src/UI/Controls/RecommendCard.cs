@@ -63,7 +63,7 @@ internal sealed class RecommendCard : CardPanel
         _go.Visible = go is not null;
         _see.Width = see is null ? 0 : ChatStyle.WidthOf(see, ChatStyle.SmallStrong) + 32;
         _go.Width = go is null ? 0 : ChatStyle.WidthOf(go, ChatStyle.SmallStrong) + 32;
-        Arrange();
+        PerformLayout();
     }
 
     private void Arrange()
@@ -85,9 +85,10 @@ internal sealed class RecommendCard : CardPanel
 
     private static int TextWidth(int right) => Math.Max(right - 12 - Pad, 120);
 
-    protected override void OnResize(EventArgs e)
+    protected override void OnLayout(LayoutEventArgs levent)
     {
-        base.OnResize(e);
+        // After the base layout, which would otherwise move the buttons back by their anchors.
+        base.OnLayout(levent);
         Arrange();
     }
 

@@ -74,7 +74,12 @@ internal sealed class RowList : FlowLayoutPanel
     }
 
     /// <summary>The room a row may take: the client width less the padding and its margins.</summary>
-    private int RowWidth(Control row) => Math.Max(ClientSize.Width - Padding.Horizontal - row.Margin.Horizontal, 40);
+    private int RowWidth(Control row) => Math.Max(Inner - Padding.Horizontal - row.Margin.Horizontal, 40);
+
+    /// <summary>The client width without the vertical scrollbar, which Mono leaves inside ClientSize.</summary>
+    private int Inner => VerticalScroll.Visible && ClientSize.Width >= Width - 4
+        ? ClientSize.Width - SystemInformation.VerticalScrollBarWidth
+        : ClientSize.Width;
 
     protected override void OnControlAdded(ControlEventArgs e)
     {
@@ -82,12 +87,12 @@ internal sealed class RowList : FlowLayoutPanel
         if (e.Control is { } row) row.Width = RowWidth(row);
     }
 
-    protected override void OnClientSizeChanged(EventArgs e)
+    protected override void OnLayout(LayoutEventArgs levent)
     {
-        base.OnClientSizeChanged(e);
-        SuspendLayout();
-        foreach (Control row in Controls) row.Width = RowWidth(row);
-        ResumeLayout();
+        // Rows follow the width left once a scrollbar comes or goes.
+        foreach (Control row in Controls)
+            if (row.Width != RowWidth(row)) row.Width = RowWidth(row);
+        base.OnLayout(levent);
     }
 
     protected override void OnParentChanged(EventArgs e)

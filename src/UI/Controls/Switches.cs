@@ -87,12 +87,12 @@ internal sealed class SwitchRow : CardPanel
         Hoverable = true;
         Cursor = Cursors.Hand;
         Margin = new Padding(0, 0, 0, 8);
-        Height = 64;
         AccessibleName = title;
 
         _switch = new ToggleSwitch { Checked = initialState, Anchor = AnchorStyles.Right };
         _switch.CheckedChanged += (_, _) => OnSwitched();
         Controls.Add(_switch);
+        Height = 64;
     }
 
     /// <summary>Raised when the user flips the row; <see cref="SetChecked"/> does not raise it.</summary>
