@@ -41,6 +41,8 @@ internal sealed class AppSettings
     public GameModeSettings GameMode { get; set; } = new();
     public AchievementState Achievements { get; set; } = new();
     public Dictionary<string, DateTime> EventMedals { get; set; } = new();
+    public int Xp { get; set; }
+    public Dictionary<string, int> ThemeXp { get; set; } = new();
 }
 
 /// <summary>One change the app made to Windows, with what it takes to undo it.</summary>
