@@ -105,8 +105,8 @@ internal static class AccessGate
     private static bool Verify(string attempt)
     {
         // Surrounding whitespace is ignored.
-        var derived = Rfc2898DeriveBytes.Pbkdf2(
-            Encoding.UTF8.GetBytes(attempt.Trim()), Salt, Iterations, HashAlgorithmName.SHA256, Verifier.Length);
+        var derived = new Rfc2898DeriveBytes(
+            Encoding.UTF8.GetBytes(attempt.Trim()), Salt, Iterations, HashAlgorithmName.SHA256).GetBytes(Verifier.Length);
         return CryptographicOperations.FixedTimeEquals(derived, Verifier);
     }
 

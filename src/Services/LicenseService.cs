@@ -20,7 +20,7 @@ internal enum ThemeKeyCheck { NotSigned, Ok, WrongPc, Invalid }
 /// </summary>
 internal static class LicenseService
 {
-    private static readonly string BaseUrl =
+    private static string BaseUrl =>
         Environment.GetEnvironmentVariable("ALDALOR_LICENSE_URL") is { Length: > 0 } url ? url.TrimEnd('/') + "/" : "https://license.example/";
 
     // The creator's public key (RSA modulus, 2048 bits). Only the creator holds the private half.

@@ -11,7 +11,7 @@ internal static class ApiService
 {
     internal static readonly HttpClient Http = new();
 
-    internal static readonly string BaseUrl =
+    internal static string BaseUrl =>
         Environment.GetEnvironmentVariable("ALDALOR_STATUS_URL") is { Length: > 0 } url ? url.TrimEnd('/') + "/" : "https://status.example/";
 }
 

@@ -448,7 +448,7 @@ internal static class ThemeStore
     /// more.
     /// </summary>
     private static string Hash(string normalized)
-        => Convert.ToHexString(Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(normalized), Salt, Iterations, HashAlgorithmName.SHA256, 32));
+        => Convert.ToHexString(new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(normalized), Salt, Iterations, HashAlgorithmName.SHA256).GetBytes(32));
 
     /// <summary>
     /// Stops someone copying the store file from one Windows install to another to share keys.

@@ -137,7 +137,7 @@ internal static class UpdateService
                 return Discard(file, UpdateOutcome.Failed);
 
             using var stream = await response.Content.ReadAsStreamAsync(cancel).ConfigureAwait(false);
-            await using var output = new FileStream(file, FileMode.Create, FileAccess.Write, FileShare.None,
+            using var output = new FileStream(file, FileMode.Create, FileAccess.Write, FileShare.None,
                                                     1 << 16, FileOptions.Asynchronous);
             var buffer = new byte[1 << 16];
             long received = 0;

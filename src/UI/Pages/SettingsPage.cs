@@ -122,6 +122,14 @@ internal sealed class SettingsPage : PageBase
         AddActionRow(Localization.T("settings.dataFolder"), Localization.T("settings.dataFolderDesc"),
             Localization.T("common.open"), () => CommandRunner.OpenUrl(AppPaths.DataFolder));
 
+        AddCaption(L("Privacy", "Privacidade"));
+        AddActionRow(Localization.T("access.forget"), Localization.T("access.forgetDesc"),
+            Localization.T("access.forgetButton"), () =>
+            {
+                AccessGate.Forget();
+                _ = TellAsync(Localization.T("access.forgetButton"), Localization.T("access.forgotten"));
+            });
+
         Controls.Add(_list);
         Controls.Add(Header);
     }
