@@ -369,9 +369,9 @@ internal static class HomeAdvisor
             (int)TimeSpan.FromMilliseconds(Environment.TickCount64).TotalDays);
     }
 
-    /// <summary>Where Windows lives, for the disk line.</summary>
+    /// <summary>Where Windows lives, for the disk line (under Mono, with no system directory, /).</summary>
     internal static string SystemDrive =>
-        (Path.GetPathRoot(Environment.SystemDirectory) ?? @"C:\").TrimEnd('\\');
+        (Path.GetPathRoot(Environment.SystemDirectory is { Length: > 0 } system ? system : "/") ?? @"C:\").TrimEnd('\\');
 
     // ---------------------------------------------------------------- doing ---
 

@@ -144,8 +144,8 @@ internal sealed class DiskMapPage : PageBase
         if (_activated) return;
         _activated = true;
         // Starts on the drive that holds the system directory, or C:\ when the root cannot be
-        // read.
-        var root = Path.GetPathRoot(Environment.SystemDirectory) ?? @"C:\";
+        // read; Mono has no system directory, and there it is the root, /.
+        var root = Path.GetPathRoot(Environment.SystemDirectory is { Length: > 0 } system ? system : "/") ?? @"C:\";
         SelectDrive(root);
     }
 
