@@ -28,13 +28,18 @@ internal static class StartupService
         ReadRegistry(entries, Registry.CurrentUser, RunKey, StartupSource.UserRegistry);
         ReadRegistry(entries, Registry.LocalMachine, RunKey, StartupSource.MachineRegistry);
         ReadRegistry(entries, Registry.LocalMachine, RunKey32, StartupSource.MachineRegistry32);
-        ReadFolder(entries, Environment.GetFolderPath(Environment.SpecialFolder.Startup), StartupSource.UserFolder);
-        ReadFolder(entries, Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup), StartupSource.CommonFolder);
+        ReadFolder(entries, StartupFolder(Environment.SpecialFolder.Startup, Environment.SpecialFolder.ApplicationData), StartupSource.UserFolder);
+        ReadFolder(entries, StartupFolder(Environment.SpecialFolder.CommonStartup, Environment.SpecialFolder.CommonApplicationData), StartupSource.CommonFolder);
 
         // Enabled entries first, then alphabetically by name.
         return entries.OrderByDescending(e => e.Enabled)
                       .ThenBy(e => e.DisplayName, StringComparer.CurrentCultureIgnoreCase).ToList();
     }
+
+    /// <summary>Mono names no Startup folders; they are then looked for where Windows keeps them.</summary>
+    private static string StartupFolder(Environment.SpecialFolder folder, Environment.SpecialFolder appData)
+        => Environment.GetFolderPath(folder) is { Length: > 0 } path ? path
+            : Path.Combine(Environment.GetFolderPath(appData), "Microsoft", "Windows", "Start Menu", "Programs", "Startup");
 
     private static void ReadRegistry(List<StartupEntry> entries, RegistryKey hive, string path, StartupSource source)
     {

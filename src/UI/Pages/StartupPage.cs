@@ -221,8 +221,8 @@ internal sealed class StartupPage : PageBase
     {
         string where = entry.Source switch
         {
-            StartupSource.CurrentUserRun => L("Your account", "Sua conta"),
-            StartupSource.StartupFolderUser or StartupSource.StartupFolderCommon => L("Startup folder", "Pasta Inicializar"),
+            StartupSource.UserRegistry => L("Your account", "Sua conta"),
+            StartupSource.UserFolder or StartupSource.CommonFolder => L("Startup folder", "Pasta Inicializar"),
             _ => L("Every account on this PC", "Todas as contas deste PC")
         };
 
