@@ -510,6 +510,9 @@ internal static class HomeAdvisor
     internal static DateTime? GameModeSince =>
         Simulated ? _pretendGameSince : GameModeService.Since;
 
+    /// <summary>Whether game mode is on now.</summary>
+    internal static bool GameModeOn => GameModeSince != null;
+
     /// <summary>
     /// What "Turn on" will do, written out. The settings that are off are left out
     /// so the summary never promises a step it is not going to take.

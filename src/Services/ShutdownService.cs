@@ -1,6 +1,6 @@
 using System.Net.NetworkInformation;
 using AldaLor.Core;
-using AldaLor.Pages;
+using AldaLor.UI.Pages;
 namespace AldaLor.Services;
 /// <summary>
 /// Schedules a shutdown or restart through <c>shutdown.exe</c>, or watches network traffic
