@@ -12,7 +12,7 @@ namespace AldaLor.Services;
 /// </summary>
 internal static class SpeedTestService
 {
-    private const string Base = "https://speed.cloudflare.com";
+    private static readonly string Base = Environment.GetEnvironmentVariable("ALDALOR_SPEEDTEST_URL") ?? "https://speed.cloudflare.com";
     /// <summary>
     /// Each download request asks for this many bytes, and each worker opens a new request when the
     /// previous body ends, so the chunk size only sets how often a request is reissued.
@@ -26,10 +26,9 @@ internal static class SpeedTestService
     {
         // Up to eight pooled connections cover the four download streams and the three upload
         // streams, with room left over.
-        var handler = new SocketsHttpHandler
+        var handler = new HttpClientHandler
         {
             MaxConnectionsPerServer = 8,
-            PooledConnectionLifetime = TimeSpan.FromMinutes(2),
             AutomaticDecompression = DecompressionMethods.None,   // raw byte volume must match /__down
         };
         // An infinite client timeout leaves cancellation as the only way to stop a request, and
@@ -163,7 +162,7 @@ internal static class SpeedTestService
     {
         // Durations are parsed with the invariant culture so "1.5" reads the same under any
         // regional setting.
-        return Regex.Matches(timing, @"cf\w+;dur=([\d.]+)").Sum(m =>
+        return Regex.Matches(timing, @"cf\w+;dur=([\d.]+)").Cast<Match>().Sum(m =>
             double.TryParse(m.Groups[1].Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var ms) ? ms : 0);
     }
 
@@ -229,7 +228,7 @@ internal static class SpeedTestService
             try
             {
                 using var response = await Client.GetAsync($"{Base}/__down?bytes={DownloadChunk}", HttpCompletionOption.ResponseHeadersRead, token);
-                await using var stream = await response.Content.ReadAsStreamAsync(token);
+                using var stream = await response.Content.ReadAsStreamAsync(token);
                 int read;
                 while ((read = await stream.ReadAsync(buffer, token)) > 0) add(read);
             }
@@ -283,7 +282,7 @@ internal static class SpeedTestService
         protected override Task SerializeToStreamAsync(Stream stream, TransportContext? context)
             => SerializeToStreamAsync(stream, context, CancellationToken.None);
 
-        protected override async Task SerializeToStreamAsync(Stream stream, TransportContext? context, CancellationToken token)
+        private async Task SerializeToStreamAsync(Stream stream, TransportContext? context, CancellationToken token)
         {
             const int piece = 64 * 1024;
             var sent = 0;

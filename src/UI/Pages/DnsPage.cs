@@ -60,7 +60,7 @@ internal sealed class DnsPage : PageBase
         if (links.Real.Count == 0)
         {
             return links.OnlyVpnOrVirtual
-                ? string.Format(Localization.T("dns.virtualOnly"), string.Join(", ", links.LeftAlone))
+                ? string.Format(Localization.T("dns.onlyVpn"), string.Join(", ", links.LeftAlone))
                 : Localization.T("dns.nothingUp");
         }
 

@@ -1,4 +1,3 @@
-using AldaLor.Diagnostics;
 using AldaLor.Services;
 using AldaLor.UI.Animation;
 using AldaLor.UI.Controls;
