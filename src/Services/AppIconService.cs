@@ -1,6 +1,5 @@
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
-using AldaLor.UI;
 using Microsoft.Win32;
 
 namespace AldaLor.Services;
@@ -86,20 +85,18 @@ internal static class AppIconService
         }
     }
 
-    /// <summary>A rounded square in the brand colour with the app's glyph in white.</summary>
+    /// <summary>A disc in the brand colour with the app's glyph (Segoe MDL2 Assets) in white.</summary>
     private static Bitmap Tile(AppEntry app, int size)
     {
         var bitmap = new Bitmap(size, size);
         using Graphics g = Graphics.FromImage(bitmap);
         g.SmoothingMode = SmoothingMode.AntiAlias;
         g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
-        Color brand = app.Brand is null ? Theme.Accent : ColorTranslator.FromHtml(app.Brand);
-        using (var fill = new SolidBrush(brand))
-        using (GraphicsPath shape = Theme.RoundedRect(new Rectangle(0, 0, size - 1, size - 1), size / 4))
+        using (var fill = new SolidBrush(ColorTranslator.FromHtml(app.Brand ?? string.Empty)))
         {
-            g.FillPath(fill, shape);
+            g.FillEllipse(fill, 0, 0, size - 1, size - 1);
         }
-        using var font = new Font(Theme.IconFamily, size * 0.4f, GraphicsUnit.Pixel);
+        using var font = new Font("Segoe MDL2 Assets", size * 0.4f, GraphicsUnit.Pixel);
         using var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
         g.DrawString(app.Glyph ?? string.Empty, font, Brushes.White, new RectangleF(0, 0, size, size), format);
         return bitmap;

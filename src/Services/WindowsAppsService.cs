@@ -192,7 +192,7 @@ internal static class WindowsAppsService
             // AttributesToSkip = None also counts hidden and system files, which the default
             // options would skip.
             var opts = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true,
-                                                AttributesToSkip = FileAttributes.None };
+                                                AttributesToSkip = 0 };
             foreach (string file in Directory.EnumerateFiles(folder, "*", opts))
             {
                 // Each file is read on its own so that one file failing leaves the running total
