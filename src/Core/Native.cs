@@ -3,8 +3,8 @@ using System.Runtime.InteropServices;
 
 namespace AldaLor.Core;
 
-/// <summary>The Windows calls the app makes directly: memory, the system drive's kind, the mouse.</summary>
-internal static partial class Native
+/// <summary>The Windows calls the app makes directly: memory, the system drive's kind, the mouse, the network interfaces.</summary>
+internal static class Native
 {
     [StructLayout(LayoutKind.Sequential)]
     internal struct MemoryStatusEx
@@ -54,6 +54,29 @@ internal static partial class Native
         SystemParametersInfoW(SpiSetMouse, 0, mouse, SpifUpdateIniFile | SpifSendChange);
     }
 
+    /// <summary>Every network interface in Windows' interface table (GetIfTable2), filter interfaces included.</summary>
+    internal static List<NetLink> NetLinks()
+    {
+        var links = new List<NetLink>();
+        if (GetIfTable2(out var table) != 0) return links;
+        try
+        {
+            var count = Marshal.ReadInt32(table);
+            var size = Marshal.SizeOf<MibIfRow2>();
+            for (var i = 0; i < count; i++)
+            {
+                // The rows start 8 bytes in: NumEntries is padded to the rows' 8-byte alignment.
+                var row = Marshal.PtrToStructure<MibIfRow2>(table + 8 + i * size);
+                links.Add(new NetLink((int)row.InterfaceIndex, row.Alias, row.Description, (int)row.Type, (int)row.PhysicalMediumType,
+                    Hardware: (row.InterfaceAndOperStatusFlags & 1) != 0, Filter: (row.InterfaceAndOperStatusFlags & 2) != 0,
+                    Up: row.OperStatus == IfOperStatusUp));
+            }
+        }
+        finally { FreeMibTable(table); }
+        return links;
+    }
+
+    private const uint IfOperStatusUp = 1;
     private const uint FileShareReadWrite = 3, OpenExisting = 3;
     private const uint IoctlStorageQueryProperty = 0x2D1400;
     private const int StorageDeviceSeekPenaltyProperty = 7, PropertyStandardQuery = 0;
@@ -75,6 +98,32 @@ internal static partial class Native
         public uint Size;
         [MarshalAs(UnmanagedType.U1)] public bool IncursSeekPenalty;
     }
+
+    /// <summary>MIB_IF_ROW2, 1352 bytes; the traffic counters at its end are not read.</summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct MibIfRow2
+    {
+        public ulong InterfaceLuid;
+        public uint InterfaceIndex;
+        public Guid InterfaceGuid;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 257)] public string Alias;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 257)] public string Description;
+        public uint PhysicalAddressLength;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 64)] public byte[] PhysicalAddresses;
+        public uint Mtu, Type, TunnelType, MediaType, PhysicalMediumType, AccessType, DirectionType;
+        public byte InterfaceAndOperStatusFlags;
+        public uint OperStatus, AdminStatus, MediaConnectState;
+        public Guid NetworkGuid;
+        public uint ConnectionType;
+        public ulong TransmitLinkSpeed, ReceiveLinkSpeed;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 18)] public ulong[] Counters;
+    }
+
+    [DllImport("iphlpapi.dll")]
+    private static extern uint GetIfTable2(out IntPtr table);
+
+    [DllImport("iphlpapi.dll")]
+    private static extern void FreeMibTable(IntPtr memory);
 
     [DllImport("kernel32.dll", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
