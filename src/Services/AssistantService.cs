@@ -1,6 +1,7 @@
 using System.IO;
 using AldaLor.Core;
 using AldaLor.Models;
+using AldaLor.UI.Pages;
 
 namespace AldaLor.Services;
 

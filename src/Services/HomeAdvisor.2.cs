@@ -136,13 +136,13 @@ internal static class HomeAdvisor
     }
 
     /// <summary>Recounts just the parts that change after a fix, keeping the health score.</summary>
-    internal static PcLook Refresh(PcLook look, bool junk = false)
+    internal static PcLook Refresh(PcLook look, bool alsoPile = false)
     {
         if (!Simulated)
         {
             // Junk is recounted only when asked for, because a full scan is slow and most fixes do
             // not touch it.
-            if (junk) _junk = ScanJunk().Sum(pile => pile.Bytes);
+            if (alsoPile) _junk = ScanJunk().Sum(pile => pile.Bytes);
             _startup = StartupService.List().Where(entry => entry.Enabled).ToList();
         }
         // Advice is recounted after every fix because StillOff depends on the state the last
