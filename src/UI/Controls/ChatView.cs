@@ -145,7 +145,7 @@ internal sealed class ChatView : Control, IAmbientCanvas
     /// repaint must never replace the button under a pointer that is about to
     /// click it, and the conversation's own idempotent repaint calls this on
     /// every pass.
-    internal void SetTray( string? caption, System.Collections.Generic.IReadOnlyList<ChatButton> chips )
+    internal void SetTray( string? caption, params ChatButton[] chips )
     {
         // Chips are compared by their text only, so a new tray with the same words keeps the old
         // button objects.

@@ -381,6 +381,8 @@ internal sealed class CardSteps : CardPart
 {
     private readonly List<(string Text, StepState State)> _steps = [];
 
+    internal CardSteps(params string[] steps) : this((IEnumerable<string>)steps) { }
+
     internal CardSteps(IEnumerable<string> steps)
     {
         foreach (var step in steps) _steps.Add((step, StepState.Waiting));

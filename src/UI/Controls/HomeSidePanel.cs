@@ -101,7 +101,7 @@ internal sealed class HomeSidePanel : Control, IAmbientCanvas
     /// <summary>The Game Mode toggle. <paramref name="line"/> is shown under the title; while
     /// <paramref name="busy"/> the switch takes no clicks. The switch animates only when the
     /// panel is visible.</summary>
-    internal void SetGameMode(bool on, string line, bool busy)
+    internal void SetGameMode(bool on, string line, bool busy = false)
     {
         if (_gameOn == on && _gameLine == line && _gameBusy == busy) return;
         _gameOn = on; _gameLine = line; _gameBusy = busy;

@@ -36,19 +36,29 @@ internal sealed class RowList : FlowLayoutPanel
         SuspendLayout();
         foreach (var row in list) Controls.Add(row);
         ResumeLayout();
-        Cascade(list, 0, perRowMs, cadenceMs);
+        Cascade(list, perRowMs, cadenceMs);
     }
 
-    /// <summary>Plays the arrival again for the rows already in the list.</summary>
-    internal void ReplayCascade(int delayMs = 0, int perRowMs = 40, int cadenceMs = 12) =>
-        Cascade(Controls.Cast<Control>().Where(c => c.Visible).ToList(), delayMs, perRowMs, cadenceMs);
+    /// <summary>
+    /// Plays the arrival again for the rows already in the list: each rises <paramref name="overshoot"/>
+    /// pixels into place, <paramref name="stagger"/> ms after the one above.
+    /// </summary>
+    internal void ReplayCascade(int delayMs = 0, int overshoot = 12, int stagger = 40)
+    {
+        var rows = Controls.Cast<Control>().Where(c => c.Visible).ToList();
+        for (var i = 0; i < rows.Count; i++)
+        {
+            if (rows[i] is CardPanel card) card.Reveal(delayMs + i * stagger, overshoot);
+            else if (rows[i] is PaintedCard painted) painted.Reveal(delayMs + i * stagger, overshoot);
+        }
+    }
 
-    private static void Cascade(List<Control> rows, int delayMs, int perRowMs, int cadenceMs)
+    private static void Cascade(List<Control> rows, int perRowMs, int cadenceMs)
     {
         const int Slow = 8;
         for (var i = 0; i < rows.Count; i++)
         {
-            var delay = delayMs + Math.Min(i, Slow) * perRowMs + Math.Max(i - Slow, 0) * cadenceMs;
+            var delay = Math.Min(i, Slow) * perRowMs + Math.Max(i - Slow, 0) * cadenceMs;
             if (rows[i] is CardPanel card) card.Reveal(delay);
             else if (rows[i] is PaintedCard painted) painted.Reveal(delay);
         }

@@ -225,7 +225,7 @@ internal sealed class HomePage : PageBase
             _talked = true;
             if (said is not null)
             {
-                _chat.Add(new ChatBubble(said, fromPerson: true));
+                _chat.Add(new ChatBubble(said, mine: true));
                 await Beat();
             }
 
@@ -480,7 +480,7 @@ internal sealed class HomePage : PageBase
     private static IReadOnlyList<ListEntry> Shortened(IReadOnlyList<ListEntry> entries, int keep)
         => entries.Count <= keep + 1
             ? entries
-            : entries.Take(keep).Append(new ListEntry(L($"and {entries.Count - keep} more", $"e mais {entries.Count - keep}"), More: true)).ToList();
+            : entries.Take(keep).Append(new ListEntry(L($"and {entries.Count - keep} more", $"e mais {entries.Count - keep}"), Faint: true)).ToList();
 
     // --- Scans as cards you can decline ---------------------------------------------------
 
