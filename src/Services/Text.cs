@@ -5,5 +5,8 @@ internal sealed record Text(string En, string Pt)
 {
     internal string Value => Localization.Current == Language.PortugueseBrazil ? Pt : En;
 
+    /// <summary>A text that has only its English side written; both languages show it.</summary>
+    internal static Text English(string en) => new(en, en);
+
     public override string ToString() => Value;
 }
