@@ -88,8 +88,9 @@ internal static class CleanerService
             }
             catch { }  // In use or already gone.
         }
-        foreach (var folder in target.Folders.Where(Directory.Exists))
-            RemoveEmpty(folder);
+        // Folders go only from piles that are whole folders, not a few files picked by name.
+        if (target.Pattern == "*")
+            foreach (var folder in target.Folders.Where(Directory.Exists)) RemoveEmpty(folder);
         return freed;
     }
 
