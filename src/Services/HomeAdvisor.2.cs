@@ -136,13 +136,13 @@ internal static class HomeAdvisor
     }
 
     /// <summary>Recounts just the parts that change after a fix, keeping the health score.</summary>
-    internal static PcLook Refresh(PcLook look, bool junk = false)
+    internal static PcLook Refresh(PcLook look, bool alsoPile = false)
     {
         if (!Simulated)
         {
             // Junk is recounted only when asked for, because a full scan is slow and most fixes do
             // not touch it.
-            if (junk) _junk = ScanJunk().Sum(pile => pile.Bytes);
+            if (alsoPile) _junk = ScanJunk().Sum(pile => pile.Bytes);
             _startup = StartupService.List().Where(entry => entry.Enabled).ToList();
         }
         // Advice is recounted after every fix because StillOff depends on the state the last
@@ -366,7 +366,7 @@ internal static class HomeAdvisor
         if (heaviest.Length > 0)
             heaviest = char.ToUpperInvariant(heaviest[0]) + heaviest[1..];
         return new LoadReading(percent, heaviest, heaviestBytes, free, total,
-            (int)TimeSpan.FromMilliseconds(Environment.TickCount64).TotalDays);
+            (int)TimeSpan.FromSeconds(Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency).TotalDays);
     }
 
     /// <summary>Where Windows lives, for the disk line (under Mono, with no system directory, /).</summary>
@@ -509,6 +509,9 @@ internal static class HomeAdvisor
     /// <summary>When Windows game mode was switched on, or <c>null</c> if it is off.</summary>
     internal static DateTime? GameModeSince =>
         Simulated ? _pretendGameSince : GameModeService.Since;
+
+    /// <summary>Whether game mode is on now.</summary>
+    internal static bool GameModeOn => GameModeSince != null;
 
     /// <summary>
     /// What "Turn on" will do, written out. The settings that are off are left out
