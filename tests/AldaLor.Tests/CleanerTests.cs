@@ -1,6 +1,9 @@
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using AldaLor.Core;
 using AldaLor.Services;
+using Microsoft.Win32;
 
 namespace AldaLor.Tests;
 
@@ -84,5 +87,69 @@ public class CleanerTests : TestHost
         var measured = new List<FolderUsage>();
         DiskUsageService.Measure(missing, [], measured.Add, CancellationToken.None);
         Assert.Equal([new FolderUsage(missing, "", 0, true)], measured);
+    }
+
+    [Fact]
+    public void ShredOverwritesAndDeletesAndRefusesAProtectedPath()
+    {
+        var folder = NewFolder("shred");
+        var file = Path.Combine(folder, "secret.txt");
+        File.WriteAllBytes(file, Enumerable.Repeat((byte)'A', 100_000).ToArray());
+        // A second name for the same bytes, outside what is shredded, shows what was written over them.
+        var link = Path.Combine(Home, "link-" + Guid.NewGuid().ToString("N"));
+        Process.Start("ln", $"\"{file}\" \"{link}\"")!.WaitForExit();
+        Write(Path.Combine(folder, "inner", "more.bin"), 2000);
+        AppPaths.EnsureCreated();
+        var own = Path.Combine(AppPaths.DataFolder, "keep.bin");
+        Write(own, 10);
+
+        var seen = new List<ShredProgress>();
+        var outcome = ShredderService.Destroy(
+        [
+            new EraseTarget { Kind = EraseKind.File, Path = file, Display = file },
+            new EraseTarget { Kind = EraseKind.Directory, Path = Path.Combine(folder, "inner"), Display = "inner" },
+            new EraseTarget { Kind = EraseKind.File, Path = own, Display = own },
+        ], 2, seen.Add);
+
+        Assert.Equal(new ShredOutcome(2, 1, 102_000), outcome);
+        Assert.False(File.Exists(file));
+        Assert.False(Directory.Exists(Path.Combine(folder, "inner")));
+        Assert.Empty(Directory.GetFileSystemEntries(folder));
+        var left = File.ReadAllBytes(link);
+        Assert.Equal(100_000, left.Length);
+        Assert.True(left.Count(b => b == (byte)'A') < 1000);
+        Assert.True(File.Exists(own));
+        Assert.Equal([0, 1, 2], seen.Select(progress => progress.Done));
+    }
+
+    [Fact]
+    public void ShredOfAMissingPathFailsAndOfNothingDoesNothing()
+    {
+        var missing = Path.Combine(Home, "gone.txt");
+        Assert.Equal(new ShredOutcome(0, 1, 0),
+            ShredderService.Destroy([new EraseTarget { Kind = EraseKind.File, Path = missing, Display = missing }], 1));
+        Assert.Equal(new ShredOutcome(0, 0, 0), ShredderService.Destroy([], 3));
+    }
+
+    [Fact]
+    public void SearchFindsWhatANameLeftBehindAndRefusesBroadNames()
+    {
+        var term = "zqx" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        Write(Path.Combine(local, term + "-app", "data.bin"), 700);
+        Write(Path.Combine(local, "Other", term + ".log"), 30);
+        using (Registry.CurrentUser.CreateSubKey(@"Software\" + term)) { }
+
+        var found = EraseSearchService.Search(term, CancellationToken.None);
+
+        // Mono keeps the registry in folders under the home, which a search also walks; only what the test made is checked.
+        Assert.Equal(700, found.Single(target => target.Path == Path.Combine(local, term + "-app")).SizeBytes);
+        Assert.Equal(EraseKind.File, found.Single(target => target.Path == Path.Combine(local, "Other", term + ".log")).Kind);
+        var key = found.Last();
+        Assert.Equal((EraseKind.RegistryKey, @"HKEY_CURRENT_USER\Software\" + term), (key.Kind, key.Path));
+        Assert.Equal(new ShredOutcome(1, 0, 0), ShredderService.Destroy([key], 1));
+        Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\" + term));
+        Assert.False(ProtectedPaths.IsTermSafe("system"));
+        Assert.False(ProtectedPaths.IsTermSafe("*.dll"));
     }
 }
