@@ -5,11 +5,14 @@
 
 #define SPI_SETMOUSE 0x0004
 
+int Wallpaper(unsigned action, unsigned param, unsigned short *text); /* wallpaper.c */
+
 /* The mouse thresholds and acceleration ("6 10 1" with pointer precision on) live in a state file. */
 int SystemParametersInfoW(unsigned action, unsigned param, int *value, unsigned winIni)
 {
     char dir[1024], path[1100];
     const char *state = getenv("ALDALOR_STATE"), *home = getenv("HOME");
+    if (action == 0x0014 || action == 0x0073) return Wallpaper(action, param, (unsigned short *)value);
     if (action != SPI_SETMOUSE || !value) return 0;
     if (state && *state) snprintf(dir, sizeof dir, "%s", state);
     else snprintf(dir, sizeof dir, "%s/.local/state/aldalor-stubs", home ? home : ".");

@@ -1,0 +1,45 @@
+/* Stands in for the wallpaper part of user32.dll's SystemParametersInfoW (SPI_SETDESKWALLPAPER and
+   SPI_GETDESKWALLPAPER): the picture's path, kept as UTF-8 in $ALDALOR_STATE/wallpaper. */
+#include <stdio.h>
+#include <stdlib.h>
+#include <sys/stat.h>
+
+#define SPI_SETDESKWALLPAPER 0x0014
+
+/* The path comes and goes as UTF-16, as the W call has it; no wallpaper reads as "". */
+int Wallpaper(unsigned action, unsigned param, unsigned short *text)
+{
+    char dir[1024], path[1100];
+    const char *state = getenv("ALDALOR_STATE"), *home = getenv("HOME");
+    if (!text) return 0;
+    if (state && *state) snprintf(dir, sizeof dir, "%s", state);
+    else snprintf(dir, sizeof dir, "%s/.local/state/aldalor-stubs", home ? home : ".");
+    for (char *c = dir + 1; *c; c++)
+        if (*c == '/') { *c = 0; mkdir(dir, 0755); *c = '/'; }
+    mkdir(dir, 0755);
+    snprintf(path, sizeof path, "%s/wallpaper", dir);
+    if (action == SPI_SETDESKWALLPAPER) {
+        FILE *f = fopen(path, "w");
+        if (!f) return 0;
+        for (; *text; text++) {
+            unsigned c = *text;
+            if (c < 0x80) fputc(c, f);
+            else if (c < 0x800) { fputc(0xC0 | c >> 6, f); fputc(0x80 | (c & 0x3F), f); }
+            else { fputc(0xE0 | c >> 12, f); fputc(0x80 | (c >> 6 & 0x3F), f); fputc(0x80 | (c & 0x3F), f); }
+        }
+        fclose(f);
+        return 1;
+    }
+    FILE *f = fopen(path, "r");
+    unsigned n = 0;
+    int b;
+    while (f && n + 1 < param && (b = fgetc(f)) != EOF) {
+        unsigned c = b;
+        if (c >= 0xE0) { c = (c & 0x0F) << 12; c |= (fgetc(f) & 0x3F) << 6; c |= fgetc(f) & 0x3F; }
+        else if (c >= 0xC0) { c = (c & 0x1F) << 6; c |= fgetc(f) & 0x3F; }
+        text[n++] = c;
+    }
+    if (f) fclose(f);
+    text[n] = 0;
+    return 1;
+}
