@@ -303,7 +303,7 @@ internal static class HealthCheckService
 
     private static void AddMemoryCheck(string heaviest, List<HealthCheck> checks)
     {
-        var status = SystemTune.GetMemoryStatus();
+        var status = Native.GetMemoryStatus();
         // Nothing is added when the memory status cannot be read; this check then counts neither
         // for nor against the score.
         if (status is not { } memory) return;
