@@ -366,12 +366,12 @@ internal static class HomeAdvisor
         if (heaviest.Length > 0)
             heaviest = char.ToUpperInvariant(heaviest[0]) + heaviest[1..];
         return new LoadReading(percent, heaviest, heaviestBytes, free, total,
-            (int)TimeSpan.FromMilliseconds(Environment.TickCount64).TotalDays);
+            (int)TimeSpan.FromSeconds(Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency).TotalDays);
     }
 
-    /// <summary>Where Windows lives, for the disk line.</summary>
+    /// <summary>Where Windows lives, for the disk line (under Mono, with no system directory, /).</summary>
     internal static string SystemDrive =>
-        (Path.GetPathRoot(Environment.SystemDirectory) ?? @"C:\").TrimEnd('\\');
+        (Path.GetPathRoot(Environment.SystemDirectory is { Length: > 0 } system ? system : "/") ?? @"C:\").TrimEnd('\\');
 
     // ---------------------------------------------------------------- doing ---
 
@@ -509,6 +509,9 @@ internal static class HomeAdvisor
     /// <summary>When Windows game mode was switched on, or <c>null</c> if it is off.</summary>
     internal static DateTime? GameModeSince =>
         Simulated ? _pretendGameSince : GameModeService.Since;
+
+    /// <summary>Whether game mode is on now.</summary>
+    internal static bool GameModeOn => GameModeSince != null;
 
     /// <summary>
     /// What "Turn on" will do, written out. The settings that are off are left out

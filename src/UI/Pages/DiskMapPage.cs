@@ -144,8 +144,8 @@ internal sealed class DiskMapPage : PageBase
         if (_activated) return;
         _activated = true;
         // Starts on the drive that holds the system directory, or C:\ when the root cannot be
-        // read.
-        var root = Path.GetPathRoot(Environment.SystemDirectory) ?? @"C:\";
+        // read; Mono has no system directory, and there it is the root, /.
+        var root = Path.GetPathRoot(Environment.SystemDirectory is { Length: > 0 } system ? system : "/") ?? @"C:\";
         SelectDrive(root);
     }
 
@@ -252,7 +252,7 @@ internal sealed class DiskMapPage : PageBase
             isFiles: true);
         _rows.Add(filesRow);
         cards.Add(filesRow.Card);
-        _list.AddCascade(cards, delayMilliseconds: 25);
+        _list.AddCascade(cards, perRowMs: 25);
         // Every bar starts its activity at once so each row shows motion until its own result
         // arrives.
         foreach (var row in _rows) row.Bar.Start();
@@ -327,7 +327,7 @@ internal sealed class DiskMapPage : PageBase
             _rows.Add(row);
             cards.Add(row.Card);
         }
-        if (animate) _list.AddCascade(cards, delayMilliseconds: 35);
+        if (animate) _list.AddCascade(cards, perRowMs: 35);
         else
         {
             foreach (var card in cards) _list.Controls.Add(card);
