@@ -260,7 +260,7 @@ internal sealed class AppsPage : PageBase, ITabbedPage
             Animator.Delay((tile.Card, "cascade"), delay, () =>
             {
                 tile.Card.Visible = true;
-                tile.Card.Reveal(rise: 12);
+                tile.Card.Reveal(distance: 12);
                 tile.Icon.PlayAppear(60);
             }, owner: tile.Card);
         }
