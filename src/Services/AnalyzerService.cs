@@ -379,7 +379,7 @@ internal static class AnalyzerService
         // in for the report.
         var result = desired.Count > 0
             ? TweakEngine.ApplyChanges(desired)
-            : new TweakApplyResult(0, 0, RestorePointCreated: false, RestorePointSkipped: false);
+            : new TweakApplyResult(0, 0, RestartRequired: false, ExplorerRestartRequired: false);
 
         // Custom actions run after the tweaks, each on its own; a failure is logged and doesn't
         // stop the rest or change the returned result.
