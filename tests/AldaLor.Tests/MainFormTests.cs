@@ -1,0 +1,102 @@
+using AldaLor.Core;
+using AldaLor.Services;
+using AldaLor.UI;
+using AldaLor.UI.Controls;
+using AldaLor.UI.Pages;
+using Microsoft.Win32;
+
+namespace AldaLor.Tests;
+
+/// <summary>Behind the licence: the start-up steps Program.Main runs, then the main window.</summary>
+[Collection("settings")]
+public class MainFormTests : TestHost
+{
+    private static readonly Lazy<bool> Started = new(() =>
+    {
+        AppPaths.EnsureCreated();
+        SettingsService.Load();
+        Localization.Initialize(SettingsService.Current.Language);
+        LicenseService.Load();
+        LevelService.Initialize();
+        ThemeStore.Load();
+        Theme.LoadAccent();
+        AchievementService.Initialize();
+        AssistantService.Initialize();
+        return true;
+    });
+
+    private static IEnumerable<Control> Descendants(Control root)
+        => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
+
+    [Fact]
+    public void TheMenuReachesEveryScreenAndTheBubbleOpensItsPage()
+    {
+        Assert.True(Started.Value);
+        using var form = new MainForm();
+        form.Show();
+        Application.DoEvents();
+
+        var shown = new HashSet<string>();
+        for (var s = 0; s < form.Sections.Count; s++)
+        {
+            form.ShowSection(s);
+            var section = form.Sections[s];
+            Assert.Same(section, form.CurrentSection);
+            for (var t = 0; t < section.TabCount; t++)
+            {
+                section.SelectTab(t);
+                Application.DoEvents();
+                shown.Add(section.PageNameAt(t));
+            }
+            Assert.All(section.Slots, slot => Assert.True(slot.IsCreated));
+        }
+        string[] all = [nameof(HomePage), nameof(AnalyzePage), nameof(TweaksPage), nameof(PowerPage), nameof(ContextMenuPage),
+            nameof(GameModePage), nameof(GamesPage), nameof(CleanerPage), nameof(DiskMapPage), nameof(ShredderPage),
+            nameof(AppsPage), nameof(StartupPage), nameof(DriversPage), nameof(DnsPage), nameof(SpeedTestPage),
+            nameof(MonitorPage), nameof(HardwarePage), nameof(StorePage), nameof(AchievementsPage), nameof(HistoryPage),
+            nameof(SettingsPage), nameof(AboutPage)];
+        Assert.Equal(all.OrderBy(n => n), shown.OrderBy(n => n));
+
+        // The assistant points at a page; its button takes the window there. Lines said while
+        // going through the menu (medals unlocked) are dismissed first.
+        form.ShowSection(0);
+        SettingsService.Current.Animations = false;
+        var bubble = Descendants(form).OfType<SpeechBubble>().Single();
+        for (var i = 0; i < 5 && bubble.Visible; i++) bubble.Dismiss();
+        AssistantService.Say(new AssistantLine(new("Look at this", "Olha isso"), AssistantMood.Normal,
+            new("Open History", "Abrir Histórico"), nameof(HistoryPage)));
+        Application.DoEvents();
+        Descendants(bubble).OfType<SoftButton>().Single().PerformClick();
+        Assert.Equal(nameof(HistoryPage), form.CurrentSection!.HelpKey);
+
+        // A page name the menu doesn't hold leaves the window where it is.
+        form.Navigate("NoSuchPage");
+        Assert.Equal(nameof(HistoryPage), form.CurrentSection!.HelpKey);
+        SettingsService.Current.Animations = true;
+    }
+
+    [Fact]
+    public void HomeLooksAtThePcAndSwitchesAStartupAppOff()
+    {
+        Assert.True(Started.Value);
+        const string run = @"Software\Microsoft\Windows\CurrentVersion\Run";
+        using (var key = Registry.CurrentUser.CreateSubKey(run)) key.SetValue("DiscordUpdater", "/opt/discord/Update.exe --processStart Discord.exe");
+
+        // The look is kept for ten minutes; a fix's Refresh recounts the startup entries.
+        var look = HomeAdvisor.Refresh(HomeAdvisor.LookAsync().GetAwaiter().GetResult());
+        Assert.InRange(look.Health, 0, 100);
+        Assert.NotNull(look.Troubles);
+        Assert.True(look.JunkBytes >= 0);
+        var entry = Assert.Single(look.CanWait, e => e.Name == "DiscordUpdater");
+        Assert.Contains(entry, look.Startup);
+
+        var outcome = HomeAdvisor.SwitchOffStartup([entry]);
+        Assert.Equal(1, outcome.Count);
+        Assert.True(outcome.CanUndo);
+        Assert.DoesNotContain(StartupService.List(), e => e.Name == "DiscordUpdater" && e.Enabled);
+
+        Assert.True(HomeAdvisor.Undo(outcome));
+        Assert.Contains(StartupService.List(), e => e.Name == "DiscordUpdater" && e.Enabled);
+        using (var key = Registry.CurrentUser.CreateSubKey(run)) key.DeleteValue("DiscordUpdater", false);
+    }
+}
