@@ -91,23 +91,25 @@ public class RegistryTests : TestHost
     private static readonly string Key = @"HKEY_CURRENT_USER\Software\AldaLorTests\" + Guid.NewGuid().ToString("N");
 
     [Fact]
-    public void RegistryOpsApplyAndRevert()
+    public void RegistryOpsApplyAndRevertThroughTheTweakEngine()
     {
-        var ops = new[] { new RegistryOp(Key, "Delay", "0", "400"), new RegistryOp(Key, "Throttle", -1, 10), new RegistryOp(Key, "Policy", 0) };
-        foreach (var op in ops) Assert.True(RegistryHelper.SetValue(op.Path, op.Name, op.OnValue!, op.Kind));
-        Assert.All(ops, op => Assert.True(RegistryHelper.ValueEquals(RegistryHelper.GetValue(op.Path, op.Name), op.OnValue)));
-        Assert.Equal(-1, RegistryHelper.GetValue(Key, "Throttle"));
-        Assert.Equal("0", RegistryHelper.GetValue(Key, "Delay"));
-
-        foreach (var op in ops)
+        var tweak = new TweakDefinition
         {
-            if (op.OffValue is null) RegistryHelper.DeleteValue(op.Path, op.Name);
-            else RegistryHelper.SetValue(op.Path, op.Name, op.OffValue, op.Kind);
-        }
+            Id = "test.registry",
+            RegistryOps = new[] { new RegistryOp(Key, "Delay", "0", "400"), new RegistryOp(Key, "Throttle", -1, 10), new RegistryOp(Key, "Policy", 0) },
+        };
+        Assert.False(TweakEngine.GetState(tweak));
+
+        TweakEngine.Apply(tweak);
+        Assert.True(TweakEngine.GetState(tweak));
+        Assert.Equal("0", RegistryHelper.GetValue(Key, "Delay"));
+        Assert.Equal(-1, RegistryHelper.GetValue(Key, "Throttle"));
+
+        TweakEngine.Revert(tweak);
+        Assert.False(TweakEngine.GetState(tweak));
         Assert.Equal("400", RegistryHelper.GetValue(Key, "Delay"));
         Assert.Equal(10, RegistryHelper.GetValue(Key, "Throttle"));
         Assert.Null(RegistryHelper.GetValue(Key, "Policy"));
-        Assert.False(RegistryHelper.ValueEquals(null, 0));
     }
 
     [Fact]
