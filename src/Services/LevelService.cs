@@ -46,8 +46,18 @@ internal static class LevelService
         }
     }
 
-    /// <summary>Reads the level from the saved XP.</summary>
-    internal static void Initialize() => _level = LevelAt(SettingsService.Current.Xp, MaxLevel);
+    /// <summary>Reads the level from the saved XP; from then on each change written to the History earns 8 XP.</summary>
+    internal static void Initialize()
+    {
+        _level = LevelAt(SettingsService.Current.Xp, MaxLevel);
+        // Changes already in the History were paid for (or came before levels), so only new ones count.
+        var seen = new HashSet<string>(HistoryService.Snapshot().Select(r => r.Id));
+        HistoryService.Changed += (_, _) =>
+        {
+            int fresh = HistoryService.Snapshot().Count(r => seen.Add(r.Id));
+            if (fresh > 0) Award(8 * fresh);
+        };
+    }
 
     internal static Text TitleFor(int level) => level switch
     {

@@ -62,8 +62,10 @@ internal sealed class StorePage : PageBase
     {
         _list.SuspendLayout();
         _list.Controls.Clear();
-        _list.Controls.Add(Theme.CreateCaption(L($"{ThemeStore.UnlockedCount} themes open", $"{ThemeStore.UnlockedCount} temas liberados")));
-        foreach (var pack in ThemeStore.Shown) _list.Controls.Add(CreateRow(pack));
+        var shown = ThemeStore.Shown.ToList();
+        _list.Controls.Add(Theme.CreateCaption(L($"{ThemeStore.UnlockedCount} of {shown.Count} themes open",
+                                                 $"{ThemeStore.UnlockedCount} de {shown.Count} temas liberados")));
+        foreach (var pack in shown) _list.Controls.Add(CreateRow(pack));
         _list.ResumeLayout();
     }
 
