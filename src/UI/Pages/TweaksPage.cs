@@ -268,7 +268,7 @@ internal sealed class TweaksPage : PageBase
             Sync(states, keepMarks: false);   // anything still marked is now what the PC has
             ShowAdvice();
             ApplyFilter();
-            _list.ReplayCascade(0, 22, 10);
+            _list.ReplayCascade(0, overshoot: 22, stagger: 10);
         }
         finally
         {
@@ -438,7 +438,7 @@ internal sealed class TweaksPage : PageBase
 
         ShowAdvice();
         ApplyFilter();
-        _list.ReplayCascade(0, 22, 10);
+        _list.ReplayCascade(0, overshoot: 22, stagger: 10);
     }
 
     private void OnSearchChanged()
