@@ -566,7 +566,7 @@ internal static class HomeAdvisor
     /// (<c>null</c>) and again with whether it worked (<c>true</c>/<c>false</c>).
     /// Returns whether the mode is now on.
     /// </summary>
-    internal static bool TurnGameModeOn(IReadOnlyList<GameModeStep> steps, Action<string, bool?> report, CancellationToken cancel)
+    internal static bool TurnGameModeOn(IReadOnlyList<GameModeStep> steps, Action<string, bool?> report, CancellationToken cancel = default)
     {
         if (Simulated)
         {

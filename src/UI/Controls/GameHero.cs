@@ -41,7 +41,7 @@ internal sealed class GameHero:PaintedCard
     /// reader sees as a tremble. <c>Busy</c> is a button state, not a page state, so it is
     /// set here rather than written at every call site.
     /// </summary>
-    internal void Say(bool on,string state,string title,string detail,string button,bool busy)
+    internal void Say(bool on,string state,string title,string detail,string button,bool busy=false)
     {
         // Returns early when nothing changed, so repeated calls cause no relayout or repaint. The
         // text is compared against the button for the current state.
