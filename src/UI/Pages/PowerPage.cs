@@ -170,7 +170,7 @@ internal sealed class PowerPage : PageBase
 
     private CardPanel CreateShutdownCard()
     {
-        var card = new CardPanel { Height = 112, ListRow = true, Margin = new Padding(0, 14, 0, 0) };
+        var card = new CardPanel { Height = 112, ListRow = true, Margin = new Padding(3, 14, 3, 3) };
         var title = new Label { Text = L("Switch the PC off later", "Desligar o PC depois"), Font = ChatStyle.BodyStrong, ForeColor = Theme.Text, AutoSize = true, Location = new Point(13, 10) };
 
         var inAnHour = Theme.CreateSecondaryButton(L("In an hour", "Em uma hora"));
