@@ -44,6 +44,36 @@ public class AppsTests : TestHost
         Assert.Equal(InstallOutcome.Failed, AppInstallerService.InstallOrUpdate(App("Brave"), update: false));
         Assert.False(AppInstallerService.InstallBundled(App("Ascend Companion")));
     }
+
+    [Fact]
+    public void WindowsAppIsListedThenRemoved()
+    {
+        string folder = Path.Combine(State, "BingNews");
+        Directory.CreateDirectory(folder);
+        File.WriteAllBytes(Path.Combine(folder, "app.bin"), new byte[4096]);
+        // Only the news app passes the filter: the framework, the non-removable app and the unknown one don't.
+        File.WriteAllText(Path.Combine(State, "appx.json"), $$"""
+            [{"Name":"Microsoft.BingNews","PackageFullName":"Microsoft.BingNews_4.1.2_x64__8wekyb3d8bbwe","InstallLocation":"{{folder}}","IsFramework":false,"NonRemovable":false,"SignatureKind":"Store"},
+             {"Name":"Microsoft.VCLibs.140.00","PackageFullName":"Microsoft.VCLibs.140.00_14_x64__8wekyb3d8bbwe","InstallLocation":"","IsFramework":true,"NonRemovable":false,"SignatureKind":"Store"},
+             {"Name":"Microsoft.XboxGamingOverlay","PackageFullName":"Microsoft.XboxGamingOverlay_7_x64__8wekyb3d8bbwe","InstallLocation":"","IsFramework":false,"NonRemovable":true,"SignatureKind":"Store"},
+             {"Name":"Contoso.Unknown","PackageFullName":"Contoso.Unknown_1_x64__abc","InstallLocation":"","IsFramework":false,"NonRemovable":false,"SignatureKind":"Store"}]
+            """);
+
+        var app = Assert.Single(WindowsAppsService.Installed());
+        Assert.Equal("Microsoft.BingNews", app.PackageName);
+        Assert.Equal(4096, WindowsAppsService.SizeOf(app));
+
+        Assert.True(WindowsAppsService.Remove(app, 4096));
+        Assert.Empty(WindowsAppsService.Installed());
+        Assert.Contains(HistoryService.Snapshot(), r => r.Kind == "winapp");
+    }
+
+    [Fact]
+    public void APackageOutsideTheCatalogueIsNeverRemoved()
+    {
+        var stranger = new WindowsApp("Microsoft.WindowsStore", "Microsoft.WindowsStore_1_x64", "Store", new Text("", ""), "", null!);
+        Assert.False(WindowsAppsService.Remove(stranger, 0));
+    }
 }
 
 /// <summary>Takes winget off PATH, so it runs alone: no other test starts a command meanwhile.</summary>
