@@ -74,7 +74,7 @@ internal sealed class ScrollStrip : Control
     /// </summary>
     int Viewport => Math.Max(_target.VerticalScroll.LargeChange, 1);
     int MaxValue => Math.Max(Content - Viewport, 0);
-    bool Needed => MaxValue > 0 && _target.Visible;
+    bool Needed => MaxValue > 0 && _target.Visible && _target.VerticalScroll.Visible;
 
     internal void Sync()
     {
