@@ -18,6 +18,7 @@ internal abstract class PaintedCard : Control
     private object? _down;
     private bool _ready;
     private int _arrangedWidth = -1;
+    private int _arrangedHeight;
     private int _rise;
 
     protected PaintedCard()
@@ -52,11 +53,27 @@ internal abstract class PaintedCard : Control
     protected void Rearrange()
     {
         if (!_ready || IsDisposed) return;
-        _zones.Clear();
-        _arrangedWidth = Width;
-        var height = Arrange(Math.Max(Width, 1));
-        if (Height != height) Height = height;
+        Measure(Width);
+        if (Height != _arrangedHeight) Height = _arrangedHeight;
         Invalidate();
+    }
+
+    private void Measure(int width)
+    {
+        _zones.Clear();
+        _arrangedWidth = width;
+        _arrangedHeight = Arrange(Math.Max(width, 1));
+    }
+
+    /// <summary>The card's height is always what its content measures at the width it is given.</summary>
+    protected override void SetBoundsCore(int x, int y, int width, int height, BoundsSpecified specified)
+    {
+        if (_ready && !IsDisposed)
+        {
+            if (width != _arrangedWidth) Measure(width);
+            height = _arrangedHeight;
+        }
+        base.SetBoundsCore(x, y, width, height, specified);
     }
 
     /// <summary>Registers a click zone, in resting coordinates.</summary>
@@ -116,12 +133,6 @@ internal abstract class PaintedCard : Control
     {
         using var line = new SolidBrush(Theme.Line);
         g.FillRectangle(line, x, y, width, 1);
-    }
-
-    protected override void OnResize(EventArgs e)
-    {
-        base.OnResize(e);
-        if (Width != _arrangedWidth) Rearrange();
     }
 
     protected override void OnPaint(PaintEventArgs e)
