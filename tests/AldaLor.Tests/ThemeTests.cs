@@ -62,6 +62,27 @@ public class ThemeTests : TestHost
         Assert.Equal(2, strip.Active);
     }
 
+    private static void Mouse(Control control, string what, int x, int y) =>
+        typeof(Control).GetMethod(what, BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(control, [new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)]);
+
+    [Fact]
+    public void PaintedSwitchFlipsOnlyWhenReleasedOverIt()
+    {
+        using var list = new GameList("Your games", "Add", "Auto", auto: false, note: "") { Width = 700 };
+        var toggled = new List<bool>();
+        list.AutoToggled += toggled.Add;
+
+        // The switch sits at the right end of the header line.
+        Mouse(list, "OnMouseDown", 680, 16);
+        Mouse(list, "OnMouseUp", 680, 16);
+        // Pressed on the switch, let go somewhere else: no click.
+        Mouse(list, "OnMouseDown", 680, 16);
+        Mouse(list, "OnMouseUp", 300, 80);
+
+        Assert.Equal([true], toggled);
+    }
+
     [Fact]
     public void AccentIsSavedAndLoadedAgain()
     {
