@@ -1,5 +1,4 @@
 using System.Drawing.Drawing2D;
-using AldaLor.UI.Animation;
 
 namespace AldaLor.UI.Controls;
 
