@@ -1,8 +1,11 @@
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text.Json;
 using AldaLor.Services;
+using AldaLor.UI.Controls;
+using AldaLor.UI.Dialogs;
 using StubServer;
 
 namespace AldaLor.Tests;
@@ -41,14 +44,20 @@ internal static class StandIns
 public class LicenceTests : TestHost
 {
     [Fact]
-    public void TheLicenceServerRefusesTheCodeAndTheCopyStaysLocked()
+    public void TheLicenceServerRefusesTheCodeAndTheDialogSaysSo()
     {
         _ = StandIns.Server;
         SettingsService.Load();
-        var result = LicenseService.Activate("K7QM-2XPA-9RTC-HW4N");
+        LicenseService.Load();
+        using var dialog = new ActivationDialog();
+        dialog.Show();
+        T Field<T>(string name) => (T)typeof(ActivationDialog).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(dialog)!;
+        Field<InputBox>("_key").Value = "K7QM-2XPA-9RTC-HW4N";
+        Field<SoftButton>("_activate").PerformClick();
+        var error = Field<Label>("_error");
+        for (var i = 0; i < 500 && error.Text.Length == 0; i++) { Application.DoEvents(); Thread.Sleep(10); }
 
-        Assert.Equal(ActivationResult.NotFound, result);
-        Assert.Equal("Code not found. Check it in My account on the site.", Localization.T("activate.notFound"));
+        Assert.Equal("Code not found. Check it in My account on the site.", error.Text);
         Assert.False(LicenseService.IsActivated);
         LicenseService.Load();
         Assert.False(LicenseService.IsActivated);
@@ -85,7 +94,8 @@ public class LicenceTests : TestHost
         var status = OnlineService.GetStatusAsync(TimeSpan.FromSeconds(10)).Result;
 
         Assert.NotNull(status);
-        Assert.True(OnlineService.AppVersion >= status!.MinVersion);
+        var switchedOff = typeof(Program).GetMethod("IsSwitchedOff", BindingFlags.NonPublic | BindingFlags.Static)!;
+        Assert.False((bool)switchedOff.Invoke(null, [Task.FromResult(status)])!);
     }
 
     [Fact]
