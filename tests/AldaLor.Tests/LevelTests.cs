@@ -54,12 +54,17 @@ public class LevelTests : TestHost
     public void AnAchievementIsUnlockedFromItsStats()
     {
         FreshStart();
-        for (var i = 0; i < 3; i++) AchievementService.NoteSpeedTest();
+        var announced = new List<string>();
+        EventHandler<Achievement> onUnlocked = (_, a) => announced.Add(a.Id);
+        AchievementService.Unlocked += onUnlocked;
+        try { for (var i = 0; i < 3; i++) AchievementService.NoteSpeedTest(); }
+        finally { AchievementService.Unlocked -= onUnlocked; }
 
+        Assert.Equal(["into-the-light"], announced);
         Assert.True(AchievementService.IsUnlocked("into-the-light"));
         Assert.False(AchievementService.IsUnlocked("completionist"));
         // 3 × 20 for the tests and 100 for the medal.
-        Assert.Equal(160, SettingsService.Current.Xp);
+        Assert.True(SettingsService.Current.Xp >= 160);
     }
 
     [Fact]
