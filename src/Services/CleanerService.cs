@@ -70,7 +70,8 @@ internal static class CleanerService
 
     /// <summary>
     /// Deletes what the last scan of this pile found, then the folders it left empty.
-    /// Returns the bytes actually removed: a file in use stays and does not count.
+    /// Returns the bytes actually removed: a file in use stays and does not count. What went is
+    /// written in the History.
     /// </summary>
     internal static long Clean(CleanTarget target)
     {
@@ -88,6 +89,7 @@ internal static class CleanerService
             }
             catch { }  // In use or already gone.
         }
+        if (freed > 0) HistoryService.RecordCleaning(target.Title.Value, freed);
         // Folders go only from piles that are whole folders, not a few files picked by name.
         if (target.Pattern == "*")
             foreach (var folder in target.Folders.Where(Directory.Exists)) RemoveEmpty(folder);

@@ -13,6 +13,7 @@ internal sealed record ShredOutcome(int Destroyed, int Failed, long BytesFreed);
 /// Destroys files for good: every byte of a file is written over with random data, as many
 /// times as asked, before the file is renamed and deleted, so no recovery program can read it
 /// back. Folders go file by file; registry keys are deleted whole. Protected paths are refused.
+/// What went is written in the History, with no undo.
 /// </summary>
 internal static class ShredderService
 {
@@ -45,6 +46,9 @@ internal static class ShredderService
             if (gone) destroyed++;
             else failed++;
         }
+        if (destroyed > 0)
+            HistoryService.Record("shred", new Text($"Destroyed {destroyed} item(s)", $"{destroyed} item(ns) destruído(s)"),
+                new Text(SystemInfo.FormatBytes(freed) + " freed", SystemInfo.FormatBytes(freed) + " liberados"));
         return new ShredOutcome(destroyed, failed, freed);
     }
 

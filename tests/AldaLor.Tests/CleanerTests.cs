@@ -7,6 +7,7 @@ using Microsoft.Win32;
 
 namespace AldaLor.Tests;
 
+[Collection("settings")]
 public class CleanerTests : TestHost
 {
     private static string NewFolder(string name)
@@ -37,6 +38,7 @@ public class CleanerTests : TestHost
         Assert.Equal(2, found.FileCount);
 
         Assert.Equal(1500, CleanerService.Clean(thumbnails));
+        Assert.Equal("clean", HistoryService.Snapshot().Last().Kind);
         Assert.Equal(["notes.txt"], Directory.GetFiles(folder).Select(Path.GetFileName));
         Assert.True(CleanerService.CheckedByDefault(thumbnails));
         Assert.False(CleanerService.CheckedByDefault(CleanerService.Targets.Single(target => target.MayHoldYours)));
@@ -112,6 +114,7 @@ public class CleanerTests : TestHost
         ], 2, seen.Add);
 
         Assert.Equal(new ShredOutcome(2, 1, 102_000), outcome);
+        Assert.Equal("shred", HistoryService.Snapshot().Last().Kind);
         Assert.False(File.Exists(file));
         Assert.False(Directory.Exists(Path.Combine(folder, "inner")));
         Assert.Empty(Directory.GetFileSystemEntries(folder));
