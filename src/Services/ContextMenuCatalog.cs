@@ -77,7 +77,7 @@ internal static class ContextMenuCatalog
             new Text("Check the file's fingerprint (SHA-256)", "Conferir a impressão digital do arquivo (SHA-256)"),
             new Text("Shows the file's SHA-256 code, to compare with the one the download page gives and know it arrived whole.",
                      "Mostra o código SHA-256 do arquivo, pra comparar com o que a página do download mostra e saber se chegou inteiro."),
-            "powershell.exe -NoExit -Command \"Get-FileHash -Algorithm SHA256 -LiteralPath '%1' | Format-List\"",
+            "powershell.exe -NoExit -Command \"Get-FileHash -Algorithm SHA256 -LiteralPath \\\"%1\\\" | Format-List\"",
             [@"*"]),
     ];
 }
