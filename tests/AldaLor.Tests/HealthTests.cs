@@ -71,6 +71,25 @@ public class HealthTests : TestHost
     }
 
     [Fact]
+    public void StoppedServicesFixStartsThem()
+    {
+        SettingsService.Load();
+        State("health.json", new { });
+        State("services.json", new Dictionary<string, object>
+        {
+            ["Spooler"] = new { state = "STOPPED", start = 2 },
+            ["WSearch"] = new { state = "RUNNING", start = 2 },
+            ["bthserv"] = new { state = "STOPPED", start = 3 },
+        });
+
+        var check = HealthCheckService.RunQuietly().Checks.Single(c => c.Id == "health.services");
+        Assert.Equal((HealthStatus.Warning, "1 stopped: Spooler."), (check.Status, check.Detail.En));
+        check.Fix!();
+
+        Assert.Equal(HealthStatus.Good, HealthCheckService.RunQuietly().Checks.Single(c => c.Id == "health.services").Status);
+    }
+
+    [Fact]
     public void OneFailureLoggedTwiceCountsOnce()
     {
         var now = new DateTime(2026, 5, 1, 12, 0, 0);
