@@ -16,6 +16,7 @@ public class GameModeTests : TestHost
     /// <summary>A fresh Windows for each test: Balanced in use, the services running, updates not paused, nothing scheduled.</summary>
     public GameModeTests()
     {
+        Directory.CreateDirectory(State);
         foreach (var file in new[] { "power.json", "shutdown.json" })
             File.Delete(Path.Combine(State, file));
         ServiceHelper.Start("WSearch");
