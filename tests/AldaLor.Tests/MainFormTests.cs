@@ -73,6 +73,14 @@ public class MainFormTests : TestHost
         form.Navigate("NoSuchPage");
         Assert.Equal(nameof(HistoryPage), form.CurrentSection!.HelpKey);
         SettingsService.Current.Animations = true;
+
+        // The tour comes over the section on show: a tile per section but History and Settings,
+        // holding the old menu's screens but History, Settings and About, which its note names.
+        WhatsNew.Show();
+        var tour = Descendants(form).OfType<WhatsNewView>().Single();
+        Assert.True(tour.Parent!.Controls.GetChildIndex(tour) < tour.Parent.Controls.GetChildIndex(form.CurrentSection!));
+        Assert.Equal(8, tour.Tiles.Count);
+        Assert.Equal(18, tour.Tiles.Sum(tile => tile.Items.Count));
     }
 
     [Fact]

@@ -21,6 +21,9 @@ public abstract class TestHost
         Directory.CreateDirectory(Home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
+        // The cleaner empties the temp folder for real: the tests get one of their own.
+        Directory.CreateDirectory(Path.Combine(Home, "tmp"));
+        Environment.SetEnvironmentVariable("TMPDIR", Path.Combine(Home, "tmp"));
         Environment.SetEnvironmentVariable("ALDALOR_STATE", Path.Combine(Home, "state"));
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Repo, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
     }
