@@ -58,6 +58,8 @@ public class GameModeTests : TestHost
         Assert.True(ServiceHelper.IsRunning("WSearch"));
         Assert.True(ServiceHelper.IsRunning("SysMain"));
         Assert.Null(RegistryHelper.GetValue(UpdatePauseKey, "PauseUpdatesExpiryTime"));
+        // The closed app is opened again through Explorer, which the stand-in notes.
+        Assert.Contains(exe, File.ReadAllText(Path.Combine(State, "explorer-opened")));
     }
 
     [Fact]
