@@ -102,6 +102,26 @@ public class GameModeTests : TestHost
         Assert.False(GameModeService.IsOn);
     }
 
+    [Fact]
+    public void AHomeTurnOnCancelledAfterItsFirstStepPutsThatStepBack()
+    {
+        using var cancel = new CancellationTokenSource();
+        var reports = new List<(string Id, bool? Changed)>();
+        var steps = HomeAdvisor.GameModeSteps();
+        Assert.Equal(["power", "updates", "background"], steps.Select(step => step.Id));
+
+        var on = HomeAdvisor.TurnGameModeOn(steps, (id, changed) =>
+        {
+            reports.Add((id, changed));
+            if (changed is not null) cancel.Cancel();
+        }, cancel.Token);
+
+        Assert.False(on);
+        Assert.False(HomeAdvisor.GameModeOn);
+        Assert.Equal([("power", null), ("power", true)], reports);
+        Assert.Equal(PowerPlanService.Balanced, PowerPlanService.Active()!.Guid);
+    }
+
     // ---- games ----------------------------------------------------------------
 
     [Fact]
