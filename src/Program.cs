@@ -50,7 +50,6 @@ static class Program
             Theme.LoadAccent();
         }
         Logger.Info($"Started on {SystemInfo.OsName}, elevated={SystemInfo.IsElevated}");
-        TweakEngine.ReadAhead();
         Application.Run(new MainForm());
     }
 
