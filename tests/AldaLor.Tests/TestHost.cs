@@ -24,6 +24,8 @@ public abstract class TestHost
         // The cleaner empties the temp folder for real: the tests get one of their own.
         Directory.CreateDirectory(Path.Combine(Home, "tmp"));
         Environment.SetEnvironmentVariable("TMPDIR", Path.Combine(Home, "tmp"));
+        // Mono keeps HKLM under MONO_REGISTRY_PATH: each run gets its own.
+        Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Home, "registry"));
         Environment.SetEnvironmentVariable("ALDALOR_STATE", Path.Combine(Home, "state"));
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Repo, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
     }
