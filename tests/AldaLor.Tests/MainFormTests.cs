@@ -69,6 +69,16 @@ public class MainFormTests : TestHost
         Descendants(bubble).OfType<SoftButton>().Single().PerformClick();
         Assert.Equal(nameof(HistoryPage), form.CurrentSection!.HelpKey);
 
+        // The mascot in the corner, clicked on a page, tells about that page.
+        AssistantLine? said = null;
+        EventHandler<AssistantLine> listen = (_, line) => said = line;
+        AssistantService.Said += listen;
+        var mascot = Descendants(form).OfType<MascotPanel>().Single();
+        typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(mascot, [EventArgs.Empty]);
+        AssistantService.Said -= listen;
+        Assert.StartsWith("Everything the app changed on this PC", said!.Message.En);
+
         // A page name the menu doesn't hold leaves the window where it is.
         form.Navigate("NoSuchPage");
         Assert.Equal(nameof(HistoryPage), form.CurrentSection!.HelpKey);
