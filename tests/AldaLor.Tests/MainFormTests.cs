@@ -91,6 +91,15 @@ public class MainFormTests : TestHost
         Assert.True(tour.Parent!.Controls.GetChildIndex(tour) < tour.Parent.Controls.GetChildIndex(form.CurrentSection!));
         Assert.Equal(8, tour.Tiles.Count);
         Assert.Equal(18, tour.Tiles.Sum(tile => tile.Items.Count));
+
+        // Switching the language makes the screens again in it, on the section that was on show.
+        form.ShowSection(9);
+        Localization.SetLanguage(Language.PortugueseBrazil);
+        Application.DoEvents();
+        Assert.Equal("Início", form.Sections[0].Title);
+        Assert.Same(form.Sections[9], form.CurrentSection);
+        Localization.SetLanguage(Language.English);
+        Application.DoEvents();
     }
 
     [Fact]
