@@ -115,7 +115,7 @@ internal static class AnalyzerService
         {
             // Measures the drive holding the system folder, falling back to C:\ when no root can
             // be taken from it.
-            var drive = new DriveInfo(Path.GetPathRoot(Environment.SystemDirectory) ?? "C:\\");
+            var drive = new DriveInfo(Path.GetPathRoot(Environment.SystemDirectory is { Length: > 0 } system ? system : "/") ?? "C:\\");
             freeGb = Math.Round(drive.AvailableFreeSpace / 1024d / 1024d / 1024d, 1);
             totalGb = Math.Round(drive.TotalSize / 1024d / 1024d / 1024d, 1);
         }

@@ -183,7 +183,7 @@ internal static class AssistantService
         // still built.
         try
         {
-            var drive = new DriveInfo(Path.GetPathRoot(Environment.SystemDirectory) ?? "C:\\");
+            var drive = new DriveInfo(Path.GetPathRoot(Environment.SystemDirectory is { Length: > 0 } system ? system : "/") ?? "C:\\");
             // Free space as a share of the system drive. A zero TotalSize counts as fully free, so
             // there is no division by zero. Example: 40 GB free of 500 GB is 0.08, below 0.12, so
             // the urgent "disk" tip is added. 100 GB of 500 GB is 0.20, so the softer "disk-soft"
