@@ -49,6 +49,13 @@ static class Program
             ThemeStore.Load();
             Theme.LoadAccent();
         }
+
+        AccessGate.LoadRemembered();
+        if (!AccessGate.IsUnlocked)
+        {
+            using var gate = new AccessDialog();
+            if (gate.ShowDialog() != DialogResult.OK) { Logger.Info("Closed at the access password"); return; }
+        }
         Logger.Info($"Started on {SystemInfo.OsName}, elevated={SystemInfo.IsElevated}");
         Application.Run(new MainForm());
     }

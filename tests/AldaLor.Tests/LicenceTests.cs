@@ -64,6 +64,36 @@ public class LicenceTests : TestHost
     }
 
     [Fact]
+    public void TheAccessPromptRefusesWrongPasswordsAndLocksAfterTheThird()
+    {
+        SettingsService.Load();
+        SettingsService.Current.AccessFailures = 0;
+        SettingsService.Current.AccessLockedUntilUtc = null;
+        using var dialog = new AccessDialog();
+        dialog.Show();
+        T Field<T>(string name) => (T)typeof(AccessDialog).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(dialog)!;
+        var error = Field<Label>("_error");
+        string Enter(string password)
+        {
+            Field<InputBox>("_password").Value = password;
+            Field<SoftButton>("_enter").PerformClick();
+            for (var i = 0; i < 6000 && error.Text.Length == 0; i++) { Application.DoEvents(); Thread.Sleep(10); }
+            return error.Text;
+        }
+
+        Assert.Equal("Wrong password.", Enter(""));
+        Assert.Equal("Wrong password.", Enter("hunter2"));
+        Assert.Matches(@"^Too many attempts\. Try again in 0:[0-3]\d\.$", Enter("hunter3"));
+        Assert.Equal(3, SettingsService.Current.AccessFailures);
+        Assert.True(SettingsService.Current.AccessLockedUntilUtc > DateTime.UtcNow);
+        // While the lock lasts the prompt takes no attempt.
+        Assert.StartsWith("Too many attempts.", Enter("hunter4"));
+        Assert.Equal(3, SettingsService.Current.AccessFailures);
+        Assert.False(AccessGate.IsUnlocked);
+        Assert.NotEqual(DialogResult.OK, dialog.DialogResult);
+    }
+
+    [Fact]
     public void AnEmptyCodeIsRefusedWithoutAskingTheServer()
     {
         Environment.SetEnvironmentVariable("ALDALOR_LICENSE_URL", "http://127.0.0.1:1/");
