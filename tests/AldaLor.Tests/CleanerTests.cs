@@ -3,6 +3,8 @@ using System.IO;
 using System.Threading;
 using AldaLor.Core;
 using AldaLor.Services;
+using AldaLor.UI.Controls;
+using AldaLor.UI.Pages;
 using Microsoft.Win32;
 
 namespace AldaLor.Tests;
@@ -154,5 +156,37 @@ public class CleanerTests : TestHost
         Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\" + term));
         Assert.False(ProtectedPaths.IsTermSafe("system"));
         Assert.False(ProtectedPaths.IsTermSafe("*.dll"));
+    }
+
+    [Fact]
+    public void TheBoardShowsTheAmbientOutsideItsCardsOnlyWhileTheSettingIsOn()
+    {
+        using var form = new Form { ClientSize = new Size(1000, 800) };
+        var page = new CleanerPage { Dock = DockStyle.Fill };
+        form.Controls.Add(page);
+        form.Show();
+        Application.DoEvents();
+        var board = page.Controls.OfType<RowList>().Single().Controls.OfType<CleanerBoard>().Single();
+        Bitmap Shot(bool on)
+        {
+            SettingsService.Current.AmbientBackground = on;
+            var shot = new Bitmap(board.Width, board.Height);
+            board.DrawToBitmap(shot, new Rectangle(Point.Empty, board.Size));
+            return shot;
+        }
+        using var off = Shot(false);
+        using var on = Shot(true);
+        SettingsService.Current.AmbientBackground = true;
+
+        // The solid areas are the two cards and the bubble; left of the bubble sits the mascot's face.
+        var solid = ((IAmbientCanvas)board).SolidAreas().ToList();
+        var bubble = solid[2];
+        var face = new Rectangle(0, bubble.Top, bubble.Left, bubble.Height);
+        var points = (from x in Enumerable.Range(0, board.Width / 3) from y in Enumerable.Range(0, board.Height / 3)
+                      select new Point(x * 3, y * 3)).ToList();
+        var open = points.Where(p => !face.Contains(p) && !solid.Any(s => s.Contains(p))).ToList();
+        Assert.Contains(open, p => on.GetPixel(p.X, p.Y) != off.GetPixel(p.X, p.Y));
+        Assert.All(open, p => Assert.Equal(board.Parent!.BackColor.ToArgb(), off.GetPixel(p.X, p.Y).ToArgb()));
+        Assert.All(points.Where(p => solid.Any(s => s.Contains(p))), p => Assert.Equal(off.GetPixel(p.X, p.Y), on.GetPixel(p.X, p.Y)));
     }
 }

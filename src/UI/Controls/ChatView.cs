@@ -603,6 +603,7 @@ internal sealed class ChatView : Control, IAmbientCanvas
         {
             g.FillRectangle( bg, clip );
         }
+        Ambient.Paint( this, g );
         g.SmoothingMode = SmoothingMode.AntiAlias;
         ChatCanvas canvas = new ChatCanvas( this, g, this._seconds );
         int view = ViewHeight;

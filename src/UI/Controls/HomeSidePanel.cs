@@ -192,6 +192,7 @@ internal sealed class HomeSidePanel : Control, IAmbientCanvas
         // The whole clip is filled with the theme background because the control paints every
         // pixel itself.
         using (var bg = new SolidBrush(Theme.Background)) g.FillRectangle(bg, e.ClipRectangle);
+        Ambient.Paint(this, g);
         g.SmoothingMode = SmoothingMode.AntiAlias;
         if (_scoreCard.IntersectsWith(e.ClipRectangle)) PaintScore(g);
         if (_liveCard.IntersectsWith(e.ClipRectangle)) PaintLive(g);

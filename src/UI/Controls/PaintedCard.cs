@@ -140,6 +140,7 @@ internal abstract class PaintedCard : Control
         var g = e.Graphics;
         using (var under = new SolidBrush(Parent?.BackColor ?? Theme.Background))
             g.FillRectangle(under, ClientRectangle);
+        Ambient.Paint(this, g);
         g.SmoothingMode = SmoothingMode.AntiAlias;
         PaintContent(g, _rise);
     }

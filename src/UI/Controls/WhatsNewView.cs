@@ -239,6 +239,7 @@ internal sealed class WhatsNewView : Control, IAmbientCanvas
         var g = e.Graphics;
         using var bg = new SolidBrush(Theme.Background);
         g.FillRectangle(bg, ClientRectangle);
+        Ambient.Paint(this, g);
         g.SmoothingMode = SmoothingMode.AntiAlias;
 
         TextRenderer.DrawText(g, _kicker, Kicker, _kickerBox, Theme.Accent,
