@@ -103,6 +103,24 @@ public class MainFormTests : TestHost
     }
 
     [Fact]
+    public void HistoryFirstOpenedKeepsItsRowsWithinTheList()
+    {
+        Assert.True(Started.Value);
+        for (var i = 0; i < 30; i++)
+            HistoryService.Record("shred", new("Destroyed a file", "Destruiu um arquivo"), new("report.txt", "report.txt"));
+        using var form = new MainForm();
+        form.Show();
+        form.Navigate(nameof(HistoryPage));
+        Application.DoEvents();
+
+        // Opened the first time, a long list keeps its rows beside its scrollbar: none runs across.
+        var list = Descendants(form.CurrentSection!).OfType<RowList>().Single();
+        Assert.True(list.VerticalScroll.Visible);
+        Assert.False(list.HorizontalScroll.Visible);
+        SettingsService.Current.History.Clear();
+    }
+
+    [Fact]
     public void HomeLooksAtThePcAndSwitchesAStartupAppOff()
     {
         Assert.True(Started.Value);

@@ -99,10 +99,13 @@ internal sealed class RowList : FlowLayoutPanel
 
     protected override void OnLayout(LayoutEventArgs levent)
     {
-        // Rows follow the width left once a scrollbar comes or goes.
-        foreach (Control row in Controls)
-            if (row.Width != RowWidth(row)) row.Width = RowWidth(row);
+        // Rows follow the width left once a scrollbar comes or goes, which the base layout decides;
+        // where a row changed, the list is laid out again so its scrollbars follow the rows.
         base.OnLayout(levent);
+        var changed = false;
+        foreach (Control row in Controls)
+            if (row.Width != RowWidth(row)) { row.Width = RowWidth(row); changed = true; }
+        if (changed) base.OnLayout(levent);
     }
 
     protected override void OnParentChanged(EventArgs e)
