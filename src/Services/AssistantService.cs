@@ -743,14 +743,13 @@ internal static class AssistantService
                     "Essa é secreta. Só vou dizer que ela não tem nada a ver com o seu PC… e tudo a ver comigo.")));
             return;
         }
-        var (step, page) = AchievementService.GuideFor(achievement.Id);
+        // The guide's second part is a how-to sentence, not a page, so no button goes with it.
+        var (step, _) = AchievementService.GuideFor(achievement.Id);
         var progress = AchievementService.ProgressText(achievement, AchievementService.Snapshot());
-        // When there is no guide step, the description is used instead. The button appears only
-        // when the guide names a page.
+        // When there is no guide step, the description is used instead.
         var en = (step?.En ?? achievement.Description.En) + (progress.Length > 0 ? " You're at " + progress + "." : string.Empty);
         var pt = (step?.Pt ?? achievement.Description.Pt) + (progress.Length > 0 ? " Você está em " + progress + "." : string.Empty);
-        Say(new AssistantLine(new(en, pt), AssistantMood.Normal,
-            page is null ? null : new("Take me there", "Me leva lá"), page));
+        Say(new AssistantLine(new(en, pt), AssistantMood.Normal));
     }
 
     // ----- changes made by hand, and changes made right now -----

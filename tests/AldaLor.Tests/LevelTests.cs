@@ -68,6 +68,20 @@ public class LevelTests : TestHost
     }
 
     [Fact]
+    public void AMedalExplainedSaysHowToEarnItWithNoButtonThatLeadsNowhere()
+    {
+        FreshStart();
+        var said = new List<AssistantLine>();
+        EventHandler<AssistantLine> listen = (_, line) => said.Add(line);
+        AssistantService.Said += listen;
+        try { AssistantService.ExplainAchievement(Achievements.All.Single(a => a.Id == "policymaker")); }
+        finally { AssistantService.Said -= listen; }
+
+        var line = Assert.Single(said, l => l.Message.En.StartsWith("Go to Tweaks"));
+        Assert.True(line.ActionPage is null || typeof(HomePage).Assembly.GetType("AldaLor.UI.Pages." + line.ActionPage) is not null);
+    }
+
+    [Fact]
     public void AWrongAccessPasswordIsRefusedAndTheThirdLocksOut()
     {
         SettingsService.Load();
