@@ -1,4 +1,7 @@
+using System.Diagnostics;
+using System.IO;
 using AldaLor.Core;
+using AldaLor.Models;
 using AldaLor.Services;
 using AldaLor.UI;
 using AldaLor.UI.Controls;
@@ -100,6 +103,32 @@ public class MainFormTests : TestHost
         Assert.Same(form.Sections[9], form.CurrentSection);
         Localization.SetLanguage(Language.English);
         Application.DoEvents();
+    }
+
+    [Fact]
+    public void WithGameModeSetToTurnOnByItselfTheWindowWatchesForAGame()
+    {
+        Assert.True(Started.Value);
+        // The user's own game: a copy of sleep under its name. Game mode is to change nothing else.
+        var exe = Path.Combine(Home, "mygame");
+        File.Copy("/bin/sleep", exe, overwrite: true);
+        var settings = SettingsService.Current.GameMode = new GameModeSettings
+            { Auto = true, MaxPower = false, CloseApps = false, PauseUpdates = false, PauseBackground = false, Games = ["mygame.exe"] };
+        using var form = new MainForm();
+        form.Show();
+        using var game = Process.Start(exe, "300")!;
+        try
+        {
+            for (var i = 0; i < 150 && !GameModeService.IsOn; i++) { Application.DoEvents(); Thread.Sleep(100); }
+            Assert.True(GameModeService.Current?.ByAuto);
+        }
+        finally
+        {
+            game.Kill();
+            settings.Auto = false;
+            GameModeService.SyncWatcher();
+            GameModeService.Deactivate();
+        }
     }
 
     [Fact]
