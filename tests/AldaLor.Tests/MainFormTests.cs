@@ -103,6 +103,17 @@ public class MainFormTests : TestHost
         Assert.Same(form.Sections[9], form.CurrentSection);
         Localization.SetLanguage(Language.English);
         Application.DoEvents();
+
+        // A theme put on makes the screens again in its colours, the window's own included.
+        var settings = form.CurrentSection;
+        LevelService.Award(700);
+        Assert.True(ThemeStore.Apply(ThemeCatalog.ById("neon")));
+        Application.DoEvents();
+        Assert.NotSame(settings, form.CurrentSection);
+        Assert.Equal(Theme.Background, form.BackColor);
+        Assert.All(Descendants(form).OfType<MascotPanel>(), mascot => Assert.Equal(Theme.Sidebar, mascot.BackColor));
+        ThemeStore.Apply(ThemeCatalog.Default);
+        Application.DoEvents();
     }
 
     [Fact]
