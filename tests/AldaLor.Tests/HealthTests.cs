@@ -1,7 +1,11 @@
 using System.IO;
+using System.Reflection;
 using System.Text.Json;
 using AldaLor.Models;
 using AldaLor.Services;
+using AldaLor.UI.Controls;
+using AldaLor.UI.Pages;
+using Microsoft.Win32;
 
 namespace AldaLor.Tests;
 
@@ -217,5 +221,26 @@ public class HealthTests : TestHost
         Assert.Equal((1, 1, true, (string?)null), (result.Installed, result.Failed, result.RebootRequired, result.Error));
         Assert.Equal(new[] { "d4", "e5" }, DriverUpdateService.Scan().Updates.Select(u => u.Id));
         Assert.Contains(SettingsService.Current.History, r => r.Kind == "driver" && r.TitleEn == "Installed 1 driver(s)");
+    }
+
+    [Fact]
+    public void InstallAllOnTheRuntimesTabInstallsThemThroughWinget()
+    {
+        State("winget.json", new { source = new Dictionary<string, object> { ["Microsoft.DirectX"] = new { Name = "DirectX", Version = "9.29" } } });
+        using var page = new DriversPage();
+        T Field<T>(string name) => (T)typeof(DriversPage).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(page)!;
+        var click = typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        click.Invoke(Field<FlowLayoutPanel>("_modeBar").Controls[1], [EventArgs.Empty]);
+
+        var installAll = Field<SoftButton>("_installButton");
+        Assert.True(installAll.Enabled);
+        click.Invoke(installAll, [EventArgs.Empty]);
+        // Once all have been tried, the page says how many went in.
+        var told = typeof(PageBase).GetProperty("PopupOpen", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        for (var i = 0; i < 3000 && !(bool)told.GetValue(page)!; i++) { Application.DoEvents(); Thread.Sleep(10); }
+
+        var winget = File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("ALDALOR_STATE")!, "winget.json"));
+        Assert.Contains("Microsoft.DirectX", JsonDocument.Parse(winget).RootElement.GetProperty("installed").EnumerateObject().Select(p => p.Name));
+        Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Microsoft.DirectX", throwOnMissingSubKey: false);
     }
 }

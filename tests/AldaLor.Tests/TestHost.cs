@@ -28,5 +28,11 @@ public abstract class TestHost
         Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Home, "registry"));
         Environment.SetEnvironmentVariable("ALDALOR_STATE", Path.Combine(Home, "state"));
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Repo, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        // Under Mono an await on a window comes back through one control, made by the first thread
+        // that touches Windows Forms: that is a thread of the host's own that keeps pumping, so which
+        // test comes first does not matter.
+        using var made = new ManualResetEventSlim();
+        new Thread(() => { _ = WindowsFormsSynchronizationContext.AutoInstall; made.Set(); Application.Run(); }) { IsBackground = true }.Start();
+        made.Wait();
     }
 }

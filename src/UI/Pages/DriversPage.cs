@@ -127,7 +127,7 @@ internal sealed class DriversPage : PageBase
             RenderRuntimes();
             _status.Text = Localization.T("drivers.runtimeIntro");
             _status.ForeColor = Theme.TextMuted;
-            _installButton.Enabled = false;
+            UpdateSelection();
             return;
         }
 
