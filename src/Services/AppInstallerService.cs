@@ -9,7 +9,8 @@ namespace AldaLor.Services;
 /// </summary>
 internal static class AppInstallerService
 {
-    // winget's own exit codes for "nothing newer to install" and "that version is already there".
+    // winget's own exit codes for "nothing newer to install" and "that version is already there";
+    // where an exit status keeps only its low byte (Linux), they arrive as 0x2B and 0x61.
     private const int UpdateNotApplicable = unchecked((int)0x8A15002B);
     private const int AlreadyInstalled = unchecked((int)0x8A150061);
 
@@ -33,7 +34,7 @@ internal static class AppInstallerService
         {
             return InstallOutcome.Installed;
         }
-        if (code is UpdateNotApplicable or AlreadyInstalled)
+        if (code is UpdateNotApplicable or AlreadyInstalled or (UpdateNotApplicable & 0xFF) or (AlreadyInstalled & 0xFF))
         {
             return InstallOutcome.UpToDate;
         }

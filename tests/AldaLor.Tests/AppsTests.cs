@@ -46,6 +46,13 @@ public class AppsTests : TestHost
     }
 
     [Fact]
+    public void UpdatingAnAppThatIsAlreadyCurrentSaysItIsUpToDate()
+    {
+        Source("{\"source\":{\"Discord.Discord\":{\"Name\":\"Discord\",\"Version\":\"1.0.9175\"}},\"installed\":{\"Discord.Discord\":\"1.0.9175\"}}");
+        Assert.Equal(InstallOutcome.UpToDate, AppInstallerService.InstallOrUpdate(App("Discord"), update: true));
+    }
+
+    [Fact]
     public void WindowsAppIsListedThenRemoved()
     {
         string folder = Path.Combine(State, "BingNews");
