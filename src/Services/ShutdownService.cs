@@ -193,7 +193,7 @@ internal static class ShutdownService
             {
                 if (nic.OperationalStatus != OperationalStatus.Up) continue;
                 if (nic.NetworkInterfaceType is NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel) continue;
-                total += nic.GetIPStatistics().BytesReceived;
+                total += nic.GetIPv4Statistics().BytesReceived;
             }
         }
         catch (Exception ex)

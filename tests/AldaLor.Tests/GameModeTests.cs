@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.IO;
+using System.Net.NetworkInformation;
+using System.Reflection;
 using AldaLor.Core;
 using AldaLor.Models;
 using AldaLor.Services;
@@ -223,5 +225,18 @@ public class GameModeTests : TestHost
         SettingsService.Current.ShutdownAtUtc = DateTime.UtcNow.AddMinutes(-1);
         Assert.Null(ShutdownService.ScheduledFor);
         Assert.Null(SettingsService.Current.ShutdownAtUtc);
+    }
+
+    [Fact]
+    public void TheDownloadsWatchCountsWhatTheNetworkHasReceived()
+    {
+        ShutdownService.WaitForDownloads(restart: false);
+        var received = (long)typeof(ShutdownService).GetField("_lastBytes", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        ShutdownService.Cancel();
+
+        // A network that is up (loopback and tunnels aside) has received something by now.
+        var networked = NetworkInterface.GetAllNetworkInterfaces().Any(n => n.OperationalStatus == OperationalStatus.Up
+            && n.NetworkInterfaceType is not (NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel));
+        Assert.Equal(networked, received > 0);
     }
 }
