@@ -151,7 +151,7 @@ uint32_t PdhGetFormattedCounterValue(counter *c, uint32_t format, uint32_t *type
         d = load(c->q, 0);
         break;
     case CPU_PERF: if (performance(&d) != 0) return PDH_INVALID_DATA; break;
-    case PROCESSES: d = processes(); break;
+    case PROCESSES: d = processes(); format |= FMT_NOCAP100; break;   /* a count: Windows caps only percentages */
     default: return PDH_INVALID_DATA;
     }
     fill(out, d, format, 0);
