@@ -24,8 +24,10 @@ public abstract class TestHost
         // The cleaner empties the temp folder for real: the tests get one of their own.
         Directory.CreateDirectory(Path.Combine(Home, "tmp"));
         Environment.SetEnvironmentVariable("TMPDIR", Path.Combine(Home, "tmp"));
-        // Mono keeps HKLM under MONO_REGISTRY_PATH: each run gets its own.
+        // Mono keeps HKLM under MONO_REGISTRY_PATH: each run gets its own, with the processor's key that
+        // Windows fills at boot.
         Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Home, "registry"));
+        System.Diagnostics.Process.Start(Path.Combine(Repo, "stubs", "processor-key"))!.WaitForExit();
         Environment.SetEnvironmentVariable("ALDALOR_STATE", Path.Combine(Home, "state"));
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Repo, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         // Under Mono an await on a window comes back through one control, made by the first thread
