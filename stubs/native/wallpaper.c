@@ -1,23 +1,18 @@
 /* Stands in for the wallpaper part of user32.dll's SystemParametersInfoW (SPI_SETDESKWALLPAPER and
    SPI_GETDESKWALLPAPER): the picture's path, kept as UTF-8 in $ALDALOR_STATE/wallpaper. */
 #include <stdio.h>
-#include <stdlib.h>
-#include <sys/stat.h>
+#include <stddef.h>
+
+void StatePath(const char *name, char *path, size_t size); /* user32.c */
 
 #define SPI_SETDESKWALLPAPER 0x0014
 
 /* The path comes and goes as UTF-16, as the W call has it; no wallpaper reads as "". */
 int Wallpaper(unsigned action, unsigned param, unsigned short *text)
 {
-    char dir[1024], path[1100];
-    const char *state = getenv("ALDALOR_STATE"), *home = getenv("HOME");
+    char path[1100];
     if (!text) return 0;
-    if (state && *state) snprintf(dir, sizeof dir, "%s", state);
-    else snprintf(dir, sizeof dir, "%s/.local/state/aldalor-stubs", home ? home : ".");
-    for (char *c = dir + 1; *c; c++)
-        if (*c == '/') { *c = 0; mkdir(dir, 0755); *c = '/'; }
-    mkdir(dir, 0755);
-    snprintf(path, sizeof path, "%s/wallpaper", dir);
+    StatePath("wallpaper", path, sizeof path);
     if (action == SPI_SETDESKWALLPAPER) {
         FILE *f = fopen(path, "w");
         if (!f) return 0;

@@ -27,7 +27,6 @@ namespace AldaLor.UI.Dialogs
             Font = Theme.FontBody;
             ClientSize = new Size(420, 300);
             Icon = MascotArt.CreateIcon(64) ?? Icon;
-            DoubleBuffered = true;
 
             var title = new Label
             {
