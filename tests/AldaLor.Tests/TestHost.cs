@@ -30,11 +30,9 @@ public abstract class TestHost
         System.Diagnostics.Process.Start(Path.Combine(Repo, "stubs", "processor-key"))!.WaitForExit();
         Environment.SetEnvironmentVariable("ALDALOR_STATE", Path.Combine(Home, "state"));
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Repo, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-        // Under Mono an await on a window comes back through one control, made by the first thread
-        // that touches Windows Forms: that is a thread of the host's own that keeps pumping, so which
-        // test comes first does not matter.
-        using var made = new ManualResetEventSlim();
-        new Thread(() => { _ = WindowsFormsSynchronizationContext.AutoInstall; made.Set(); Application.Run(); }) { IsBackground = true }.Start();
-        made.Wait();
+        // Under Mono every await made on a window thread comes back through one control, made by the
+        // first thread that touches Windows Forms, which need not pump again; the tests' awaits come
+        // back on the test runner's threads instead.
+        WindowsFormsSynchronizationContext.AutoInstall = false;
     }
 }
