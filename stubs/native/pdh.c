@@ -60,12 +60,12 @@ static int performance(double *out)
     int n = 0;
     char line[256];
     if (!f) f = fopen("/sys/devices/system/cpu/cpu0/cpufreq/cpuinfo_max_freq", "r");
-    if (!f) return -1;
-    if (fscanf(f, "%lf", &base) != 1) base = 0;
-    fclose(f);
+    if (f && fscanf(f, "%lf", &base) != 1) base = 0;
+    if (f) fclose(f);
     if (!(f = fopen("/proc/cpuinfo", "r"))) return -1;
+    /* Without cpufreq the base is the first processor's "cpu MHz" (in kHz, as cpufreq gives it). */
     while (fgets(line, sizeof line, f))
-        if (sscanf(line, "cpu MHz : %lf", &mhz) == 1) { sum += mhz; n++; }
+        if (sscanf(line, "cpu MHz : %lf", &mhz) == 1) { if (!n && base <= 0) base = mhz * 1000.0; sum += mhz; n++; }
     fclose(f);
     if (base <= 0 || n == 0) return -1;
     *out = sum / n * 1000.0 / base * 100.0;

@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading;
 using AldaLor.Core;
 using AldaLor.Services;
+using AldaLor.UI.Animation;
 using AldaLor.UI.Controls;
 using AldaLor.UI.Pages;
 using Microsoft.Win32;
@@ -159,14 +160,14 @@ public class CleanerTests : TestHost
     }
 
     [Fact]
-    public void TheBoardShowsTheAmbientOutsideItsCardsOnlyWhileTheSettingIsOn()
+    public void TheBoardShowsTheAmbientOutsideItsCardsOnlyWhileTheSettingIsOnAndOnShow()
     {
         using var form = new Form { ClientSize = new Size(1000, 800) };
         var page = new CleanerPage { Dock = DockStyle.Fill };
         form.Controls.Add(page);
         form.Show();
         Application.DoEvents();
-        var board = page.Controls.OfType<RowList>().Single().Controls.OfType<CleanerBoard>().Single();
+        Control board = page.Controls.OfType<RowList>().Single().Controls.OfType<CleanerBoard>().Single();
         Bitmap Shot(bool on)
         {
             SettingsService.Current.AmbientBackground = on;
@@ -188,5 +189,11 @@ public class CleanerTests : TestHost
         Assert.Contains(open, p => on.GetPixel(p.X, p.Y) != off.GetPixel(p.X, p.Y));
         Assert.All(open, p => Assert.Equal(board.Parent!.BackColor.ToArgb(), off.GetPixel(p.X, p.Y).ToArgb()));
         Assert.All(points.Where(p => solid.Any(s => s.Contains(p))), p => Assert.Equal(off.GetPixel(p.X, p.Y), on.GetPixel(p.X, p.Y)));
+
+        // Taken out of the window, as a section left behind is, the page keeps its own Visible flag; the drift stops.
+        Assert.True(Animator.IsRunning((board, "ambient")));
+        form.Controls.Remove(page);
+        Animate(() => !Animator.IsRunning((board, "ambient")));
+        Assert.False(Animator.IsRunning((board, "ambient")));
     }
 }

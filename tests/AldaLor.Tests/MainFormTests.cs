@@ -4,6 +4,7 @@ using AldaLor.Core;
 using AldaLor.Models;
 using AldaLor.Services;
 using AldaLor.UI;
+using AldaLor.UI.Animation;
 using AldaLor.UI.Controls;
 using AldaLor.UI.Pages;
 using Microsoft.Win32;
@@ -114,6 +115,25 @@ public class MainFormTests : TestHost
         Assert.All(Descendants(form).OfType<MascotPanel>(), mascot => Assert.Equal(Theme.Sidebar, mascot.BackColor));
         ThemeStore.Apply(ThemeCatalog.Default);
         Application.DoEvents();
+    }
+
+    [Fact]
+    public void ALineSaidOverAFinishedOneIsNotPutAwayByTheOldLinesHide()
+    {
+        Assert.True(Started.Value);
+        using var bubble = new SpeechBubble();
+        // The first line is on screen whole, its hide pending; the next one gives way to it and types.
+        SettingsService.Current.Animations = false;
+        bubble.Show(new AssistantLine(new("First medal", "Primeira medalha"), AssistantMood.Normal));
+        SettingsService.Current.Animations = true;
+        try
+        {
+            bubble.Show(new AssistantLine(new(new string('x', 400), new string('x', 400)), AssistantMood.Normal));
+            Animate(() => !Animator.IsRunning((bubble, "next")));
+            Assert.True(Animator.IsRunning((bubble, "type")));
+            Assert.False(Animator.IsRunning((bubble, "hide")));
+        }
+        finally { bubble.Dismiss(); }
     }
 
     [Fact]

@@ -1,4 +1,6 @@
 using System.IO;
+using System.Reflection;
+using AldaLor.UI.Animation;
 
 namespace AldaLor.Tests;
 
@@ -34,5 +36,16 @@ public abstract class TestHost
         // first thread that touches Windows Forms, which need not pump again; the tests' awaits come
         // back on the test runner's threads instead.
         WindowsFormsSynchronizationContext.AutoInstall = false;
+    }
+
+    /// <summary>
+    /// Ticks the app's shared animation clock on this thread, every 20 ms for two seconds at most, until
+    /// <paramref name="done"/>: its Windows Forms timer ticks on the thread that started it, which under the
+    /// test runner need not be the test's own.
+    /// </summary>
+    internal static void Animate(Func<bool> done)
+    {
+        var tick = typeof(Animator).GetMethod("Tick", BindingFlags.NonPublic | BindingFlags.Static)!;
+        for (var i = 0; i < 100 && !done(); i++) { tick.Invoke(null, null); Thread.Sleep(20); }
     }
 }

@@ -44,11 +44,14 @@ internal static class Ambient
         Waiting.Clear();
     }
 
-    /// <summary>One tick: the non-solid areas of a canvas on show are painted again.</summary>
+    /// <summary>
+    /// One tick: the non-solid areas of a canvas on show are painted again. A canvas taken out of the
+    /// window keeps its own Visible flag, so one whose parents do not reach a window stops too.
+    /// </summary>
     private static void Move(Control control)
     {
         if (!Clock.IsRunning) Waiting.Add(control);
-        if (!Clock.IsRunning || !On || !control.Visible) { Animator.Stop((control, "ambient")); return; }
+        if (!Clock.IsRunning || !On || !control.Visible || control.TopLevelControl is null) { Animator.Stop((control, "ambient")); return; }
         using var open = new Region(control.ClientRectangle);
         foreach (var solid in ((IAmbientCanvas)control).SolidAreas()) open.Exclude(solid);
         using var none = new Matrix();

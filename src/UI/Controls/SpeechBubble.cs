@@ -133,6 +133,8 @@ internal sealed class SpeechBubble : Control
 
     private void Present(AssistantLine line)
     {
+        // The line given way to may still have its hide pending; it must not dismiss this one.
+        Animator.Stop((this, "hide"));
         _line = line;
         _text = line.Message.Value;
         // With animation off the whole line is shown at once and no typing loop starts.
