@@ -167,6 +167,7 @@ public class CleanerTests : TestHost
         form.Controls.Add(page);
         form.Show();
         Application.DoEvents();
+        // A Control, as Ambient keys its loop: a (CleanerBoard, string) key would be another tuple type.
         Control board = page.Controls.OfType<RowList>().Single().Controls.OfType<CleanerBoard>().Single();
         Bitmap Shot(bool on)
         {
