@@ -36,6 +36,7 @@ public class MainFormTests : TestHost
     public void TheMenuReachesEveryScreenAndTheBubbleOpensItsPage()
     {
         Assert.True(Started.Value);
+        using var thread = new ThisThread();
         using var form = new MainForm();
         form.Show();
         Application.DoEvents();
@@ -145,6 +146,7 @@ public class MainFormTests : TestHost
         File.Copy("/bin/sleep", exe, overwrite: true);
         var settings = SettingsService.Current.GameMode = new GameModeSettings
             { Auto = true, MaxPower = false, CloseApps = false, PauseUpdates = false, PauseBackground = false, Games = ["mygame.exe"] };
+        using var thread = new ThisThread();
         using var form = new MainForm();
         form.Show();
         using var game = Process.Start(exe, "300")!;
@@ -168,6 +170,7 @@ public class MainFormTests : TestHost
         Assert.True(Started.Value);
         for (var i = 0; i < 30; i++)
             HistoryService.Record("shred", new("Destroyed a file", "Destruiu um arquivo"), new("report.txt", "report.txt"));
+        using var thread = new ThisThread();
         using var form = new MainForm();
         form.Show();
         form.Navigate(nameof(HistoryPage));

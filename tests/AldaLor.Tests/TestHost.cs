@@ -48,4 +48,36 @@ public abstract class TestHost
         var tick = typeof(Animator).GetMethod("Tick", BindingFlags.NonPublic | BindingFlags.Static)!;
         for (var i = 0; i < 100 && !done(); i++) { tick.Invoke(null, null); Thread.Sleep(20); }
     }
+
+    /// <summary>
+    /// While it lasts, awaits begun on this thread come back to it when the test pumps, as they do under the
+    /// program's message loop, and not on the runner's threads, where they would paint and lay out a window
+    /// at the same time as the test. It posts through a control of this thread's own, as Windows Forms'
+    /// context does through one made by the first thread; work that comes back after it ends runs on the pool.
+    /// </summary>
+    internal sealed class ThisThread : SynchronizationContext, IDisposable
+    {
+        private readonly Control _target = new();
+        private readonly SynchronizationContext? _before = Current;
+
+        internal ThisThread()
+        {
+            _ = _target.Handle;
+            SetSynchronizationContext(this);
+        }
+
+        public override void Post(SendOrPostCallback d, object? state)
+        {
+            try { _target.BeginInvoke(d, state); }
+            catch (Exception) { ThreadPool.QueueUserWorkItem(_ => d(state)); }
+        }
+
+        public override SynchronizationContext CreateCopy() => this;
+
+        public void Dispose()
+        {
+            SetSynchronizationContext(_before);
+            _target.Dispose();
+        }
+    }
 }
