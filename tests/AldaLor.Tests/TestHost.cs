@@ -34,7 +34,7 @@ public abstract class TestHost
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Repo, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         // Under Mono every await made on a window thread comes back through one control, made by the
         // first thread that touches Windows Forms, which need not pump again; the tests' awaits come
-        // back on the test runner's threads instead.
+        // back on the test runner's threads instead, or on the test's own where it holds a ThisThread.
         WindowsFormsSynchronizationContext.AutoInstall = false;
     }
 
