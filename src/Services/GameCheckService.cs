@@ -183,7 +183,8 @@ internal static class GameCheckService
             int tier = m.Groups[1].Value[0] - '0';
             string num = m.Groups[2].Value;
             // 4 or 5 digits, matching the two sizes Intel writes the model in ("9700K", "10600K").
-            int generation = num.Length == 5 ? int.Parse(num[..2]) : num[0] - '0';
+            // A 4-digit model starting with 1 ("1165G7", "1235U") is a 10th-gen or later laptop part.
+            int generation = num.Length == 5 || num[0] == '1' ? int.Parse(num[..2]) : num[0] - '0';
             // Any tier other than 3, 5 or 7 (that is, i9) falls to the default of 140.
             int baseScore = tier switch { 3 => 72, 5 => 100, 7 => 122, _ => 140 };
             double genFactor = generation switch

@@ -140,6 +140,9 @@ public class GameModeTests : TestHost
         var expected = Meets(roblox.High) ? TierReached.High : Meets(roblox.Recommended) ? TierReached.Recommended
             : Meets(roblox.Minimum) ? TierReached.Minimum : TierReached.None;
         Assert.Equal(expected, verdict.Tier);
+
+        // A laptop part's four-digit model starts with its two-digit generation: an 11th-gen i5 is 100 × 1.20.
+        Assert.Equal(120, GameCheckService.ScoreCpu("11th Gen Intel(R) Core(TM) i5-1135G7 @ 2.40GHz").Score);
     }
 
     [Fact]
