@@ -26,6 +26,7 @@ internal sealed class AnalyzePage : PageBase
     private CardPanel? _specCard;
     private HealthReport? _health;
     private bool _busy;
+    private int _scanRun;
 
     /// <summary>Point arrivals from another tab here, so the "check this machine" buttons somewhere
     /// else do not have to be retyped.</summary>
@@ -252,6 +253,7 @@ internal sealed class AnalyzePage : PageBase
 
     private async Task ScanAsync()
     {
+        _scanRun++;
         SetBusy(
             busy: true,
             _scanButton,
@@ -284,8 +286,7 @@ internal sealed class AnalyzePage : PageBase
         }
 
         // This runs after the finally, so the buttons are enabled again while drivers are still
-        // being checked. A new scan at that point clears _rows, and the driver row can then be
-        // inserted into the new list.
+        // being checked. A new scan or apply at that point makes the driver check drop its result.
         await AppendDriversAsync();
     }
 
@@ -293,6 +294,7 @@ internal sealed class AnalyzePage : PageBase
     /// once it answers, instead of holding the whole scan up.</summary>
     private async Task AppendDriversAsync()
     {
+        int scan = _scanRun;
         string previous = _status.Text;
         _status.Text = Localization.T("analyze.checkingDrivers");
         _status.ForeColor = Theme.TextMuted;
@@ -300,8 +302,9 @@ internal sealed class AnalyzePage : PageBase
 
         Recommendation? drivers = await Task.Run(AnalyzerService.ScanDrivers);
         // The page can be closed while the driver scan runs on a worker thread, so nothing below
-        // may touch controls after that.
-        if (IsDisposed)
+        // may touch controls after that. A newer scan, or an apply that scans again, owns the list
+        // and status.
+        if (IsDisposed || scan != _scanRun)
         {
             return;
         }
@@ -509,6 +512,7 @@ internal sealed class AnalyzePage : PageBase
         }
 
         SetBusy(busy: true, _applyButton, Phases(("Applying…", "Aplicando…")));
+        _scanRun++;
 
         int total = chosen.Count;
         try
@@ -522,9 +526,9 @@ internal sealed class AnalyzePage : PageBase
 
             TweakApplyResult result = await Task.Run(() => AnalyzerService.Apply(chosen));
 
-            // Rows still ticked are flashed. These are the same rows that made up the chosen list,
-            // because the buttons are disabled while busy.
-            foreach (SwitchRow row in _rows.Where(r => r.DesiredState))
+            // The rows that made up the chosen list are flashed, even where a tick was changed
+            // while the changes were applied.
+            foreach (SwitchRow row in _rows.Where(r => chosen.Contains((Recommendation)r.Item!)))
             {
                 row.Flash(Theme.Success);
             }
