@@ -1,10 +1,12 @@
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using AldaLor.Core;
 using AldaLor.Services;
 using AldaLor.UI.Animation;
 using AldaLor.UI.Controls;
+using AldaLor.UI.Dialogs;
 using AldaLor.UI.Pages;
 using Microsoft.Win32;
 
@@ -135,6 +137,43 @@ public class CleanerTests : TestHost
         Assert.Equal(new ShredOutcome(0, 1, 0),
             ShredderService.Destroy([new EraseTarget { Kind = EraseKind.File, Path = missing, Display = missing }], 1));
         Assert.Equal(new ShredOutcome(0, 0, 0), ShredderService.Destroy([], 3));
+    }
+
+    [Fact]
+    public void TheShredderPageTakesOffTheRowsOfWhatWentAndKeepsTheRowOfAFileInUse()
+    {
+        var folder = NewFolder("shred-page");
+        var gone = Path.Combine(folder, "gone.txt");
+        var held = Path.Combine(folder, "held.txt");
+        Write(gone, 10);
+        Write(held, 10);
+        using var thread = new ThisThread();
+        using var page = new ShredderPage();
+        var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+        foreach (var path in new[] { gone, held }) typeof(ShredderPage).GetMethod("AddPath", flags)!.Invoke(page, [path]);
+        // The confirmation is modal: the word is typed into it from its own message loop.
+        using var typist = new System.Windows.Forms.Timer { Interval = 50 };
+        typist.Tick += (_, _) =>
+        {
+            foreach (var dialog in Application.OpenForms.OfType<ConfirmDestroyDialog>().ToList())
+            {
+                var word = (InputBox)typeof(ConfirmDestroyDialog).GetField("_word", flags)!.GetValue(dialog)!;
+                word.Value = (string)typeof(ConfirmDestroyDialog).GetField("_expected", flags)!.GetValue(dialog)!;
+                typeof(ConfirmDestroyDialog).GetMethod("Confirm", flags)!.Invoke(dialog, null);
+            }
+        };
+        typist.Start();
+
+        var rows = (List<EraseRow>)typeof(ShredderPage).GetField("_rows", flags)!.GetValue(page)!;
+        using (File.Open(held, FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            // The rows are taken off once the shred is done, before its summary is shown.
+            typeof(ShredderPage).GetMethod("DestroySelectedAsync", flags)!.Invoke(page, null);
+            for (var i = 0; i < 500 && rows.Count == 2; i++) { Application.DoEvents(); Thread.Sleep(10); }
+        }
+
+        Assert.False(File.Exists(gone));
+        Assert.Equal([held], rows.Select(row => row.Target.Path));
     }
 
     [Fact]

@@ -508,6 +508,13 @@ internal sealed class ShredderPage : PageBase
         UpdateDestroyButton();
     }
 
+    private static bool TargetStillExists(EraseTarget target) => target.Kind switch
+    {
+        EraseKind.RegistryKey => RegistryHelper.SubKeyExists(target.Path),
+        EraseKind.Directory => Directory.Exists(target.Path),
+        _ => File.Exists(target.Path),
+    };
+
     private void UpdateDestroyButton()
     {
         _destroyButton.Enabled = !_busy && _rows.Any(r => r.Checked);
@@ -517,7 +524,8 @@ internal sealed class ShredderPage : PageBase
 
     private async Task DestroySelectedAsync()
     {
-        var targets = _rows.Where(r => r.Checked).Select(r => r.Target).ToList();
+        var selectedRows = _rows.Where(r => r.Checked).ToList();
+        var targets = selectedRows.Select(r => r.Target).ToList();
         if (targets.Count == 0)
         {
             return;
@@ -557,7 +565,7 @@ internal sealed class ShredderPage : PageBase
         }
 
         // Pull out the done rows and let them fade away together.
-        var destroyedRows = _rows.Where(r => r.Checked).ToList();
+        var destroyedRows = selectedRows.Where(r => outcome.Failed == 0 || !TargetStillExists(r.Target)).ToList();
         foreach (var row in destroyedRows)
         {
             _rows.Remove(row);
