@@ -135,12 +135,31 @@ internal sealed class WindowsAppsPanel : UserControl
             _list.AddCascade(cards);
             _loaded = true;
         }
+        catch (Exception ex)
+        {
+            Logger.Error("WindowsAppsPanel.LoadAsync", ex);
+            // Puts back the rows that were shown before, in place of the skeleton rows.
+            if (!IsDisposed)
+            {
+                _list.Controls.Clear();
+                _list.AddCascade(_rows.Select(r => (Control)r.Row).ToList());
+            }
+        }
         finally
         {
             _busy = false;
             // Runs after _busy is reset so the button's enabled state is worked out from the final
             // state, also when the load threw.
-            if (!IsDisposed) UpdateStatus();
+            if (!IsDisposed)
+            {
+                UpdateStatus();
+                if (!_loaded)
+                {
+                    _status.Text = L("Couldn't get the list of Windows apps. Open this page again to retry.",
+                                     "Não deu pra pegar a lista de apps do Windows. Abra esta página de novo pra tentar outra vez.");
+                    _status.ForeColor = Theme.Danger;
+                }
+            }
         }
     }
 
