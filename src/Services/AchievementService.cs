@@ -50,7 +50,7 @@ internal static class AchievementService
     internal static (Text? Text, string? Steps) GuideFor(string id) =>
         Guides.TryGetValue(id, out var guide) ? guide : (null, null);
 
-    // Guide copy. Texts only - no goal, icon or rarity changed here.
+    // How to earn each trophy: the showcase text and a short how-to line.
     private static readonly Dictionary<string, (Text, string)> Guides = new()
     {
         ["found-tab"] = (

@@ -114,8 +114,8 @@ internal static class GameCheckService
     internal static GameVerdict Judge(GameSpec game, PcScore pc)
     {
         // The 0.6 GB slack lets a machine reporting slightly under its nominal RAM still pass, for
-        // example 15.4 + 0.6 = 16.0 meets a 16 GB tier. Line 138 uses the same slack, so the
-        // verdict and the bottleneck always agree.
+        // example 15.4 + 0.6 = 16.0 meets a 16 GB tier. The bottleneck's memory ratio below uses the
+        // same slack, so the verdict and the bottleneck always agree.
         static bool Meets(PcScore pc, GameTier tier) =>
             pc.Cpu >= tier.Cpu && pc.Gpu >= tier.Gpu && pc.RamGb + 0.6 >= tier.RamGb;
 

@@ -28,8 +28,7 @@ internal sealed class Recommendation
 }
 
 /// <summary>
-/// Nullable flags mean the value could not be determined; PowerPlanFast defaults to null so
-/// existing call sites need not supply it.
+/// Nullable flags mean the value could not be determined.
 /// </summary>
 internal sealed record SystemProfile(
     bool? IsSsd, double RamGb, double FreeGb, double TotalGb,

@@ -32,7 +32,7 @@ internal sealed partial class MonitorPage : PageBase
     // page closed is thrown away instead of painted over a screen that is gone.
     private int _generation;
     /// <summary>
-    /// Declared here but never read or written in this file.
+    /// 1 while a tick is taking a sample, so readings never overlap.
     /// </summary>
     private int _sampling;
 
