@@ -633,12 +633,12 @@ internal static class AssistantService
         var rank = LevelService.TitleFor(to);
         // The rank is named only when from and to map to different titles. Plain level steps
         // inside one rank only give the number.
-        var championYet = LevelService.TitleFor(from).En != rank.En;
+        var rankChanged = LevelService.TitleFor(from).En != rank.En;
         // Rewards with a level in (from, to] are the ones just crossed. Going from 4 to 6 includes
         // levels 5 and 6 but not 4. With an active licence, nothing is named as a reward.
         var unlocked = LicenseService.IsActivated ? new List<LevelReward>() : LevelService.Rewards.Where(r => r.Level > from && r.Level <= to).ToList();
-        var en = $"Level {to}!" + (championYet ? " I'm a " + rank.En + " now." : "");
-        var pt = $"Nível {to}!" + (championYet ? " Agora eu sou " + rank.Pt + "." : "");
+        var en = $"Level {to}!" + (rankChanged ? " I'm a " + rank.En + " now." : "");
+        var pt = $"Nível {to}!" + (rankChanged ? " Agora eu sou " + rank.Pt + "." : "");
 
         if (unlocked.Count > 0)
         {
@@ -678,9 +678,9 @@ internal static class AssistantService
             : $"O tema {pack.Name.Pt} subiu pro nível {to}.";
         if (next != null)
         {
-            var to_ = LevelService.ThemeXpTo(pack, next.Level);
-            en += $" {to_} XP more and the “{next.Name.En}” skin opens.";
-            pt += $" Mais {to_} XP e libera a skin “{next.Name.Pt}”.";
+            var xpNeeded = LevelService.ThemeXpTo(pack, next.Level);
+            en += $" {xpNeeded} XP more and the “{next.Name.En}” skin opens.";
+            pt += $" Mais {xpNeeded} XP e libera a skin “{next.Name.Pt}”.";
         }
         Say(new AssistantLine(new(en, pt), AssistantMood.Happy, new("Open the store", "Abrir a Loja"), nameof(StorePage)));
     }

@@ -20,8 +20,8 @@ internal sealed class ContextMenuEntry(string id, Text title, Text description, 
 
     internal bool IsInstalled => Keys.All(key =>
     {
-        using var command = Registry.CurrentUser.OpenSubKey(key + @"\command");
-        return command is not null;
+        using var commandKey = Registry.CurrentUser.OpenSubKey(key + @"\command");
+        return commandKey is not null;
     });
 
     internal void Install()

@@ -149,7 +149,7 @@ internal static class DnsService
     {
         // Matching by interface index comes first. The name match is only a fallback for rows
         // whose index does not appear among the native links.
-        var nat = Native.NetLinks();
+        var nativeLinks = Native.NetLinks();
         // Windows' own line for line: index, metric, MTU, state, name. Only names
         // that resolve to a real, connected NetLink drive a change.
         string show = CommandRunner.Run("netsh.exe", "interface ipv4 show interfaces", 60_000).Output;
@@ -160,8 +160,8 @@ internal static class DnsService
         // name=...` commands are addressed by it.
         foreach (var (index, name) in ParseInterfaceRows(show))
         {
-            var link = nat.FirstOrDefault(l => l.Index == index && !l.Filter)
-                ?? nat.FirstOrDefault(l => !l.Filter && l.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+            var link = nativeLinks.FirstOrDefault(l => l.Index == index && !l.Filter)
+                ?? nativeLinks.FirstOrDefault(l => !l.Filter && l.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
             // A row with no native counterpart gets no classification, so it is never changed.
             if (link is null)
             {

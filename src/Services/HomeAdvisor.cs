@@ -33,10 +33,10 @@ internal static class HomeAdvisor
     private static IReadOnlyList<TweakAdvice> _advice = [];
 
     /// <summary>Ids of the preview startup apps the user has switched off in this session.</summary>
-    private static readonly HashSet<string> PretendOff = [];
+    private static readonly HashSet<string> PretendOffStartup = [];
 
     /// <summary>What "Switch them on" has already been pressed for, in a preview.</summary>
-    private static readonly HashSet<string> PretendOn = [];
+    private static readonly HashSet<string> PretendOnTweaks = [];
     private static readonly HashSet<string> PretendOffTweaks = [];
 
     /// <summary>The places a preview has already cleaned, so a second press finds nothing.</summary>
@@ -129,7 +129,7 @@ internal static class HomeAdvisor
             _troubles = [];
         }
 
-        // The look is built here rather than through Compose, so the session's PretendOff list is
+        // The look is built here rather than through Compose, so the session's PretendOffStartup list is
         // not applied to a real scan.
         return new PcLook(score, _troubles, _junk, _startup,
             _startup.Where(CouldWait).ToList(), StillOff(advice), DateTime.Now);
@@ -161,7 +161,7 @@ internal static class HomeAdvisor
     {
         // In a preview the switched-off apps are never really disabled, so they are hidden here
         // instead.
-        var startup = _startup.Where(entry => !PretendOff.Contains(entry.Id)).ToList();
+        var startup = _startup.Where(entry => !PretendOffStartup.Contains(entry.Id)).ToList();
         return new PcLook(health, _troubles, _junk, startup,
             startup.Where(CouldWait).ToList(), StillOff(_advice), DateTime.Now);
     }
@@ -227,9 +227,9 @@ internal static class HomeAdvisor
     {
         on = false;
         if (!Simulated) return false;
-        lock (PretendOn)
+        lock (PretendOnTweaks)
         {
-            if (PretendOn.Contains(tweak.Id)) { on = true; return true; }
+            if (PretendOnTweaks.Contains(tweak.Id)) { on = true; return true; }
             if (PretendOffTweaks.Contains(tweak.Id)) return true;
         }
         // In the fake scan the sample tweaks count as pretended and off until someone switches
@@ -240,12 +240,12 @@ internal static class HomeAdvisor
     internal static void NotePretended(IReadOnlyDictionary<string, bool> desired)
     {
         if (!Simulated) return;
-        lock (PretendOn)
+        lock (PretendOnTweaks)
             foreach (var (id, on) in desired)
             {
                 // A tweak id lives in at most one of the two sets, so its latest on/off wins.
-                PretendOn.Remove(id); PretendOffTweaks.Remove(id);
-                (on ? PretendOn : PretendOffTweaks).Add(id);
+                PretendOnTweaks.Remove(id); PretendOffTweaks.Remove(id);
+                (on ? PretendOnTweaks : PretendOffTweaks).Add(id);
             }
     }
 
@@ -419,7 +419,7 @@ internal static class HomeAdvisor
         if (Simulated)
         {
             Thread.Sleep(900);
-            foreach (var entry in entries) PretendOff.Add(entry.Id);
+            foreach (var entry in entries) PretendOffStartup.Add(entry.Id);
             return new FixOutcome("startup", entries.Count, [], false);
         }
         var done = 0;
@@ -470,10 +470,10 @@ internal static class HomeAdvisor
             Thread.Sleep(800);
             switch (outcome.Kind)
             {
-                case "startup": PretendOff.Clear(); break;
+                case "startup": PretendOffStartup.Clear(); break;
                 // A preview Undo clears every pretended change of that kind, not just this
                 // outcome's.
-                case "tweak": lock (PretendOn) PretendOn.Clear(); break;
+                case "tweak": lock (PretendOnTweaks) PretendOnTweaks.Clear(); break;
                 case "dns": _pretendDns = false; break;
             }
             return true;
@@ -544,13 +544,13 @@ internal static class HomeAdvisor
         if (apps.Count > 0)
         {
             var listed = Join(apps, "and");
-            var unido = Join(apps, "e");
+            var listedPt = Join(apps, "e");
             steps.Add(new GameModeStep("apps",
-                new Text("Close " + listed, "Fechar " + unido),
-                new Text("Closing " + listed + "…", "Fechando " + unido + "…"),
-                new Text(listed + " closed", (apps.Count == 1 ? unido + " fechado" : unido + " fechados")),
+                new Text("Close " + listed, "Fechar " + listedPt),
+                new Text("Closing " + listed + "…", "Fechando " + listedPt + "…"),
+                new Text(listed + " closed", (apps.Count == 1 ? listedPt + " fechado" : listedPt + " fechados")),
                 new Text(apps.Count == 1 ? listed + " wasn't open" : listed + " weren't open",
-                    apps.Count == 1 ? unido + " não estava aberto" : unido + " não estavam abertos")));
+                    apps.Count == 1 ? listedPt + " não estava aberto" : listedPt + " não estavam abertos")));
         }
         if (settings.PauseBackground)
             steps.Add(new GameModeStep("background",

@@ -257,10 +257,10 @@ internal sealed class SystemMonitor : IDisposable
                 return result;
             }
 
-            var item = Marshal.SizeOf<CounterItem>();
+            var itemSize = Marshal.SizeOf<CounterItem>();
             for (var i = 0; i < count; i++)
             {
-                var entry = Marshal.PtrToStructure<CounterItem>(buffer + i * item);
+                var entry = Marshal.PtrToStructure<CounterItem>(buffer + i * itemSize);
                 // Instances whose value didn't format, for example ones that vanished between
                 // collections, are skipped.
                 if (entry.Value.Status != 0)

@@ -67,10 +67,10 @@ internal static class MascotAnimator
         {
             if (!Enabled) return 0.5;
             // Dividing the period by three gives an excited pulse every 2.6 / 3 ≈ 0.87 s.
-            double speed = _excited > 0 ? GlowPeriod / 3 : GlowPeriod;
+            double period = _excited > 0 ? GlowPeriod / 3 : GlowPeriod;
             // The sine is mapped from -1..1 to 0..1, then rounded to tenths. For example, a sine
             // of 0.37 gives 0.685, which becomes 0.7.
-            return Math.Round((0.5 + 0.5 * Math.Sin(Seconds * 2 * Math.PI / speed)) * 10) / 10;
+            return Math.Round((0.5 + 0.5 * Math.Sin(Seconds * 2 * Math.PI / period)) * 10) / 10;
         }
     }
 

@@ -821,7 +821,7 @@ internal static class MascotArt
             // The colours in a ring around the eyes: the light ones are counted
             // for the lid, and the darkest is kept for the slit
             Dictionary<int, int> fill = [];
-            int top = 0;
+            int darkest = 0;
             int shade = int.MaxValue;
             // The ring reaches two native cells past the eyes, so a larger pixel art samples
             // proportionally further out.
@@ -844,7 +844,7 @@ internal static class MascotArt
                     if (sum < shade)
                     {
                         shade = sum;
-                        top = colour;
+                        darkest = colour;
                     }
 
                     // Only colours with a channel sum over 150 count toward the lid; the darkest
@@ -865,7 +865,7 @@ internal static class MascotArt
 
             // A given lid colour is packed in the same B, G, R order as the colours read from the
             // ring.
-            int nest = lid is { } lidColour
+            int lidPacked = lid is { } lidColour
                 ? lidColour.B | (lidColour.G << 8) | (lidColour.R << 16)
                 : fill.MaxBy(pair => pair.Value).Key;
 
@@ -877,7 +877,7 @@ internal static class MascotArt
                     int i = ((y * w) + x) * 4;
                     if (isEye(x, y, px[i], px[i + 1], px[i + 2], px[i + 3]))
                     {
-                        PaintCell(i, nest);
+                        PaintCell(i, lidPacked);
                     }
                 }
             }
@@ -891,7 +891,7 @@ internal static class MascotArt
                     int i = ((y * w) + x) * 4;
                     if (px[i + 3] != 0)
                     {
-                        PaintCell(i, top);
+                        PaintCell(i, darkest);
                     }
                 }
             }
@@ -1036,9 +1036,9 @@ internal static class MascotArt
             {
                 // The slit is a tenth of the eye's height and never less than 3 px, and it reaches
                 // 2 px past the eye on each side.
-                int midY = Math.Max(e.Height / 10, 3);
-                int midY0 = e.Top + (e.Height / 2) - (midY / 2);
-                for (int y = midY0; y < midY0 + midY && y < h; y++)
+                int slitHeight = Math.Max(e.Height / 10, 3);
+                int slitTop = e.Top + (e.Height / 2) - (slitHeight / 2);
+                for (int y = slitTop; y < slitTop + slitHeight && y < h; y++)
                 {
                     for (int x = e.Left - 2; x < e.Right + 2; x++)
                     {

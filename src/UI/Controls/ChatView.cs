@@ -298,15 +298,15 @@ internal sealed class ChatView : Control, IAmbientCanvas
         {
             ChatItem item = this._items[i];
             // A mascot bubble is one that is neither the user's nor loose.
-            bool who = !item.Mine && !item.Loose;
-            bool same = prev != null && !prev.Mine && !prev.Loose;
+            bool mascot = !item.Mine && !item.Loose;
+            bool prevMascot = prev != null && !prev.Mine && !prev.Loose;
             // Consecutive mascot bubbles sit closer together, and only the
             // first of such a run leads with the mascot's face.
             if ( prev != null )
             {
-                y += who && same ? 10 : Gutter;
+                y += mascot && prevMascot ? 10 : Gutter;
             }
-            item.Leads = who && !same;
+            item.Leads = mascot && !prevMascot;
             if ( item.Leads )
             {
                 this._newestFace = i;

@@ -263,15 +263,15 @@ internal sealed class CleanerBoard : PaintedCard, IAmbientCanvas
     private int ArrangeList(int left, int top, int width)
     {
         var right = left + width - ListPad;
-        var cleaning = _phase == CleanPhase.Ready;
+        var ready = _phase == CleanPhase.Ready;
         var againWidth = ChatStyle.WidthOf(_again, ChatStyle.SmallStrong) + 2;
         // The "Look again" link and its zone exist only in the Ready phase. Its hit area is 8 px
         // larger on each side than the drawn text.
-        _againBox = cleaning ? new Rectangle(right - againWidth, top + 13, againWidth, 20) : Rectangle.Empty;
-        if (cleaning) Zone(Rectangle.Inflate(_againBox, 8, 8), _againKey);
+        _againBox = ready ? new Rectangle(right - againWidth, top + 13, againWidth, 20) : Rectangle.Empty;
+        if (ready) Zone(Rectangle.Inflate(_againBox, 8, 8), _againKey);
 
         var countWidth = ChatStyle.WidthOf(CountText, ChatStyle.Small) + 10;
-        var countRight = cleaning ? _againBox.Left - 18 : right;
+        var countRight = ready ? _againBox.Left - 18 : right;
         _countBox = new Rectangle(countRight - countWidth, top, countWidth, HeaderHeight);
         _headingBox = new Rectangle(left + ListPad, top, Math.Max(_countBox.Left - 8 - left - ListPad, Head), HeaderHeight);
 
@@ -281,7 +281,7 @@ internal sealed class CleanerBoard : PaintedCard, IAmbientCanvas
 
         var titleX = left + ListPad + Tick + 14;
         var titleWidth = Math.Max(right - SizeColumn - 14 - titleX, 80);
-        var sentenceLines = LineHeight;
+        var lineHeight = LineHeight;
         for (var i = 0; i < _lines.Count; i++)
         {
             var line = _lines[i];
@@ -289,9 +289,9 @@ internal sealed class CleanerBoard : PaintedCard, IAmbientCanvas
             // MaxLines. With a 14 px row, a 30 px sentence gives (30 + 13) / 14 = 3 rows. A 60 px
             // sentence is also held to 3 rows, and EndEllipsis cuts off the rest when it is
             // painted.
-            var wraps = Math.Clamp((ChatStyle.HeightOf(line.Sentence, ChatStyle.Small, titleWidth) + sentenceLines - 1)
-                                   / sentenceLines, 1, MaxLines);
-            var block = wraps * sentenceLines;
+            var wraps = Math.Clamp((ChatStyle.HeightOf(line.Sentence, ChatStyle.Small, titleWidth) + lineHeight - 1)
+                                   / lineHeight, 1, MaxLines);
+            var block = wraps * lineHeight;
             var height = 12 + Math.Max(Tick, Tick + block) + 12;
 
             line.Box = new Rectangle(left, y, width, height);
@@ -378,12 +378,12 @@ internal sealed class CleanerBoard : PaintedCard, IAmbientCanvas
         if (_diskTotal <= 0) return;
 
         var used = Math.Clamp(_diskUsed, 0, _diskTotal);
-        var mine = Math.Clamp(going, 0, used);
+        var ticked = Math.Clamp(going, 0, used);
         var usedWidth = Math.Clamp( (int)Math.Round(bar.Width * (used / (double)_diskTotal)), 0, bar.Width);
         // A ticked amount always gets at least 5 px, so it stays visible on a large disk. On a 292
         // px bar with a 500 GB disk and 1 GB ticked, 292 × 1/500 rounds to 1 px, which is raised
         // to 5.
-        var cleanWidth = mine <= 0 ? 0 : Math.Max((int)Math.Round(bar.Width * (mine / (double)_diskTotal)), 5);
+        var cleanWidth = ticked <= 0 ? 0 : Math.Max((int)Math.Round(bar.Width * (ticked / (double)_diskTotal)), 5);
         // The 5 px floor must not push the accent past the used part. If it did, the accent would
         // spill into the free track.
         cleanWidth = Math.Min(cleanWidth, usedWidth);
@@ -485,11 +485,11 @@ internal sealed class CleanerBoard : PaintedCard, IAmbientCanvas
                               ChatStyle.OneLine | TextFormatFlags.Right);
         if (!_againBox.IsEmpty)
         {
-            var again = IsHot(_againKey);
+            var hot = IsHot(_againKey);
             var box = Shift(_againBox, dy);
-            var color = again ? Theme.Text : ColorMix.Blend(Theme.Accent, Theme.Text, 0.35);
+            var color = hot ? Theme.Text : ColorMix.Blend(Theme.Accent, Theme.Text, 0.35);
             TextRenderer.DrawText(g, _again, ChatStyle.SmallStrong, box, color, ChatStyle.OneLine);
-            using var pen = new Pen(again ? color : ColorMix.Blend(Face, color, 0.55));
+            using var pen = new Pen(hot ? color : ColorMix.Blend(Face, color, 0.55));
             var under = box.Y + box.Height / 2 + 9;
             g.DrawLine(pen, box.X, under, box.Right - 3, under);
         }

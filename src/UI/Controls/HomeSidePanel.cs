@@ -227,8 +227,8 @@ internal sealed class HomeSidePanel : Control, IAmbientCanvas
         // dot.
         if (_score is not null && sweep > 0.004)
         {
-            using var arc6 = new Pen(Theme.Accent, 6f) { StartCap = LineCap.Round, EndCap = LineCap.Round };
-            g.DrawArc(arc6, arc, -90, (float)(360 * sweep));
+            using var arcPen = new Pen(Theme.Accent, 6f) { StartCap = LineCap.Round, EndCap = LineCap.Round };
+            g.DrawArc(arcPen, arc, -90, (float)(360 * sweep));
         }
         TextRenderer.DrawText(g, _score is null ? "…" : $"{Math.Round(_ring):0}", ChatStyle.Score,
             knob, _score is null ? ChatStyle.Quiet : Theme.Text, ChatStyle.Center);

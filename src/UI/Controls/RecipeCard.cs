@@ -71,27 +71,27 @@ internal sealed class RecipeCard : CardPanel
         TextRenderer.DrawText(g, Recipe.Kind.Value, ChatStyle.Small, new Rectangle(Pad, 40, width, 20), ChatStyle.Soft, ChatStyle.OneLine);
 
         var y = 70;
-        var text = Math.Max(Width - Pad * 2 - 28, 80);
+        var textWidth = Math.Max(Width - Pad * 2 - 28, 80);
         foreach (var step in Recipe.Steps)
         {
             var on = _states.GetValueOrDefault(step.Tweak.Id);
             var mark = new Rectangle(Pad, y + 2, 18, 18);
             if (on) ChatStyle.DrawCheck(g, mark, Theme.Success);
             else ChatStyle.DrawRing(g, mark, ChatStyle.Quiet);
-            TextRenderer.DrawText(g, step.Tweak.Title.Value, ChatStyle.TextStrong, new Rectangle(Pad + 28, y, text, 20),
+            TextRenderer.DrawText(g, step.Tweak.Title.Value, ChatStyle.TextStrong, new Rectangle(Pad + 28, y, textWidth, 20),
                 on ? ChatStyle.Soft : Theme.Text, ChatStyle.OneLine);
-            TextRenderer.DrawText(g, step.Why.Value, ChatStyle.Small, new Rectangle(Pad + 28, y + 19, text, 18),
+            TextRenderer.DrawText(g, step.Why.Value, ChatStyle.Small, new Rectangle(Pad + 28, y + 19, textWidth, 18),
                 ChatStyle.Quiet, ChatStyle.OneLine);
             y += StepHeight;
         }
         if (Recipe.InGame.Count == 0) return;
         y += 6;
         TextRenderer.DrawText(g, new Text("In the game's menu", "No menu do jogo").Value, ChatStyle.SmallStrong,
-            new Rectangle(Pad, y, text, 20), ChatStyle.Soft, ChatStyle.OneLine);
+            new Rectangle(Pad, y, textWidth, 20), ChatStyle.Soft, ChatStyle.OneLine);
         y += 22;
         foreach (var tip in Recipe.InGame)
         {
-            TextRenderer.DrawText(g, "·  " + tip.Value, ChatStyle.Small, new Rectangle(Pad + 4, y, text, 20), ChatStyle.Soft, ChatStyle.OneLine);
+            TextRenderer.DrawText(g, "·  " + tip.Value, ChatStyle.Small, new Rectangle(Pad + 4, y, textWidth, 20), ChatStyle.Soft, ChatStyle.OneLine);
             y += 20;
         }
     }

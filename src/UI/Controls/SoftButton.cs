@@ -129,13 +129,13 @@ internal sealed class SoftButton : Button
         // A busy button keeps its live colours even while disabled.
         var live = Enabled || _busy;
         var emphasis = live ? _hover.Value : 0.0;
-        var backdrop2 = Parent?.BackColor ?? Theme.Background;
+        var back = Parent?.BackColor ?? Theme.Background;
 
         if (Primary)
         {
             using var fill = new SolidBrush(live
                 ? ColorMix.Blend(Theme.Accent, Theme.AccentHover, emphasis)
-                : ColorMix.Blend(backdrop2, Theme.Accent, 0.3));
+                : ColorMix.Blend(back, Theme.Accent, 0.3));
             graphics.FillPath(fill, shape);
             DrawContent(graphics, bounds, live ? Theme.InkOn(Theme.Accent) : ChatStyle.Quiet);
             return;
@@ -144,7 +144,7 @@ internal sealed class SoftButton : Button
         if (emphasis > 0.001)
         {
             // Hover tints a secondary button up to 7% towards the text colour.
-            using var lift = new SolidBrush(ColorMix.Blend(backdrop2, Theme.Text, 0.07 * emphasis));
+            using var lift = new SolidBrush(ColorMix.Blend(back, Theme.Text, 0.07 * emphasis));
             graphics.FillPath(lift, shape);
         }
 
@@ -162,31 +162,31 @@ internal sealed class SoftButton : Button
 
     void DrawContent(Graphics g, Rectangle bounds, Color color)
     {
-        var ink = InkFont;
+        var font = InkFont;
 
         if (Glyph is null && !_busy)
         {
             // Wrapping applies only when the text is wider than the bounds less 12 px. Otherwise
             // the text is drawn on one line with an ellipsis.
             if (Wrap
-                && TextRenderer.MeasureText(g, Text, ink).Width > bounds.Width - 12)
+                && TextRenderer.MeasureText(g, Text, font).Width > bounds.Width - 12)
             {
                 var room = Rectangle.Inflate(bounds, -8, 0);
-                TextRenderer.DrawText(g, Text, ink, room, color,
+                TextRenderer.DrawText(g, Text, font, room, color,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak);
                 return;
             }
 
-            TextRenderer.DrawText(g, Text, ink, bounds, color,
+            TextRenderer.DrawText(g, Text, font, bounds, color,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
             return;
         }
 
         // Icon and label are centred together as one group.
-        var width = TextRenderer.MeasureText(g, Text, ink);
+        var textSize = TextRenderer.MeasureText(g, Text, font);
         // A 14 px icon slot, a 7 px gap, then the text. For example, 80 px of text in 199 px
         // bounds gives a token of 101 and left 49.
-        var token = 14 + 7 + width.Width;
+        var token = 14 + 7 + textSize.Width;
         var left = bounds.X + (bounds.Width - token) / 2;
 
         if (_busy)
@@ -205,8 +205,8 @@ internal sealed class SoftButton : Button
         }
 
         // Four spare pixels so the measured text is not cut at the right edge.
-        var label = new Rectangle(left + 14 + 7, bounds.Y, width.Width + 4, bounds.Height);
-        TextRenderer.DrawText(g, Text, ink, label, color,
+        var label = new Rectangle(left + 14 + 7, bounds.Y, textSize.Width + 4, bounds.Height);
+        TextRenderer.DrawText(g, Text, font, label, color,
             TextFormatFlags.Left | TextFormatFlags.VerticalCenter);
     }
 }

@@ -279,9 +279,9 @@ internal sealed class TweakRow : CardPanel
         // Everything below moves with the reveal offset, so the whole block reveals as one.
         var slide = _slide;
 
-        var titleWidth = TextWidth;
+        var textWidth = TextWidth;
         TextRenderer.DrawText(g, _title, ChatStyle.BodyStrong,
-            new Rectangle(Pad, TitleTop + slide, titleWidth, TitleHeight), Theme.Text,
+            new Rectangle(Pad, TitleTop + slide, textWidth, TitleHeight), Theme.Text,
             TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding |
             TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
 
@@ -293,13 +293,13 @@ internal sealed class TweakRow : CardPanel
             // The note's width runs from noteLeft to the end of the text area, so it truncates
             // instead of running into the tag.
             TextRenderer.DrawText(g, _note!, ChatStyle.Tiny,
-                new Rectangle(noteLeft, TitleTop + slide + 1, Pad + titleWidth - noteLeft, TitleHeight), ChatStyle.Quiet,
+                new Rectangle(noteLeft, TitleTop + slide + 1, Pad + textWidth - noteLeft, TitleHeight), ChatStyle.Quiet,
                 TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding |
                 TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
         }
 
         TextRenderer.DrawText(g, _shown, ChatStyle.Small,
-            new Rectangle(Pad, TitleTop + TitleHeight + 2 + slide, titleWidth, _sentenceHeight), ChatStyle.Soft,
+            new Rectangle(Pad, TitleTop + TitleHeight + 2 + slide, textWidth, _sentenceHeight), ChatStyle.Soft,
             SentenceFormat);
         PaintTag(g, Offset(_tagBox, slide), face);
         PaintHelp(g, Offset(_helpBox, slide), face);

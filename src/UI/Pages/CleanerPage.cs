@@ -190,16 +190,16 @@ internal sealed class CleanerPage : PageBase
     /// </summary>
     private static string SentenceOf(CleanTarget target, CleanScanResult found)
     {
-        string measured = target.Description.Value;
+        string description = target.Description.Value;
         // The count is added only when there is something to count; an empty pile keeps the plain
         // description.
         if (!target.MayHoldYours || found.Bytes <= 0 || found.FileCount <= 0)
         {
-            return measured;
+            return description;
         }
         return found.FileCount == 1
-            ? L("1 item. " + measured, "1 item. " + measured)
-            : L($"{found.FileCount} items. {measured}", $"{found.FileCount} itens. {measured}");
+            ? L("1 item. " + description, "1 item. " + description)
+            : L($"{found.FileCount} items. {description}", $"{found.FileCount} itens. {description}");
     }
 
     // -- Cleaning -----------------------------------------------------------

@@ -107,8 +107,8 @@ internal sealed class DnsPage : PageBase
             _applyButton.Enabled = true;
             foreach (var (c, p) in _cards)
             {
-                var dotIn = c.Controls;
-                ((MoonDot)dotIn[dotIn.Count - 1]).Selected = ReferenceEquals(p, provider);
+                var children = c.Controls;
+                ((MoonDot)children[children.Count - 1]).Selected = ReferenceEquals(p, provider);
             }
             card.Flash(Theme.Accent);
         }

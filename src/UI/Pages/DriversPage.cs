@@ -382,8 +382,8 @@ internal sealed class DriversPage : PageBase
             return;
         }
 
-        var total = _driverRows.Count(r => r.DesiredState);
-        _installButton.Enabled = !_busy && total > 0;
+        var selected = _driverRows.Count(r => r.DesiredState);
+        _installButton.Enabled = !_busy && selected > 0;
     }
 
     private void SetBusy(bool busy, string? statusText = null, SoftButton? source = null)

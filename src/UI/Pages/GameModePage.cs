@@ -494,16 +494,16 @@ internal sealed class GameModePage : PageBase, ITabbedPage
             return L("No program picked yet. Choose which ones close.",
                      "Nenhum programa escolhido ainda. Escolha quais fecham.");
 
-        var plain = HomeAdvisor.Join(chosen, "and");     // "Discord and Spotify"
-        var brasil = HomeAdvisor.Join(chosen, "e");      // "Discord e Spotify"
+        var english = HomeAdvisor.Join(chosen, "and");      // "Discord and Spotify"
+        var portuguese = HomeAdvisor.Join(chosen, "e");     // "Discord e Spotify"
         var one = chosen.Count == 1;
 
         if (!SettingsService.Current.GameMode.ReopenApps)
-            return L(plain + " " + (one ? "closes and stays" : "close and stay") + " closed afterwards.",
-                     brasil + " " + (one ? "fecha e fica fechado" : "fecham e ficam fechados") + " depois.");
+            return L(english + " " + (one ? "closes and stays" : "close and stay") + " closed afterwards.",
+                     portuguese + " " + (one ? "fecha e fica fechado" : "fecham e ficam fechados") + " depois.");
 
-        return L(plain + " " + (one ? "closes and opens" : "close and open") + " again afterwards.",
-                 brasil + " " + (one ? "fecha e abre" : "fecham e abrem") + " de novo depois.");
+        return L(english + " " + (one ? "closes and opens" : "close and open") + " again afterwards.",
+                 portuguese + " " + (one ? "fecha e abre" : "fecham e abrem") + " de novo depois.");
     }
 
     /// <summary>What is open right now and is allowed to be closed. Why an app is left alone is in <see cref="GameModeService.ClosableApps"/>, once for the whole program.</summary>
@@ -904,9 +904,9 @@ internal sealed class GameModePage : PageBase, ITabbedPage
 
                 // The skeletons are removed and disposed before the real cards go in. Clear alone
                 // does not dispose controls.
-                var stand = _recipes.Controls.Cast<Control>().ToList();
+                var skeletons = _recipes.Controls.Cast<Control>().ToList();
                 _recipes.Controls.Clear();
-                foreach (var control in stand)
+                foreach (var control in skeletons)
                     control.Dispose();
 
                 // The cascade is the quiet arrival of the content; a deep link straight to one

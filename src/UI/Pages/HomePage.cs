@@ -155,21 +155,21 @@ internal sealed class HomePage : PageBase
 
         try
         {
-            var idle = await Task.Run(() => HomeAdvisor.Refresh(held, alsoPile: false));
+            var fresh = await Task.Run(() => HomeAdvisor.Refresh(held, alsoPile: false));
             // The refresh ran in the background. If a fix or an undo replaced _look meanwhile,
             // this result was built from an older look and is dropped. A chip click that made the
             // page busy also wins.
             if (IsDisposed || _busy || !ReferenceEquals(_look, held)) return;
 
             // Nothing a card offers changed: no rebuild, no flash, no word. Most visits end here.
-            if (idle.Tweaks.Count == held.Tweaks.Count && idle.CanWait.Count == held.CanWait.Count
-                && idle.Startup.Count == held.Startup.Count && idle.JunkBytes == held.JunkBytes)
+            if (fresh.Tweaks.Count == held.Tweaks.Count && fresh.CanWait.Count == held.CanWait.Count
+                && fresh.Startup.Count == held.Startup.Count && fresh.JunkBytes == held.JunkBytes)
             {
-                _look = idle;
+                _look = fresh;
                 return;
             }
 
-            _look = idle;
+            _look = fresh;
 
             // Only the offers are updated in place: the cards Seven is already showing do not flicker.
             SyncOffers();
@@ -1195,24 +1195,24 @@ internal sealed class HomePage : PageBase
 
     private void ShowScore(int gained = 0)
     {
-        if (_look is not { } score)
+        if (_look is not { } look)
         {
             _side.SetScore(null, L("Looking…", "Olhando…"), L("Just a moment", "Só um instante"));
             return;
         }
 
-        var band = score.Score >= 90 ? L("Great", "Ótimo") : score.Score >= 70 ? L("Good", "Bom") : score.Score >= 50 ? L("Fair", "Regular") : L("Weak", "Fraco");
+        var band = look.Score >= 90 ? L("Great", "Ótimo") : look.Score >= 70 ? L("Good", "Bom") : look.Score >= 50 ? L("Fair", "Regular") : L("Weak", "Fraco");
 
         var footnote = gained > 0
             ? (gained == 1 ? L("Up 1 point just now", "Subiu 1 ponto agora") : L($"Up {gained} points just now", $"Subiu {gained} pontos agora"))
-            : score.Findings switch
+            : look.Findings switch
             {
                 0 => L("Nothing to fix", "Nada pra arrumar"),
                 1 => L("1 thing to improve", "1 coisa pra melhorar"),
-                _ => L($"{score.Findings} things to improve", $"{score.Findings} coisas pra melhorar"),
+                _ => L($"{look.Findings} things to improve", $"{look.Findings} coisas pra melhorar"),
             };
 
-        _side.SetScore(score.Score, band, footnote);
+        _side.SetScore(look.Score, band, footnote);
     }
 
     // --- The Game mode switch ------------------------------------------------------------------

@@ -480,12 +480,12 @@ internal sealed class ShredderPage : PageBase
         // If any row is unchecked, every row gets checked. Only when all rows are already checked
         // does this clear them, and the button caption then offers the reverse action. With an
         // empty list, Any is false, so the list stays empty and the caption becomes "select none".
-        bool allChecked = _rows.Any(r => !r.Checked);
+        bool checkAll = _rows.Any(r => !r.Checked);
         foreach (EraseRow row in _rows)
         {
-            row.Checked = allChecked;
+            row.Checked = checkAll;
         }
-        _selectAllButton.Text = Localization.T(allChecked ? "shredder.selectNone" : "shredder.selectAll");
+        _selectAllButton.Text = Localization.T(checkAll ? "shredder.selectNone" : "shredder.selectAll");
         UpdateStatus();
     }
 

@@ -225,8 +225,8 @@ internal sealed class TweaksPage : PageBase
 
         foreach (var row in _rows)
         {
-            var tweak = TweakOf(row).Id;
-            if (!states.TryGetValue(tweak, out var state))
+            var id = TweakOf(row).Id;
+            if (!states.TryGetValue(id, out var state))
                 continue;
 
             // A row is "untouched" when the system still reports the state the row was built with.
@@ -234,7 +234,7 @@ internal sealed class TweaksPage : PageBase
             var untouched = state == row.InitialState;
             // With applied given, a mark on a tweak that was just applied counts as done and is
             // dropped. A mark on any other row counts as the user's pending change.
-            var marked    = row.HasChanged && (applied is null || !applied.Contains(tweak));
+            var marked    = row.HasChanged && (applied is null || !applied.Contains(id));
             // A mark survives only when all three hold. Otherwise the row is reset to the read
             // state. Rows that are neither changed in the system nor marked are skipped, which
             // avoids a needless Reset on every activation.
