@@ -123,7 +123,7 @@ internal static class EventService
                 // as-is.
                 SeasonalEvent? e = dash > 0 && int.TryParse(id.AsSpan(dash + 1), out int year)
                     ? For(year).FirstOrDefault(x => x.Id == id) : null;
-                return ((string)(e?.Medal.Value ?? id), m.Value); })
+                return (e?.Medal.Value ?? id, m.Value); })
             .ToList();
 
     /// <summary>The next event still ahead, for the menu.</summary>

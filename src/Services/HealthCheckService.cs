@@ -303,10 +303,9 @@ internal static class HealthCheckService
 
     private static void AddMemoryCheck(string heaviest, List<HealthCheck> checks)
     {
-        var status = Native.GetMemoryStatus();
         // Nothing is added when the memory status cannot be read; this check then counts neither
         // for nor against the score.
-        if (status is not { } memory) return;
+        if (Native.GetMemoryStatus() is not { } memory) return;
 
         var load = memory.MemoryLoad;
         var used = SystemInfo.FormatBytes(memory.TotalPhys - memory.AvailPhys);

@@ -119,9 +119,8 @@ internal static class SpeedTestService
             clock.Stop();
             if (i == 0) continue;           // the warmup fetch
             var timing = response.Headers.TryGetValues("Server-Timing", out var values) ? string.Join(",", values) : string.Empty;
-            var micros = ReadMicros(timing, "rtt");
             double ms;
-            if (micros is { } m)
+            if (ReadMicros(timing, "rtt") is { } m)
             {
                 ms = m / 1000.0;
                 // RTTVar feeds jitter only when rtt came from the header too.

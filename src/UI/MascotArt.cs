@@ -652,8 +652,7 @@ internal static class MascotArt
             return null;
         }
 
-        string key = KeyOf(look);
-        (string Key, Layer Layer, int Height, int Opacity) entry = (key, layer, height, opacity);
+        (string Key, Layer Layer, int Height, int Opacity) entry = (KeyOf(look), layer, height, opacity);
 
         lock (Scaled)
         {
@@ -1142,8 +1141,7 @@ internal static class MascotArt
 
     private static void EditPixels(Bitmap bitmap, Action<byte[]> edit)
     {
-        Rectangle rect = new(0, 0, bitmap.Width, bitmap.Height);
-        BitmapData data = bitmap.LockBits(rect, ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
+        BitmapData data = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
         try
         {
             // The buffer is sized from the stride, and every index here is ((y * w) + x) * 4; the

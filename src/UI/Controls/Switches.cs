@@ -52,8 +52,7 @@ internal sealed class ToggleSwitch : Control
     {
         using (var under = new SolidBrush(Parent?.BackColor ?? Theme.Background))
             e.Graphics.FillRectangle(under, ClientRectangle);
-        var box = new Rectangle(0, (Height - PaintedSwitch.Size.Height) / 2, Math.Min(Width, PaintedSwitch.Size.Width), PaintedSwitch.Size.Height);
-        _switch.Box = box;
+        _switch.Box = new Rectangle(0, (Height - PaintedSwitch.Size.Height) / 2, Math.Min(Width, PaintedSwitch.Size.Width), PaintedSwitch.Size.Height);
         _switch.Paint(e.Graphics, 0, _hot && Enabled);
     }
 }

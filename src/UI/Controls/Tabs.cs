@@ -110,8 +110,7 @@ internal sealed class TabStrip : FlowLayoutPanel
     {
         get
         {
-            var tabs = Controls.OfType<TabButton>().ToList();
-            return tabs.FindIndex(tab => tab.Active);
+            return Controls.OfType<TabButton>().ToList().FindIndex(tab => tab.Active);
         }
         set
         {

@@ -134,7 +134,7 @@ internal sealed class DriversPage : PageBase
         _list.Controls.Clear();
         // Driver rows are kept between tab switches, so returning to this tab shows the last scan
         // and its checkbox choices without rescanning.
-        _list.AddCascade([.. _driverRows.Cast<Control>()]);
+        _list.AddCascade([.. _driverRows]);
         _status.Text = _scanned ? string.Format(Localization.T("drivers.found"), _driverRows.Count) : Localization.T("drivers.intro");
         _status.ForeColor = Theme.TextMuted;
         UpdateSelection();
@@ -178,7 +178,7 @@ internal sealed class DriversPage : PageBase
             // them when the user switches back.
             if (_mode == Mode.Drivers)
             {
-                _list.AddCascade([.. _driverRows.Cast<Control>()], perRowMs: 55);
+                _list.AddCascade([.. _driverRows], perRowMs: 55);
             }
 
             if (_driverRows.Count == 0)
@@ -279,7 +279,7 @@ internal sealed class DriversPage : PageBase
     private void RenderRuntimes()
     {
         _list.Controls.Clear();
-        _list.AddCascade([.. RuntimeCatalog.All.Select(runtime => (Control)CreateRuntimeCard(runtime))], perRowMs: 40);
+        _list.AddCascade([.. RuntimeCatalog.All.Select(runtime => CreateRuntimeCard(runtime))], perRowMs: 40);
     }
 
     private CardPanel CreateRuntimeCard(AppEntry runtime)

@@ -1169,8 +1169,7 @@ internal sealed class GameModePage : PageBase, ITabbedPage
         var popup = Popup();
         popup.Close();
 
-        var button = new ChatButton(L("Got it", "Entendi"), ChatButtonStyle.Filled, popup.Close);
-        popup.Prepare(heading, lines, [button], PopupWidth(460));
+        popup.Prepare(heading, lines, [new ChatButton(L("Got it", "Entendi"), ChatButtonStyle.Filled, popup.Close)], PopupWidth(460));
         SetAsking(true);
         PlacePopup(show: true);
         popup.Focus();

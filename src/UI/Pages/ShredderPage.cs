@@ -575,12 +575,11 @@ internal sealed class ShredderPage : PageBase
         {
             var row = destroyedRows[i];
             row.Flash(Theme.Danger);
-            int stagger = i;
             // Rows vanish in a stagger of 45 ms per row after a 380 ms base. The stagger is capped
             // at 15 rows, so every removal is scheduled within 380 + 15 × 45 = 1055 ms however
             // many rows were destroyed. Keying the delay on (row, "remove") ties each scheduled
             // removal to its own row.
-            Animator.Delay((row, "remove"), 380 + Math.Min(stagger, 15) * 45, () =>
+            Animator.Delay((row, "remove"), 380 + Math.Min(i, 15) * 45, () =>
             {
                 _list.Controls.Remove(row);
                 row.Dispose();

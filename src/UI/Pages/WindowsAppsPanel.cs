@@ -142,7 +142,7 @@ internal sealed class WindowsAppsPanel : UserControl
             if (!IsDisposed)
             {
                 _list.Controls.Clear();
-                _list.AddCascade(_rows.Select(r => (Control)r.Row).ToList());
+                _list.AddCascade(_rows.Select(r => r.Row).ToList());
             }
         }
         finally
