@@ -672,9 +672,9 @@ internal static class AssistantService
         // that case the XP hint is left out.
         var next = pack.SkinsWithArt.Where(s => s.Level > to && !ThemeStore.IsSkinUnlocked(pack, s)).MinBy(s => s.Level);
         // 10 and above is worded as the top level. The number itself comes from the caller.
-        var en = to >= 10 ? $"The {pack.Name.En} theme is at its top level, {to}. We really match."
+        var en = to >= LevelService.MaxThemeLevel ? $"The {pack.Name.En} theme is at its top level, {to}. We really match."
             : $"The {pack.Name.En} theme is level {to} now.";
-        var pt = to >= 10 ? $"O tema {pack.Name.Pt} chegou no nível máximo, {to}. A gente combina mesmo."
+        var pt = to >= LevelService.MaxThemeLevel ? $"O tema {pack.Name.Pt} chegou no nível máximo, {to}. A gente combina mesmo."
             : $"O tema {pack.Name.Pt} subiu pro nível {to}.";
         if (next != null)
         {

@@ -11,8 +11,8 @@ internal sealed record LevelReward(int Level, ThemePack Pack);
 /// </summary>
 internal static class LevelService
 {
-    private const int MaxLevel = 50;
-    private const int MaxThemeLevel = 10;
+    internal const int MaxLevel = 50;
+    internal const int MaxThemeLevel = 10;
     private static readonly object Gate = new();
     private static int _level = 1;
 

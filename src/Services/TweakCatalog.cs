@@ -277,7 +277,7 @@ internal static class TweakCatalog
                 int? start = ServiceHelper.GetStartValue("SysMain");
                 // Only Start = 4 (Disabled) counts as applied. Manual, Automatic or any other
                 // value reads as not applied, and a missing value stays null.
-                return start is null ? null : start == 4;
+                return start is null ? null : start == (int)ServiceStartupType.Disabled;
             },
         },
         new TweakDefinition
@@ -987,7 +987,7 @@ internal static class TweakCatalog
                 // As with SysMain, only a Start value of 4 marks the tweak as applied, and null
                 // means the state is unknown.
                 int? start = ServiceHelper.GetStartValue("Spooler");
-                return start is null ? null : start == 4;
+                return start is null ? null : start == (int)ServiceStartupType.Disabled;
             },
         },
         new TweakDefinition
@@ -1027,7 +1027,7 @@ internal static class TweakCatalog
                 // the reported state. If bthserv is missing, the state is null even when the
                 // others are disabled.
                 int? start = ServiceHelper.GetStartValue("bthserv");
-                return start is null ? null : start == 4;
+                return start is null ? null : start == (int)ServiceStartupType.Disabled;
             },
         },
         new TweakDefinition

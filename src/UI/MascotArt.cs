@@ -260,7 +260,7 @@ internal static class MascotArt
 
         Point origin = WatermarkOrigin(control, figure.Size);
         return HasRoomForWatermark(origin, figure.Height, contentBottom)
-            ? new Rectangle(origin.X, origin.Y - 4 - 1, figure.Width, figure.Height + 8 + 2)
+            ? new Rectangle(origin.X, origin.Y - WatermarkFloat - 1, figure.Width, figure.Height + 2 * WatermarkFloat + 2)
             : Rectangle.Empty;
     }
 
@@ -427,7 +427,7 @@ internal static class MascotArt
     /// </summary>
     private static Bitmap PutOnHat(Frames frames, Bitmap original, EventHats.Hat hat, ref EyeSpot? spot, ref RectangleF? head)
     {
-        RectangleF headShare = head ?? new RectangleF(0, 0, 1, 0.62F);
+        RectangleF headShare = head ?? new RectangleF(0, 0, 1, (float)HeadShare);
 
         // where the hat goes, in the old picture's own pixels
         RectangleF where = PlaceHat(original, headShare, hat);
@@ -622,7 +622,7 @@ internal static class MascotArt
             return null;
         }
 
-        RectangleF head = share ?? new RectangleF(0, 0, 1, 0.62F);
+        RectangleF head = share ?? new RectangleF(0, 0, 1, (float)HeadShare);
         Rectangle inPixels = Rectangle.Intersect(
             Rectangle.FromLTRB(
                 (int)Math.Round(head.Left * full.Width),

@@ -231,7 +231,7 @@ internal sealed class CleanerBoard : PaintedCard, IAmbientCanvas
         var listLeft = stacked ? 0 : SummaryWidth + Between;
         // When stacked, the list goes below the summary card, 16 px apart, and takes the full
         // width.
-        var listTop = stacked ? noteEnd + 16 : 0;
+        var listTop = stacked ? noteEnd + Between : 0;
         var listWidth = width - listLeft;
         var listHeight = ArrangeList(listLeft, listTop, listWidth);
         // When the cards sit side by side, both take the taller height so their bottoms line up.

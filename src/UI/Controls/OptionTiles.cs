@@ -182,7 +182,7 @@ internal sealed class OptionTiles : PaintedCard, IAmbientCanvas
             {
                 columns = 2;
                 pad = Pad - 4;
-                gap = 10;
+                gap = Gap;
             }
         }
 

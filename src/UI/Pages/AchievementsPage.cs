@@ -281,7 +281,7 @@ internal sealed class AchievementsPage : PageBase
             Text title = LevelService.TitleFor(level);
             // With no theme left to win, it looks up to level 50 for the next change of mascot
             // title, comparing English titles; at 50 or with no change it gives an empty string.
-            for (int next = level + 1; next <= 50; next++)
+            for (int next = level + 1; next <= LevelService.MaxLevel; next++)
             {
                 Text future = LevelService.TitleFor(next);
                 if (future.En != title.En)
@@ -307,7 +307,7 @@ internal sealed class AchievementsPage : PageBase
             // level; otherwise the ratio is kept in 0..1, e.g. 45 of 150 XP is 0.3, a 108° arc.
             double fraction = span <= 0 ? 1 : Math.Clamp(xp / (double)span, 0, 1);
             // 50 is the same top level NextRewardText stops at.
-            bool capped = level >= 50;
+            bool capped = level >= LevelService.MaxLevel;
 
             const int ringSize = 66;
             var ringRect = new Rectangle(22, (Height - ringSize) / 2, ringSize, ringSize);

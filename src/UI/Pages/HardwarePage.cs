@@ -27,7 +27,7 @@ internal sealed class HardwarePage : PageBase
         // The footer buttons are created once and only positioned in the resize handler.
         _list = new RowList();
         RestFooterLow();
-        var footer = new Panel { Dock = DockStyle.Bottom, Height = 56, BackColor = Theme.Background };
+        var footer = new Panel { Dock = DockStyle.Bottom, Height = FooterHeight, BackColor = Theme.Background };
         _status = new Label { Text = Localization.T("hardware.loading"), Font = Theme.FontBody, ForeColor = Theme.TextMuted, AutoSize = true, Location = new Point(2, 18) };
         _refresh = Theme.CreateSecondaryButton(Localization.T("hardware.refresh"));
         _refresh.Width = 120;

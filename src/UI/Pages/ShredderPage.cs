@@ -75,7 +75,7 @@ internal sealed class ShredderPage : PageBase
         _list = new RowList();
 
         // Footer.
-        var footer = new Panel { Dock = DockStyle.Bottom, Height = 56, BackColor = Theme.Background };
+        var footer = new Panel { Dock = DockStyle.Bottom, Height = FooterHeight, BackColor = Theme.Background };
 
         _selectAllButton = Theme.CreateSecondaryButton(Localization.T("shredder.selectAll"));
         _selectAllButton.Width = 130;

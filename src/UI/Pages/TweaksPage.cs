@@ -91,7 +91,7 @@ internal sealed class TweaksPage : PageBase
             UseMnemonic = false
         };
 
-        _footer = new Panel { Dock = DockStyle.Bottom, Height = 56, BackColor = Theme.Background };
+        _footer = new Panel { Dock = DockStyle.Bottom, Height = FooterHeight, BackColor = Theme.Background };
 
         _pendingLabel = new Label
         {
