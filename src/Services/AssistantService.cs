@@ -233,7 +233,7 @@ internal static class AssistantService
                     "Quer saber seu ping de verdade? O teste de velocidade fica em Internet — eu meço nos servidores da Cloudflare."),
                 AssistantMood.Normal, new("Test speed", "Testar velocidade"), nameof(SpeedTestPage)), false));
 
-        if (!AchievementService.IsUnlocked("theme"))
+        if (!AchievementService.IsUnlocked("light-mode"))
             tips.Add(("theme", new AssistantLine(new("Want Windows wearing my colours? “App theme in Windows” is in Settings, under Looks.",
                     "Quer o Windows com a minha cara? O “Tema do app no Windows” fica nas Configurações, em Aparência."),
                 AssistantMood.Normal, new("Open Settings", "Abrir Configurações"), nameof(SettingsPage)), false));
@@ -254,7 +254,7 @@ internal static class AssistantService
                 AssistantMood.Normal, new("See medals", "Ver conquistas"), nameof(AchievementsPage)), false));
         }
 
-        if (!AchievementService.IsUnlocked("poke"))
+        if (!AchievementService.IsUnlocked("friendly-reminder"))
             tips.Add(("secret", new AssistantLine(new("Psst… they say something happens if you keep poking me.", "Psiu… dizem que acontece alguma coisa se você ficar me cutucando.")), false));
 
         // Always added, so the list is never empty from this method. The empty check in NextTip

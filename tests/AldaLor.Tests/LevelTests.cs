@@ -1,3 +1,4 @@
+using System.Reflection;
 using AldaLor.Services;
 using AldaLor.UI;
 using AldaLor.UI.Controls;
@@ -79,6 +80,22 @@ public class LevelTests : TestHost
 
         var line = Assert.Single(said, l => l.Message.En.StartsWith("Go to Tweaks"));
         Assert.True(line.ActionPage is null || typeof(HomePage).Assembly.GetType("AldaLor.UI.Pages." + line.ActionPage) is not null);
+    }
+
+    [Fact]
+    public void HerTipsOnTheWindowsThemeAndOnPokingHerStopOnceTheirMedalsAreWon()
+    {
+        FreshStart();
+        var candidates = typeof(AssistantService).GetMethod("Candidates", BindingFlags.NonPublic | BindingFlags.Static)!;
+        IEnumerable<string> Tips() => ((IEnumerable<(string Id, AssistantLine Line, bool Urgent)>)candidates.Invoke(null, null)!).Select(tip => tip.Id);
+        Assert.Contains("theme", Tips());
+        Assert.Contains("secret", Tips());
+
+        AchievementService.NoteWindowsTheme();
+        AchievementService.NotePoke();
+
+        Assert.DoesNotContain("theme", Tips());
+        Assert.DoesNotContain("secret", Tips());
     }
 
     [Fact]
