@@ -36,6 +36,20 @@ public abstract class TestHost
         // first thread that touches Windows Forms, which need not pump again; the tests' awaits come
         // back on the test runner's threads instead, or on the test's own where it holds a ThisThread.
         WindowsFormsSynchronizationContext.AutoInstall = false;
+        // A page's background work can still be running a Windows command's stand-in when the last test ends. Mono,
+        // unloading the tests' domain, aborts the thread that waits for that child and fails an assertion
+        // (threadpool-io.c, wait_callback), which ends the run as crashed: the unload waits, half a minute at most,
+        // until this process has no children.
+        AppDomain.CurrentDomain.DomainUnload += (_, _) =>
+        {
+            for (var i = 0; i < 300 && HasChildren(); i++) Thread.Sleep(100);
+        };
+    }
+
+    private static bool HasChildren()
+    {
+        try { return Directory.GetDirectories("/proc/self/task").Any(task => File.ReadAllText(Path.Combine(task, "children")).Trim().Length > 0); }
+        catch (IOException) { return true; }
     }
 
     /// <summary>
