@@ -201,6 +201,7 @@ public class CleanerTests : TestHost
     [Fact]
     public void TheBoardShowsTheAmbientOutsideItsCardsOnlyWhileTheSettingIsOnAndOnShow()
     {
+        using var thread = new ThisThread();
         using var form = new Form { ClientSize = new Size(1000, 800) };
         var page = new CleanerPage { Dock = DockStyle.Fill };
         form.Controls.Add(page);

@@ -227,6 +227,7 @@ public class HealthTests : TestHost
     public void InstallAllOnTheRuntimesTabInstallsThemThroughWinget()
     {
         State("winget.json", new { source = new Dictionary<string, object> { ["Microsoft.DirectX"] = new { Name = "DirectX", Version = "9.29" } } });
+        using var thread = new ThisThread();
         using var page = new DriversPage();
         T Field<T>(string name) => (T)typeof(DriversPage).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(page)!;
         var click = typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!;

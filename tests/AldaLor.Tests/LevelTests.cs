@@ -118,6 +118,7 @@ public class LevelTests : TestHost
     {
         SettingsService.Load();
         SettingsService.Current.ShowRiskyTweaks = false;
+        using var thread = new ThisThread();
         using var page = new SettingsPage();
         var row = All(page).OfType<CardPanel>().First(r => r.Controls.OfType<Label>().Any(l => l.Text == Localization.T("settings.risky")));
         row.Controls.OfType<ToggleSwitch>().Single().Checked = true;

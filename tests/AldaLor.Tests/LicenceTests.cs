@@ -49,6 +49,7 @@ public class LicenceTests : TestHost
         _ = StandIns.Server;
         SettingsService.Load();
         LicenseService.Load();
+        using var thread = new ThisThread();
         using var dialog = new ActivationDialog();
         dialog.Show();
         T Field<T>(string name) => (T)typeof(ActivationDialog).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(dialog)!;
@@ -69,6 +70,7 @@ public class LicenceTests : TestHost
         SettingsService.Load();
         SettingsService.Current.AccessFailures = 0;
         SettingsService.Current.AccessLockedUntilUtc = null;
+        using var thread = new ThisThread();
         using var dialog = new AccessDialog();
         dialog.Show();
         T Field<T>(string name) => (T)typeof(AccessDialog).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(dialog)!;

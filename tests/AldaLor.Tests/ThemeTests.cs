@@ -16,6 +16,7 @@ public class ThemeTests : TestHost
     [Fact]
     public void SwitchRowReportsAClickAndStagesTheChange()
     {
+        using var thread = new ThisThread();
         using var form = new Form { Width = 600, Height = 200 };
         var row = new SwitchRow("Context menu entry", "Adds it to the right-click menu.", initialState: false) { Width = 500 };
         form.Controls.Add(row);
