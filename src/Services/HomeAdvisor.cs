@@ -129,8 +129,8 @@ internal static class HomeAdvisor
             _troubles = [];
         }
 
-        // The look is built here rather than through Compose, so the session's PretendOffStartup list is
-        // not applied to a real scan.
+        // The look is built here rather than through Compose, so the session's PretendOffStartup list
+        // is not applied to a real scan.
         return new PcLook(score, _troubles, _junk, _startup,
             _startup.Where(CouldWait).ToList(), StillOff(advice), DateTime.Now);
     }
