@@ -180,6 +180,16 @@ public class MainFormTests : TestHost
         var list = Descendants(form.CurrentSection!).OfType<RowList>().Single();
         Assert.True(list.VerticalScroll.Visible);
         Assert.False(list.HorizontalScroll.Visible);
+
+        // With a row wider than the list, the wheel over the strip beside it scrolls down and keeps
+        // the view where it was across.
+        list.Controls.Add(new Panel { MinimumSize = new Size(list.Width * 2, 40) });
+        Application.DoEvents();
+        list.AutoScrollPosition = new Point(100, 0);
+        var strip = list.Parent!.Controls.OfType<ScrollStrip>().Single();
+        typeof(Control).GetMethod("OnMouseWheel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(strip, [new MouseEventArgs(MouseButtons.None, 0, 0, 0, -120)]);
+        Assert.Equal(new Point(-100, -120), list.AutoScrollPosition);
         SettingsService.Current.History.Clear();
     }
 

@@ -120,8 +120,9 @@ internal sealed class ScrollStrip : Control
     void ScrollTo(int value)
     {
         var clamped = Math.Clamp(value, 0, MaxValue);
-        // The setter takes a positive offset, and it is clamped to 0..MaxValue first.
-        _target.AutoScrollPosition = new Point(0, clamped);
+        // The setter takes a positive offset, and it is clamped to 0..MaxValue first. The getter gives
+        // the offset negated, so the horizontal one is kept as it stands.
+        _target.AutoScrollPosition = new Point(-_target.AutoScrollPosition.X, clamped);
         _target.Invalidate();
         Sync();
     }
